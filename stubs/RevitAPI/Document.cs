@@ -155,7 +155,10 @@ namespace Autodesk.Revit.DB
         public GeometryElement get_Geometry(Options options) { return new GeometryElement(Solids().Cast<GeometryObject>().ToList()); }
 
         /// <summary>The element's solids in model coordinates.</summary>
-        internal virtual IEnumerable<Solid> Solids() { return Enumerable.Empty<Solid>(); }
+        internal virtual IEnumerable<Solid> Solids() { return Boxes.Select(b => Solid.Box(b.Min, b.Max)); }
+
+        /// <summary>Box geometry given in the model file (min/max in model coordinates).</summary>
+        internal readonly List<BoundingBoxXYZ> Boxes = new List<BoundingBoxXYZ>();
 
         /// <summary>The solids the saved model lists (created geometry).</summary>
         internal virtual IEnumerable<Solid> SavedSolids() { return Enumerable.Empty<Solid>(); }

@@ -73,6 +73,8 @@ namespace Autodesk.Revit.DB
             element.TypeIdValue = Id((string)node.Attribute("type"));
             element.LevelIdValue = Id((string)node.Attribute("level"));
             element.PinnedValue = (bool?)node.Attribute("pinned") ?? false;
+            foreach (XElement b in node.Elements("Box"))
+                element.Boxes.Add(new BoundingBoxXYZ { Min = XYZ.Parse((string)b.Attribute("min")), Max = XYZ.Parse((string)b.Attribute("max")) });
             foreach (XElement p in node.Elements("Param"))
             {
                 StorageType type = (StorageType)Enum.Parse(typeof(StorageType), (string)p.Attribute("type") ?? "String");
@@ -136,6 +138,8 @@ namespace Autodesk.Revit.DB
                     if (v != null) param.SetAttributeValue("value", v is double ? XYZ.R((double)v) : Convert.ToString(v, CultureInfo.InvariantCulture));
                     node.Add(param);
                 }
+                foreach (BoundingBoxXYZ b in element.Boxes)
+                    node.Add(new XElement("Box", new XAttribute("min", b.Min.ToText()), new XAttribute("max", b.Max.ToText())));
                 foreach (Solid solid in element.SavedSolids())
                 {
                     BoundingBoxXYZ box = solid.GetBoundingBox();

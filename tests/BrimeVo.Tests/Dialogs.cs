@@ -108,8 +108,10 @@ namespace BrimeVo.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "brimevo-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "models")))
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            // The sample model and its links, then the tests' own models.
+            foreach (string file in Directory.GetFiles(Path.Combine(Root(), "stubs", "RevitHost"), "*.xml")
+                .Concat(Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "models"))))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
             ModelPath = Path.Combine(folder, model);
             Host = RevitHost.Host.Start(Manifest);
             Host.Open(ModelPath);
@@ -125,6 +127,17 @@ namespace BrimeVo.Tests
 
         /// <summary>The saved model, as the host wrote it after the last command.</summary>
         public System.Xml.Linq.XElement Saved() { return System.Xml.Linq.XDocument.Load(ModelPath).Root; }
+
+        /// <summary>Reads what a ReportForm shows: its summary line and body.</summary>
+        public static Action<Form> Report(Action<string, string> read)
+        {
+            return Dialogs.Accept<BrimeVo.UI.ReportForm>(f => read(string.Join("\n", All(f).OfType<Label>().Select(c => c.Text)), All(f).OfType<TextBox>().Single().Text));
+        }
+
+        public static IEnumerable<Control> All(Control parent)
+        {
+            foreach (Control c in parent.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
+        }
 
         public static string Root()
         {

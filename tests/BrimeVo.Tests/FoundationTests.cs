@@ -12,7 +12,7 @@ namespace BrimeVo.Tests
         [Fact]
         public void RibbonLoadsOnceAndASecondStartupFails()
         {
-            Session session = new Session("basic.xml");
+            Session session = new Session("sample.xml");
             Assert.Equal(Result.Succeeded, session.Host.StartupResult);
             var tabs = session.Host.Ribbon.Tabs;
             Assert.Equal(new[] { "BrimeVo", "BrimeVo - MEP" }, tabs.Select(t => t.Key));
@@ -30,18 +30,13 @@ namespace BrimeVo.Tests
         [Fact]
         public void AboutShowsTheVersions()
         {
-            Session session = new Session("basic.xml");
+            Session session = new Session("sample.xml");
             string[] labels = null;
-            Result result = session.Click("About BrimeVo", Dialogs.Accept<Form>(f => labels = Controls(f).Select(c => c.Text).Append(f.Text).ToArray()));
+            Result result = session.Click("About BrimeVo", Dialogs.Accept<Form>(f => labels = Session.All(f).Select(c => c.Text).Append(f.Text).ToArray()));
             Assert.Equal(Result.Succeeded, result);
             Assert.Contains("About BrimeVo", labels);
             Assert.Contains("VERSION 1.0.0", labels);
             Assert.Contains("Autodesk Revit 2024", labels);
-        }
-
-        private static System.Collections.Generic.IEnumerable<Control> Controls(Control parent)
-        {
-            foreach (Control c in parent.Controls) { yield return c; foreach (Control d in Controls(c)) yield return d; }
         }
     }
 

@@ -161,7 +161,7 @@ namespace BrimeVo.Core
                 // Origin-to-origin translation. Example: moving origin (10, 0, 5) and reference
                 // (40, 20, 8) give (30, 20, 3).
                 plan.Translation = reference.Origin - moving.Origin;
-                if (mode == LinkAlignmentMode.OriginRotation)
+                if (mode == LinkAlignmentMode.OriginAndRotation)
                 {
                     ValidateHorizontal(moving, "moving link");
                     ValidateHorizontal(reference, "reference link");

@@ -1,0 +1,39 @@
+using System;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using BrimeVo.UI;
+using Xunit;
+
+namespace BrimeVo.Tests
+{
+    public class AlignLinksTests
+    {
+        [Fact]
+        public void MovesArchOntoStructOriginAndRotation()
+        {
+            Session session = new Session("sample.xml");
+            string body = null;
+            Result result = session.Click("Align Links", Dialogs.Accept<AlignLinkedCadForm>(), Session.Report((summary, text) => body = text));
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Contains("Rotation: -20°", body);
+            Assert.Contains("Translation: X +30 ft   Y +20 ft   Z 0 ft", body);
+            RevitLinkInstance arch = (RevitLinkInstance)session.Document.GetElement(new ElementId(21));
+            Transform t = arch.GetTransform();
+            Assert.True(t.Origin.IsAlmostEqualTo(new XYZ(40, 20, 5), 1e-9));
+            Assert.Equal(170, Math.Atan2(t.BasisX.Y, t.BasisX.X) * 180 / Math.PI, 6);
+            Assert.True(arch.Pinned);
+        }
+
+        [Fact]
+        public void OneLinkIsRefusedAndCancelChangesNothing()
+        {
+            Session one = new Session("onelink.xml");
+            Assert.Equal(Result.Cancelled, one.Click("Align Links", Dialogs.Press(DialogResult.OK)));
+
+            Session session = new Session("sample.xml");
+            Assert.Equal(Result.Cancelled, session.Click("Align Links", f => ((Form)f).CancelButton.PerformClick()));
+            Assert.True(((Instance)session.Document.GetElement(new ElementId(21))).GetTransform().Origin.IsAlmostEqualTo(new XYZ(10, 0, 5)));
+        }
+    }
+}

@@ -28,7 +28,29 @@ namespace Autodesk.Revit.DB
         internal XYZ Right = XYZ.BasisX, Up = XYZ.BasisY, Direction = XYZ.BasisZ;
         internal readonly HashSet<ElementId> Hidden = new HashSet<ElementId>();
         private int _scale = 96;
+        private BoundingBoxXYZ _crop;
+        private bool _cropActive;
         public ViewType ViewType { get { return TypeOfView; } }
+        public bool CropBoxActive { get { return _cropActive; } set { bool old = _cropActive; Changed(() => _cropActive = old); _cropActive = value; } }
+        public bool CropBoxVisible { get; set; }
+
+        /// <summary>The crop box: Min/Max in the view's own frame (Right, Up, ViewDirection).</summary>
+        public BoundingBoxXYZ CropBox
+        {
+            get { return _crop == null ? null : new BoundingBoxXYZ { Min = _crop.Min, Max = _crop.Max, Transform = Frame() }; }
+            set { BoundingBoxXYZ old = _crop; Changed(() => _crop = old); _crop = new BoundingBoxXYZ { Min = value.Min, Max = value.Max }; }
+        }
+
+        internal Transform Frame() { return new Transform(XYZ.Zero, Right, Up, Direction); }
+        public bool HasViewTransforms() { return TypeOfView != ViewType.Schedule && TypeOfView != ViewType.DrawingSheet; }
+
+        /// <summary>Model to projection: coordinates along the view's Right, Up and View directions.</summary>
+        public IList<TransformWithBoundary> GetModelToProjectionTransforms()
+        {
+            return new List<TransformWithBoundary> { new TransformWithBoundary(Frame().Inverse) };
+        }
+
+        public ViewCropRegionShapeManager GetCropRegionShapeManager() { return new ViewCropRegionShapeManager(this); }
         public bool IsTemplate { get; internal set; }
         public XYZ RightDirection { get { return Right; } }
         public XYZ UpDirection { get { return Up; } }
@@ -52,6 +74,9 @@ namespace Autodesk.Revit.DB
             _scale = (int?)node.Attribute("scale") ?? 96;
             IsTemplate = (bool?)node.Attribute("template") ?? false;
             foreach (ElementId id in ModelReader.Ids((string)node.Attribute("hidden"))) Hidden.Add(id);
+            XYZ cropMin = XYZ.Parse((string)node.Attribute("cropMin"));
+            if (cropMin != null) _crop = new BoundingBoxXYZ { Min = cropMin, Max = XYZ.Parse((string)node.Attribute("cropMax")) };
+            _cropActive = (bool?)node.Attribute("cropActive") ?? _crop != null;
         }
 
         internal override void Write(XElement node)
@@ -62,6 +87,7 @@ namespace Autodesk.Revit.DB
             node.SetAttributeValue("direction", Direction.ToText());
             node.SetAttributeValue("scale", _scale);
             if (Hidden.Count > 0) node.SetAttributeValue("hidden", string.Join(" ", Hidden));
+            if (_crop != null) { node.SetAttributeValue("cropMin", _crop.Min.ToText()); node.SetAttributeValue("cropMax", _crop.Max.ToText()); node.SetAttributeValue("cropActive", _cropActive); }
         }
 
         internal virtual ViewType DefaultType { get { return ViewType.Undefined; } }
@@ -70,6 +96,101 @@ namespace Autodesk.Revit.DB
     public class ViewPlan : View
     {
         internal override ViewType DefaultType { get { return ViewType.FloorPlan; } }
+    }
+
+    public class TransformWithBoundary
+    {
+        private readonly Transform _transform;
+        internal TransformWithBoundary(Transform transform) { _transform = transform; }
+        public Transform GetModelToProjectionTransform() { return new Transform(_transform); }
+    }
+
+    public class ViewCropRegionShapeManager
+    {
+        private readonly View _view;
+        internal ViewCropRegionShapeManager(View view) { _view = view; }
+        /// <summary>The annotation crop: the crop box's rectangle, in model coordinates.</summary>
+        public CurveLoop GetAnnotationCropShape()
+        {
+            BoundingBoxXYZ box = _view.CropBox;
+            if (box == null) return null;
+            return CurveLoop.FromPolygon(new[] { new XYZ(box.Min.X, box.Min.Y, 0), new XYZ(box.Max.X, box.Min.Y, 0), new XYZ(box.Max.X, box.Max.Y, 0), new XYZ(box.Min.X, box.Max.Y, 0) }
+                .Select(box.Transform.OfPoint).ToList());
+        }
+    }
+
+    public class ViewSheet : View
+    {
+        public string SheetNumber { get; set; }
+        public bool IsPlaceholder { get; internal set; }
+        internal override ViewType DefaultType { get { return ViewType.DrawingSheet; } }
+        public ISet<ElementId> GetAllViewports()
+        {
+            return new HashSet<ElementId>(new FilteredElementCollector(Document).OfClass(typeof(Viewport)).Cast<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id));
+        }
+        internal override bool Shows(Element element) { Viewport v = element as Viewport; return v != null && v.SheetId == Id; }
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            base.Read(node, reader);
+            SheetNumber = (string)node.Attribute("number");
+            IsPlaceholder = (bool?)node.Attribute("placeholder") ?? false;
+        }
+        internal override void Write(XElement node) { base.Write(node); node.SetAttributeValue("number", SheetNumber); }
+    }
+
+    /// <summary>
+    /// A view placed on a sheet. Projection to sheet is 1/Scale about the box centre: the centre of
+    /// the view's crop lands on the box centre, so moving the box centre moves the view.
+    /// </summary>
+    public class Viewport : Element
+    {
+        private XYZ _boxCenter = XYZ.Zero;
+        public ElementId ViewId { get; private set; }
+        public ElementId SheetId { get; private set; }
+        private View View { get { return (View)Document.GetElement(ViewId); } }
+        public XYZ GetBoxCenter() { return _boxCenter; }
+        public void SetBoxCenter(XYZ point) { XYZ old = _boxCenter; Changed(() => _boxCenter = old); _boxCenter = point; }
+        public bool HasViewportTransforms() { return View.HasViewTransforms() && View.CropBox != null; }
+        public Outline GetBoxOutline()
+        {
+            BoundingBoxXYZ crop = View.CropBox;
+            XYZ half = new XYZ((crop.Max.X - crop.Min.X) / 2 / View.Scale, (crop.Max.Y - crop.Min.Y) / 2 / View.Scale, 0);
+            return new Outline(_boxCenter - half, _boxCenter + half);
+        }
+        public Transform GetProjectionToSheetTransform()
+        {
+            BoundingBoxXYZ crop = View.CropBox;
+            double k = 1.0 / View.Scale;
+            XYZ centre = new XYZ((crop.Min.X + crop.Max.X) / 2, (crop.Min.Y + crop.Max.Y) / 2, 0);
+            return new Transform(_boxCenter - centre * k, new XYZ(k, 0, 0), new XYZ(0, k, 0), new XYZ(0, 0, 0));
+        }
+        public static bool CanAddViewToSheet(Document document, ElementId sheetId, ElementId viewId)
+        {
+            return document.GetElement(sheetId) is ViewSheet && document.GetElement(viewId) is View
+                && !new FilteredElementCollector(document).OfClass(typeof(Viewport)).Cast<Viewport>().Any(v => v.ViewId == viewId);
+        }
+        public static Viewport Create(Document document, ElementId sheetId, ElementId viewId, XYZ point)
+        {
+            if (!CanAddViewToSheet(document, sheetId, viewId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be added to the sheet.");
+            Viewport viewport = document.Add(new Viewport { ViewId = viewId, SheetId = sheetId, _boxCenter = point });
+            viewport.Category = new Category(BuiltInCategory.OST_Viewports);
+            return viewport;
+        }
+        internal override IEnumerable<ElementId> Dependencies() { return new[] { ViewId, SheetId }; }
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            ViewId = ModelReader.Id((string)node.Attribute("view"));
+            SheetId = ModelReader.Id((string)node.Attribute("sheet"));
+            _boxCenter = XYZ.Parse((string)node.Attribute("boxCenter")) ?? XYZ.Zero;
+        }
+        internal override void Write(XElement node)
+        {
+            node.SetAttributeValue("view", ViewId.ToString());
+            node.SetAttributeValue("sheet", SheetId.ToString());
+            node.SetAttributeValue("boxCenter", _boxCenter.ToText());
+            if (HasViewportTransforms())
+                node.SetAttributeValue("modelOriginOnSheet", GetProjectionToSheetTransform().Multiply(View.GetModelToProjectionTransforms()[0].GetModelToProjectionTransform()).OfPoint(XYZ.Zero).ToText());
+        }
     }
 
     public abstract class Instance : Element

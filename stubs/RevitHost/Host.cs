@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using View = Autodesk.Revit.DB.View;
 
 namespace RevitHost
 {
@@ -108,6 +109,14 @@ namespace RevitHost
                 tabs.TabPages.Add(page);
             }
             window.Controls.Add(tabs);
+            // The project browser's part: which view is active.
+            ComboBox views = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true };
+            foreach (View view in new FilteredElementCollector(Document).OfClass(typeof(View)).Cast<View>().Where(v => !v.IsTemplate))
+                views.Items.Add(view);
+            views.Format += (s, e) => e.Value = ((View)e.ListItem).ViewType + ": " + ((View)e.ListItem).Name;
+            views.SelectedItem = Document.ActiveView;
+            views.SelectedIndexChanged += (s, e) => UIApplication.ActiveUIDocument.ActiveView = (View)views.SelectedItem;
+            window.Controls.Add(views);
             return window;
         }
 

@@ -173,7 +173,7 @@ namespace BrimeVo.UI
             int moved = 0, placed = 0, skipped = 0;
             foreach (SheetTarget target in _all)
             {
-                if (target.Action == SheetAction.Align) moved++;
+                if (target.Action == SheetAction.AlignExisting) moved++;
                 else if (target.Action == SheetAction.PlaceView) placed++;
                 else skipped++;
             }

@@ -71,7 +71,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    internal static class Units
+    internal static class LengthText
     {
         /// <summary>Feet and fractional inches, to 1/256", as Revit's imperial project units show lengths.</summary>
         internal static string FormatLength(double feet)

@@ -74,7 +74,7 @@ namespace Autodesk.Revit.DB
         public string AsValueString()
         {
             if (_value == null) return null;
-            if (_value is double) return Units.FormatLength((double)_value);
+            if (_value is double) return LengthText.FormatLength((double)_value);
             if (_value is ElementId) { Element e = _owner.Document.GetElement((ElementId)_value); return e == null ? "" : e.Name; }
             return Convert.ToString(_value, System.Globalization.CultureInfo.InvariantCulture);
         }
@@ -263,6 +263,7 @@ namespace Autodesk.Revit.DB
         internal virtual bool DependsOn(Element element, ElementId id) { return element.Dependencies().Contains(id); }
 
         public void Regenerate() { }
+        public Units GetUnits() { return new Units(); }
 
         internal void Changed(Action undo)
         {

@@ -7,13 +7,13 @@ using System.Xml.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Level : Element
+    public class Level : DatumPlane
     {
         private double _elevation;
         public double Elevation { get { return _elevation; } set { double old = _elevation; Changed(() => _elevation = old); _elevation = value; } }
         public double ProjectElevation { get { return _elevation; } }
-        internal override void Read(XElement node, ModelReader reader) { _elevation = (double?)node.Attribute("elevation") ?? 0; }
-        internal override void Write(XElement node) { node.SetAttributeValue("elevation", XYZ.R(_elevation)); }
+        internal override void Read(XElement node, ModelReader reader) { base.Read(node, reader); _elevation = (double?)node.Attribute("elevation") ?? 0; }
+        internal override void Write(XElement node) { base.Write(node); node.SetAttributeValue("elevation", XYZ.R(_elevation)); }
         internal override Parameter BuiltInParameterValue(BuiltInParameter parameter)
         {
             return parameter == BuiltInParameter.LEVEL_ELEV ? new Parameter(this, "Elevation", StorageType.Double, _elevation, true) : null;

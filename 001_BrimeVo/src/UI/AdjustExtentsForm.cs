@@ -117,17 +117,24 @@ namespace BrimeVo.UI
             _txtDistance.Size = new Size(76, 22);
             grpMode.Controls.Add(_txtDistance);
 
+            // Lengthen/Shorten sit in their own panel so they form a radio group apart from
+            // Pick/Offset.
+            Panel pnlDirection = new Panel();
+            pnlDirection.Location = new Point(182, 72);
+            pnlDirection.Size = new Size(166, 20);
+            grpMode.Controls.Add(pnlDirection);
+
             _rbLengthen = new RadioButton();
             _rbLengthen.Text = "Lengthen";
-            _rbLengthen.Location = new Point(182, 72);
+            _rbLengthen.Location = new Point(0, 0);
             _rbLengthen.Size = new Size(84, 20);
-            grpMode.Controls.Add(_rbLengthen);
+            pnlDirection.Controls.Add(_rbLengthen);
 
             _rbShorten = new RadioButton();
             _rbShorten.Text = "Shorten";
-            _rbShorten.Location = new Point(268, 72);
+            _rbShorten.Location = new Point(86, 0);
             _rbShorten.Size = new Size(80, 20);
-            grpMode.Controls.Add(_rbShorten);
+            pnlDirection.Controls.Add(_rbShorten);
 
             GroupBox grpEnd = new GroupBox();
             grpEnd.Text = "Which end to move";

@@ -114,6 +114,13 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject { get { return Document != null && Document.GetElement(Id) == this; } }
         public ElementId GetTypeId() { return TypeIdValue; }
         public virtual Location Location { get { return null; } }
+
+        /// <summary>The face a face reference points at.</summary>
+        public GeometryObject GetGeometryObjectFromReference(Reference reference)
+        {
+            HostObject host = this as HostObject;
+            return host == null ? null : host.FaceAt(reference.FaceIndex);
+        }
         public ICollection<Parameter> Parameters { get { return _parameters.Values; } }
 
         public Parameter LookupParameter(string name)
@@ -264,6 +271,7 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
         public Units GetUnits() { return new Units(); }
+        public Autodesk.Revit.Creation.Document Create { get { return new Autodesk.Revit.Creation.Document(this); } }
 
         internal void Changed(Action undo)
         {
@@ -422,6 +430,14 @@ namespace Autodesk.Revit.DB
             View view = document.GetElement(viewId) as View;
             if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
             _items = document.AllElements.Where(view.Shows);
+        }
+        /// <summary>Elements of a linked model that the host view shows.</summary>
+        public FilteredElementCollector(Document document, ElementId viewId, ElementId linkId)
+        {
+            View view = document.GetElement(viewId) as View;
+            RevitLinkInstance link = document.GetElement(linkId) as RevitLinkInstance;
+            if (view == null || link == null || link.GetLinkDocument() == null) throw new Autodesk.Revit.Exceptions.ArgumentException("viewId or linkId is invalid.");
+            _items = link.GetLinkDocument().AllElements.Where(view.Shows);
         }
         public FilteredElementCollector(Document document, ICollection<ElementId> ids) { _items = ids.Select(document.GetElement).Where(e => e != null).ToList(); }
         public FilteredElementCollector OfClass(Type type) { _items = _items.Where(e => type.IsInstanceOfType(e)); return this; }

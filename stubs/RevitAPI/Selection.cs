@@ -23,13 +23,35 @@ namespace Autodesk.Revit.DB
         internal string Stable;
         public Reference CreateLinkReference(RevitLinkInstance instance)
         {
-            return new Reference(instance.Id, ElementId) { Stable = Stable, GlobalPoint = GlobalPoint == null ? null : instance.GetTotalTransform().OfPoint(GlobalPoint), ElementReferenceType = ElementReferenceType, LinkDocument = instance.GetLinkDocument() };
+            return new Reference(instance.Id, ElementId) { Stable = Stable, GlobalPoint = GlobalPoint == null ? null : instance.GetTotalTransform().OfPoint(GlobalPoint), ElementReferenceType = ElementReferenceType,
+                LinkDocument = instance.GetLinkDocument(), ToHost = instance.GetTotalTransform(), FaceIndex = FaceIndex };
         }
         internal Document LinkDocument;
+        internal Document SourceDocument;
+        internal Transform ToHost;
+        internal int FaceIndex = -1;
         public string ConvertToStableRepresentation(Document document) { return Stable; }
+
+        /// <summary>"uniqueId:face:SURFACE[/hatch]" in the given document.</summary>
         public static Reference ParseFromStableRepresentation(Document document, string representation)
         {
-            return new Reference(ElementId.InvalidElementId, null) { Stable = representation };
+            string[] fields = representation.Split('/')[0].Split(':');
+            Element element = document.GetElement(fields[0]);
+            if (element == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The stable representation does not name an element of this document.");
+            int face;
+            return new Reference(element.Id, null) { Stable = representation, SourceDocument = document, FaceIndex = fields.Length > 1 && int.TryParse(fields[1], out face) ? face : -1 };
+        }
+
+        /// <summary>The face a hatch reference lies on, and its hatch index (0 when none).</summary>
+        internal PlanarFace ResolveHatchFace(Document host, out int hatch)
+        {
+            hatch = 0;
+            string[] parts = (Stable ?? "").Split('/');
+            if (parts.Length > 1) int.TryParse(parts[1], out hatch);
+            Document source = LinkDocument ?? SourceDocument ?? host;
+            HostObject element = source.GetElement(LinkDocument != null ? LinkedElementId : ElementId) as HostObject;
+            if (LinkDocument != null && element == null) element = source.GetElement(parts[0].Split(':')[0]) as HostObject;
+            return element == null ? null : element.FaceAt(FaceIndex);
         }
     }
 }

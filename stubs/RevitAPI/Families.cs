@@ -1,0 +1,313 @@
+// Part of the plain stand-in for Revit's API: families, family types and instances, host
+// objects and their faces, ceilings, materials with fill patterns, dimensions between hatch
+// references, and the creation document.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+using Autodesk.Revit.DB.Structure;
+
+namespace Autodesk.Revit.DB.Structure
+{
+    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum FamilyPlacementType { Invalid, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased, CurveBased, CurveBasedDetail, CurveDrivenStructural, Adaptive }
+
+    public class Family : Element
+    {
+        public FamilyPlacementType FamilyPlacementType { get; internal set; }
+        public Category FamilyCategory { get { return Category; } }
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            FamilyPlacementType = (FamilyPlacementType)Enum.Parse(typeof(FamilyPlacementType), (string)node.Attribute("placement") ?? "OneLevelBased");
+        }
+        internal override void Write(XElement node) { node.SetAttributeValue("placement", FamilyPlacementType); }
+    }
+
+    public class FamilySymbol : ElementType
+    {
+        private bool _active;
+        internal ElementId FamilyId = ElementId.InvalidElementId;
+        public Family Family { get { return Document.GetElement(FamilyId) as Family; } }
+        public new string FamilyName { get { Family f = Family; return f == null ? "" : f.Name; } }
+        public bool IsActive { get { return _active; } }
+        public void Activate() { bool old = _active; Changed(() => _active = old); _active = true; }
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            FamilyId = ModelReader.Id((string)node.Attribute("family"));
+            _active = (bool?)node.Attribute("active") ?? false;
+        }
+        internal override void Write(XElement node) { node.SetAttributeValue("family", FamilyId.ToString()); node.SetAttributeValue("active", _active); }
+    }
+
+    /// <summary>An instance of a family: placed at a point (with a hand direction) or along a curve.</summary>
+    public class FamilyInstance : Instance
+    {
+        private Location _location;
+        internal ElementId HostId = ElementId.InvalidElementId;
+        public FamilySymbol Symbol { get { return Document.GetElement(TypeIdValue) as FamilySymbol; } }
+        public Element Host { get { return Document.GetElement(HostId); } }
+        public StructuralType StructuralType { get; internal set; }
+        public override Location Location { get { return _location; } }
+        public XYZ HandOrientation { get { return Placement.BasisX; } }
+        public XYZ FacingOrientation { get { return Placement.BasisY; } }
+
+        internal override IEnumerable<ElementId> Dependencies() { return new[] { HostId }; }
+
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            base.Read(node, reader);
+            HostId = ModelReader.Id((string)node.Attribute("host"));
+            StructuralType = (StructuralType)Enum.Parse(typeof(StructuralType), (string)node.Attribute("structural") ?? "NonStructural");
+            XYZ from = XYZ.Parse((string)node.Attribute("from"));
+            if (from != null) _location = new LocationCurve(this, Line.CreateBound(from, XYZ.Parse((string)node.Attribute("to"))));
+            else _location = new LocationPoint(Placement.Origin, Math.Atan2(Placement.BasisX.Y, Placement.BasisX.X));
+        }
+
+        internal override void Write(XElement node)
+        {
+            base.Write(node);
+            if (HostId != ElementId.InvalidElementId) node.SetAttributeValue("host", HostId.ToString());
+            if (StructuralType != StructuralType.NonStructural) node.SetAttributeValue("structural", StructuralType);
+            LocationCurve lc = _location as LocationCurve;
+            if (lc != null) { node.SetAttributeValue("from", lc.Curve.GetEndPoint(0).ToText()); node.SetAttributeValue("to", lc.Curve.GetEndPoint(1).ToText()); }
+        }
+
+        internal static FamilyInstance OnCurve(Document document, Curve curve, FamilySymbol symbol, Level level, StructuralType type)
+        {
+            FamilyInstance instance = document.Add(new FamilyInstance { TypeIdValue = symbol.Id, StructuralType = type });
+            instance.Category = symbol.Family == null ? symbol.Category : symbol.Family.Category;
+            instance.LevelIdValue = level == null ? ElementId.InvalidElementId : level.Id;
+            instance._location = new LocationCurve(instance, curve);
+            XYZ d = (curve.GetEndPoint(1) - curve.GetEndPoint(0)).Normalize();
+            instance.Placement = new Transform(curve.GetEndPoint(0), d, XYZ.BasisZ.CrossProduct(d), XYZ.BasisZ);
+            instance.AddParameter("Mark", StorageType.String, "");
+            instance.AddParameter("Comments", StorageType.String, "");
+            return instance;
+        }
+
+        internal override void Move(XYZ vector) { base.Move(vector); MoveLocation(Transform.CreateTranslation(vector)); }
+        internal override void Rotate(Transform rotation) { base.Rotate(rotation); MoveLocation(rotation); }
+        private void MoveLocation(Transform t)
+        {
+            LocationCurve lc = _location as LocationCurve;
+            if (lc != null) { lc.Curve = lc.Curve.CreateTransformed(t); return; }
+            LocationPoint lp = _location as LocationPoint;
+            if (lp != null) { XYZ old = lp.Point; Changed(() => lp.Point = old); lp.Point = t.OfPoint(lp.Point); }
+        }
+    }
+
+    public class HostObject : Element
+    {
+        /// <summary>The face of the element's first solid at a reference's face index.</summary>
+        internal PlanarFace FaceAt(int index)
+        {
+            Solid solid = Solids().FirstOrDefault();
+            return solid == null || index < 0 || index >= solid.FaceList.Count ? null : solid.FaceList[index];
+        }
+
+        internal Reference FaceReference(int index)
+        {
+            return new Reference(Id, null) { Stable = UniqueId + ":" + index + ":SURFACE", ElementReferenceType = ElementReferenceType.REFERENCE_TYPE_SURFACE, FaceIndex = index };
+        }
+    }
+
+    public static class HostObjectUtils
+    {
+        /// <summary>The downward-facing planar faces.</summary>
+        public static IList<Reference> GetBottomFaces(HostObject host) { return Faces(host, f => f.FaceNormal.Z < -0.999); }
+        public static IList<Reference> GetTopFaces(HostObject host) { return Faces(host, f => f.FaceNormal.Z > 0.999); }
+
+        internal static IList<Reference> Faces(HostObject host, Func<PlanarFace, bool> keep)
+        {
+            Solid solid = host.Solids().FirstOrDefault();
+            List<Reference> refs = new List<Reference>();
+            if (solid == null) return refs;
+            for (int i = 0; i < solid.FaceList.Count; i++) if (keep(solid.FaceList[i])) refs.Add(host.FaceReference(i));
+            return refs;
+        }
+    }
+
+    /// <summary>A ceiling: its boundary loops at an elevation, a thin slab above that, its face material.</summary>
+    public class Ceiling : HostObject
+    {
+        private List<List<XYZ>> _loops = new List<List<XYZ>>();
+        private double _elevation, _thickness = 0.1;
+        private ElementId _material = ElementId.InvalidElementId;
+
+        internal override IEnumerable<Solid> Solids()
+        {
+            if (_loops.Count == 0) return Enumerable.Empty<Solid>();
+            Solid solid = GeometryCreationUtilities.Prism(_loops[0], _loops.Skip(1).ToList(), XYZ.BasisZ, _thickness);
+            for (int i = 0; i < solid.FaceList.Count; i++) { solid.FaceList[i].MaterialElementId = _material; solid.FaceList[i].Reference = FaceReference(i); }
+            return new[] { solid };
+        }
+
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            _elevation = (double?)node.Attribute("elevation") ?? 0;
+            _thickness = (double?)node.Attribute("thickness") ?? 0.1;
+            _material = ModelReader.Id((string)node.Attribute("material"));
+            _loops = node.Elements("Loop").Select(l => ((string)l.Attribute("points")).Split(' ')
+                .Select(p => XYZ.Parse(p)).Select(p => new XYZ(p.X, p.Y, _elevation)).ToList()).ToList();
+        }
+
+        internal override void Write(XElement node)
+        {
+            node.SetAttributeValue("elevation", XYZ.R(_elevation));
+            node.SetAttributeValue("material", _material.ToString());
+            foreach (List<XYZ> loop in _loops)
+                node.Add(new XElement("Loop", new XAttribute("points", string.Join(" ", loop.Select(p => XYZ.R(p.X) + "," + XYZ.R(p.Y))))));
+        }
+    }
+
+    public class Material : Element
+    {
+        public ElementId SurfaceForegroundPatternId { get; internal set; }
+        public ElementId CutForegroundPatternId { get { return ElementId.InvalidElementId; } }
+        public string MaterialClass { get; internal set; }
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            SurfaceForegroundPatternId = ModelReader.Id((string)node.Attribute("surfacePattern"));
+            MaterialClass = (string)node.Attribute("class") ?? "";
+        }
+        internal override void Write(XElement node) { node.SetAttributeValue("surfacePattern", SurfaceForegroundPatternId.ToString()); }
+    }
+
+    public enum FillPatternTarget { Drafting, Model }
+
+    /// <summary>One family of parallel hatch lines: angle, origin and spacing (offset).</summary>
+    public class FillGrid
+    {
+        public double Angle { get; set; }
+        public UV Origin { get; set; }
+        public double Offset { get; set; }
+    }
+
+    public class FillPattern
+    {
+        internal readonly List<FillGrid> Grids = new List<FillGrid>();
+        public bool IsSolidFill { get; internal set; }
+        public FillPatternTarget Target { get; internal set; }
+        public int GridCount { get { return Grids.Count; } }
+        public FillGrid GetFillGrid(int index) { return Grids[index]; }
+    }
+
+    public class FillPatternElement : Element
+    {
+        private FillPattern _pattern = new FillPattern();
+        public FillPattern GetFillPattern() { return _pattern; }
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            _pattern.IsSolidFill = (bool?)node.Attribute("solid") ?? false;
+            _pattern.Target = (FillPatternTarget)Enum.Parse(typeof(FillPatternTarget), (string)node.Attribute("target") ?? "Model");
+            foreach (XElement g in node.Elements("FillGrid"))
+            {
+                XYZ o = XYZ.Parse((string)g.Attribute("origin")) ?? XYZ.Zero;
+                _pattern.Grids.Add(new FillGrid { Angle = ((double?)g.Attribute("angle") ?? 0) * Math.PI / 180, Origin = new UV(o.X, o.Y), Offset = (double)g.Attribute("offset") });
+            }
+        }
+        internal override void Write(XElement node)
+        {
+            node.SetAttributeValue("target", _pattern.Target);
+            foreach (FillGrid g in _pattern.Grids)
+                node.Add(new XElement("FillGrid", new XAttribute("angle", XYZ.R(g.Angle * 180 / Math.PI)), new XAttribute("origin", XYZ.R(g.Origin.U) + "," + XYZ.R(g.Origin.V)), new XAttribute("offset", XYZ.R(g.Offset))));
+        }
+    }
+
+    public class ReferenceArray : IEnumerable<Reference>
+    {
+        private readonly List<Reference> _items = new List<Reference>();
+        public void Append(Reference reference) { _items.Add(reference); }
+        public int Size { get { return _items.Count; } }
+        public Reference get_Item(int index) { return _items[index]; }
+        public IEnumerator<Reference> GetEnumerator() { return _items.GetEnumerator(); }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    /// <summary>
+    /// A linear dimension between two hatch lines of one face's model pattern: Value is their
+    /// perpendicular distance, Curve runs along the hatch normal (host coordinates), Origin is
+    /// the midpoint. Hatch index n is grid (n-1) mod G, line (n-1) div G.
+    /// </summary>
+    public class Dimension : Element
+    {
+        public double? Value { get; private set; }
+        public Curve Curve { get; private set; }
+        public XYZ Origin { get; private set; }
+
+        internal static Dimension Create(Document document, View view, Line line, ReferenceArray references)
+        {
+            if (references.Size != 2) throw new Autodesk.Revit.Exceptions.ArgumentException("Two references are needed.");
+            XYZ[] points = new XYZ[2];
+            XYZ normal = null;
+            int grid = -1;
+            for (int i = 0; i < 2; i++)
+            {
+                Reference r = references.get_Item(i);
+                int hatch;
+                PlanarFace face = r.ResolveHatchFace(document, out hatch);
+                if (face == null || hatch < 1) throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not a hatch line of a model pattern.");
+                Document source = r.LinkDocument ?? r.SourceDocument ?? document;
+                Material material = source.GetElement(face.MaterialElementId) as Material;
+                FillPatternElement pattern = material == null ? null : source.GetElement(material.SurfaceForegroundPatternId) as FillPatternElement;
+                if (pattern == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The face has no surface pattern.");
+                FillPattern fp = pattern.GetFillPattern();
+                int g = (hatch - 1) % fp.GridCount, k = (hatch - 1) / fp.GridCount;
+                if (grid >= 0 && g != grid) throw new Autodesk.Revit.Exceptions.ArgumentException("The hatch lines are not parallel.");
+                grid = g;
+                FillGrid fill = fp.GetFillGrid(g);
+                XYZ n = new XYZ(-Math.Sin(fill.Angle), Math.Cos(fill.Angle), 0);
+                XYZ o = new XYZ(fill.Origin.U, fill.Origin.V, face.Origin.Z);
+                XYZ c = face.Loops[0].Aggregate(XYZ.Zero, (a, p) => a + p) / face.Loops[0].Count;
+                XYZ p0 = c + n * ((o + n * (k * fill.Offset) - c).DotProduct(n));
+                Transform toHost = r.ToHost ?? Transform.Identity;
+                points[i] = toHost.OfPoint(p0);
+                normal = toHost.OfVector(n);
+            }
+            if (points[0].DistanceTo(points[1]) < 1e-9) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The references are the same line.");
+            Dimension dim = document.Add(new Dimension { Value = points[0].DistanceTo(points[1]), Curve = Line.CreateBound(points[0], points[1]), Origin = (points[0] + points[1]) / 2 });
+            return dim;
+        }
+
+        /// <summary>A dimension stays on its references: only the part of a move across it shifts the line.</summary>
+        internal override void Move(XYZ vector)
+        {
+            XYZ d = ((Line)Curve).Direction;
+            XYZ across = vector - d * vector.DotProduct(d);
+            Curve old = Curve; XYZ oldOrigin = Origin;
+            Changed(() => { Curve = old; Origin = oldOrigin; });
+            Curve = Curve.CreateTransformed(Transform.CreateTranslation(across));
+            Origin = Origin + across;
+        }
+    }
+}
+
+namespace Autodesk.Revit.Creation
+{
+    using Autodesk.Revit.DB;
+
+    public class Document
+    {
+        private readonly Autodesk.Revit.DB.Document _document;
+        internal Document(Autodesk.Revit.DB.Document document) { _document = document; }
+
+        public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType)
+        {
+            if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The symbol is not active.");
+            Family family = symbol.Family;
+            if (family == null || (family.FamilyPlacementType != FamilyPlacementType.CurveBased && family.FamilyPlacementType != FamilyPlacementType.CurveDrivenStructural))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be placed on a curve.");
+            return FamilyInstance.OnCurve(_document, curve, symbol, level, structuralType);
+        }
+
+        public Dimension NewDimension(View view, Line line, ReferenceArray references)
+        {
+            return Dimension.Create(_document, view, line, references);
+        }
+    }
+}

@@ -402,6 +402,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly HashSet<ElementId> _categories;
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) { _categories = new HashSet<ElementId>(categories.Select(c => new ElementId(c))); }
+        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds) { _categories = new HashSet<ElementId>(categoryIds); }
         internal override bool Passes(Element element) { return element.Category != null && _categories.Contains(element.Category.Id); }
     }
 

@@ -98,6 +98,22 @@ namespace Autodesk.Revit.DB
         internal override ViewType DefaultType { get { return ViewType.FloorPlan; } }
     }
 
+    public class View3D : View
+    {
+        private BoundingBoxXYZ _section;
+        private bool _sectionActive;
+        internal override ViewType DefaultType { get { return ViewType.ThreeD; } }
+        public bool IsSectionBoxActive { get { return _sectionActive; } set { bool old = _sectionActive; Changed(() => _sectionActive = old); _sectionActive = value; } }
+        public BoundingBoxXYZ GetSectionBox() { return _section == null ? null : new BoundingBoxXYZ { Min = _section.Min, Max = _section.Max }; }
+        public void SetSectionBox(BoundingBoxXYZ box) { BoundingBoxXYZ old = _section; Changed(() => _section = old); _section = box; }
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            base.Read(node, reader);
+            XYZ min = XYZ.Parse((string)node.Attribute("sectionMin"));
+            if (min != null) { _section = new BoundingBoxXYZ { Min = min, Max = XYZ.Parse((string)node.Attribute("sectionMax")) }; _sectionActive = true; }
+        }
+    }
+
     public class TransformWithBoundary
     {
         private readonly Transform _transform;

@@ -58,6 +58,40 @@ namespace Autodesk.Revit.DB
 
         internal override IEnumerable<ElementId> Dependencies() { return new[] { HostId }; }
 
+        /// <summary>A door's or window's opening in its host wall: along-wall range and sill/head above the wall base.</summary>
+        internal double[] OpeningIn(Wall wall)
+        {
+            if (Category == null || (Category.BuiltInCategory != BuiltInCategory.OST_Doors && Category.BuiltInCategory != BuiltInCategory.OST_Windows)) return null;
+            double width = Size("Width"), height = Size("Height");
+            LocationPoint lp = Location as LocationPoint;
+            Line line = wall.LocationLine as Line;
+            if (width <= 0 || height <= 0 || lp == null || line == null) return null;
+            double u = (lp.Point - line.GetEndPoint(0)).DotProduct(line.Direction);
+            Level level = Document.GetElement(LevelIdValue) as Level;
+            double sill = (level == null ? wall.BaseZ : level.Elevation) - wall.BaseZ + Size("Sill Height");
+            return new[] { u - width / 2, u + width / 2, sill, sill + height };
+        }
+
+        /// <summary>A dimension from the instance, else from its type.</summary>
+        internal double Size(string name)
+        {
+            Parameter p = LookupParameter(name) ?? (Symbol == null ? null : Symbol.LookupParameter(name));
+            return p == null ? 0 : p.AsDouble();
+        }
+
+        internal override IEnumerable<Solid> Solids()
+        {
+            if (Boxes.Count > 0) return base.Solids();
+            Wall wall = Host as Wall;
+            double[] o = wall == null ? null : OpeningIn(wall);
+            if (o == null) return Enumerable.Empty<Solid>();
+            Line line = (Line)wall.LocationLine;
+            XYZ dir = line.Direction, n = wall.Orientation, start = new XYZ(line.GetEndPoint(0).X, line.GetEndPoint(0).Y, wall.BaseZ);
+            List<XYZ> loop = new List<XYZ> { start + dir * o[0] - n * (wall.Width / 2), start + dir * o[1] - n * (wall.Width / 2), start + dir * o[1] + n * (wall.Width / 2), start + dir * o[0] + n * (wall.Width / 2) }
+                .Select(p => p + XYZ.BasisZ * o[2]).ToList();
+            return new[] { GeometryCreationUtilities.Prism(loop, new List<List<XYZ>>(), XYZ.BasisZ, o[3] - o[2]) };
+        }
+
         internal override void Read(XElement node, ModelReader reader)
         {
             base.Read(node, reader);
@@ -121,6 +155,15 @@ namespace Autodesk.Revit.DB
         /// <summary>The downward-facing planar faces.</summary>
         public static IList<Reference> GetBottomFaces(HostObject host) { return Faces(host, f => f.FaceNormal.Z < -0.999); }
         public static IList<Reference> GetTopFaces(HostObject host) { return Faces(host, f => f.FaceNormal.Z > 0.999); }
+
+        /// <summary>A wall's exterior or interior side face.</summary>
+        public static IList<Reference> GetSideFaces(HostObject host, ShellLayerType side)
+        {
+            Wall wall = host as Wall;
+            if (wall == null || !(wall.LocationLine is Line)) return new List<Reference>();
+            XYZ toward = side == ShellLayerType.Exterior ? wall.Orientation : -wall.Orientation;
+            return Faces(host, f => f.FaceNormal.DotProduct(toward) > 0.999);
+        }
 
         internal static IList<Reference> Faces(HostObject host, Func<PlanarFace, bool> keep)
         {

@@ -9,6 +9,11 @@ namespace BrimeVo.Tests
 {
     public class CeilingGridTests
     {
+        private static System.Collections.Generic.IEnumerable<FamilyInstance> Placed(Session session)
+        {
+            return session.Document.AllElements.OfType<FamilyInstance>().Where(i => i.Location is LocationCurve);
+        }
+
         [Fact]
         public void PlacesTheFamilyOnEveryPatternLineAndReplacesOnRerun()
         {
@@ -17,18 +22,18 @@ namespace BrimeVo.Tests
             Assert.Equal(Result.Succeeded, session.Click("Ceiling Grid", Dialogs.Accept<CeilingGridForm>(f => Dialogs.Field<ComboBox>(f, "_sourceCombo").SelectedIndex = 0),
                 Session.Report((s, b) => { summary = s; body = b; })));
             Assert.Contains("25 placed on 1 of 1 ceilings", summary);
-            var lines = session.Document.AllElements.OfType<FamilyInstance>().Select(i => ((LocationCurve)i.Location).Curve).ToList();
+            var lines = Placed(session).Select(i => ((LocationCurve)i.Location).Curve).ToList();
             Assert.Equal(25, lines.Count);
             Assert.All(lines, c => { Assert.Equal(9, c.GetEndPoint(0).Z, 6); Assert.Equal(9, c.GetEndPoint(1).Z, 6); });
             var alongX = lines.Where(c => System.Math.Abs(c.GetEndPoint(0).Y - c.GetEndPoint(1).Y) < 1e-6).ToList();
             Assert.Equal(Enumerable.Range(1, 15).Select(k => 2.0 * k), alongX.Select(c => System.Math.Round(c.GetEndPoint(0).Y, 6)).OrderBy(y => y));
             Assert.All(alongX, c => Assert.Equal(20, c.Length, 6));
             Assert.All(lines.Except(alongX), c => Assert.Equal(30, c.Length, 6));
-            Assert.All(session.Document.AllElements.OfType<FamilyInstance>(), i => Assert.Equal("BRIMEVO_CEILING_GRID:80", i.LookupParameter("Mark").AsString()));
+            Assert.All(Placed(session), i => Assert.Equal("BRIMEVO_CEILING_GRID:80", i.LookupParameter("Mark").AsString()));
 
             Assert.Equal(Result.Succeeded, session.Click("Ceiling Grid", Dialogs.Accept<CeilingGridForm>(), Session.Report((s, b) => summary = s)));
             Assert.Contains("25 previous removed", summary);
-            Assert.Equal(25, session.Document.AllElements.OfType<FamilyInstance>().Count());
+            Assert.Equal(25, Placed(session).Count());
         }
 
         [Fact]
@@ -42,7 +47,7 @@ namespace BrimeVo.Tests
                 source.SelectedIndex = source.Items.Count - 1;
             }), Session.Report((s, b) => summary = s)));
             Assert.Contains("25 placed", summary);
-            var xs = session.Document.AllElements.OfType<FamilyInstance>().SelectMany(i => ((LocationCurve)i.Location).Curve.Tessellate()).Select(p => p.X).ToList();
+            var xs = Placed(session).SelectMany(i => ((LocationCurve)i.Location).Curve.Tessellate()).Select(p => p.X).ToList();
             Assert.Equal(101, xs.Min(), 6);
         }
     }

@@ -1031,14 +1031,14 @@ namespace BrimeVo.Core
         {
             Level baseLevel;
             Level topLevel;
-            if (mode == KingStudHeightMode.NextStoryLevel &&
+            if (mode == KingStudHeightMode.NextLevel &&
                 TryLevelVerticalBounds(door, sourcePoint, toHost, source, out bottom, out top, out baseLevel, out topLevel))
             {
                 method = SafeName(baseLevel) + " → " + SafeName(topLevel);
                 return;
             }
             WallVerticalBounds(wall, door, toHost, hostPoint, source, out bottom, out top);
-            method = mode == KingStudHeightMode.NextStoryLevel
+            method = mode == KingStudHeightMode.NextLevel
                 ? "source wall extents fallback — no higher story level"
                 : "source wall extents";
         }

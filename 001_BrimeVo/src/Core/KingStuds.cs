@@ -100,4 +100,14 @@ namespace BrimeVo.Core
         public double Top;
         public double StudDepth;
     }
+
+    // The active view's box in model coordinates; a point on its faces counts as inside.
+    internal class KingStudViewBounds
+    {
+        public double MinX, MinY, MinZ, MaxX, MaxY, MaxZ;
+        public bool Contains(XYZ point)
+        {
+            return point.X >= MinX && point.X <= MaxX && point.Y >= MinY && point.Y <= MaxY && point.Z >= MinZ && point.Z <= MaxZ;
+        }
+    }
 }

@@ -1,0 +1,33 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using BrimeVo.UI;
+using Xunit;
+
+namespace BrimeVo.Tests
+{
+    public class KingStudTests
+    {
+        [Fact]
+        public void ModelsTwoFullHeightStudsBesideTheFramedDoorOnly()
+        {
+            Session session = new Session("sample.xml");
+            string body = null;
+            Assert.Equal(Result.Succeeded, session.Click("King Studs", Dialogs.Accept<KingStudForm>(), Session.Report((s, b) => body = b)));
+            DirectShape shape = session.Document.AllElements.OfType<DirectShape>().Single();
+            Assert.Equal("BrimeVo.KingStuds", shape.ApplicationId);
+            Assert.Equal("HOST|uid-112", shape.ApplicationDataId);
+            Assert.Contains("wall solid gap", body);
+            var boxes = shape.get_Geometry(new Options()).OfType<Solid>().Select(s => s.GetBoundingBox()).OrderBy(b => b.Min.X).ToList();
+            Assert.Equal(2, boxes.Count);
+            double stud = 1.625 / 12;
+            Assert.Equal(10 - 1.5 - stud / 2 - stud / 2, boxes[0].Min.X, 6);
+            Assert.Equal(10 + 1.5 + stud, boxes[1].Max.X, 6);
+            Assert.All(boxes, b => { Assert.Equal(0, b.Min.Z, 6); Assert.Equal(10, b.Max.Z, 6); Assert.Equal(3.625 / 12, b.Max.Y - b.Min.Y, 4); });
+
+            Assert.Equal(Result.Succeeded, session.Click("King Studs", Dialogs.Accept<KingStudForm>(), Session.Report((s, b) => body = b)));
+            Assert.Contains("Replaced: 1", body);
+            Assert.Single(session.Document.AllElements.OfType<DirectShape>());
+        }
+    }
+}

@@ -259,7 +259,7 @@ namespace BrimeVo.Core
             // End clearance is never less than the bar radius.
             double clearance = Math.Max(options.EndClearance, radius);
             if (length < 2 * clearance - Epsilon) return positions;
-            if (options.Layout == CmuRebarLayout.EndOffset)
+            if (options.Layout == CmuRebarLayout.FromStart)
             {
                 if (options.StartOffset + clearance > length + Epsilon) return positions;
                 for (double s = options.StartOffset; s <= length - clearance + Epsilon; s += options.Spacing)

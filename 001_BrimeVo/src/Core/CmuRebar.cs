@@ -48,7 +48,7 @@ namespace BrimeVo.Core
         public const String ApplicationId = "BrimeVo.CmuRebar";
         private const double Epsilon = 1e-5, MinimumSegment = 0.03;
         private static readonly Regex CmuName = new Regex(@"(?:^|[^a-z0-9])cmu(?:$|[^a-z0-9])|concrete[\s_-]*masonry|(?:^|[^a-z0-9])masonry(?:$|[^a-z0-9])|concrete[\s_-]*block|cinder[\s_-]*block", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private sealed class Span
+        internal sealed class Span
         {
             public double Low, High;
             public Span(double low, double high) { Low = low; High = high; }
@@ -485,7 +485,7 @@ namespace BrimeVo.Core
             return distance;
         }
 
-        private static List<Solid> WallSolids(Wall wall)
+        internal static List<Solid> WallSolids(Wall wall)
         {
             var solids = new List<Solid>();
             Options options = new Options { DetailLevel = ViewDetailLevel.Fine, IncludeNonVisibleObjects = false };
@@ -507,7 +507,7 @@ namespace BrimeVo.Core
             }
         }
 
-        private static List<Span> Probe(List<Solid> solids, XYZ point, double low, double high,
+        internal static List<Span> Probe(List<Solid> solids, XYZ point, double low, double high,
                                         SolidCurveIntersectionOptions options)
         {
             var spans = new List<Span>();
@@ -542,7 +542,7 @@ namespace BrimeVo.Core
             return merged;
         }
 
-        private static List<Span> Intersect(List<Span> a, List<Span> b)
+        internal static List<Span> Intersect(List<Span> a, List<Span> b)
         {
             var result = new List<Span>();
             foreach (Span x in a) foreach (Span y in b)

@@ -14,9 +14,10 @@ namespace BrimeVo.Tests
             Session session = new Session("sample.xml");
             string body = null;
             Assert.Equal(Result.Succeeded, session.Click("King Studs", Dialogs.Accept<KingStudForm>(), Session.Report((s, b) => body = b)));
-            DirectShape shape = session.Document.AllElements.OfType<DirectShape>().Single();
+            // The partition's door and the framed siding wall's door get studs; the CMU wall's door does not.
+            Assert.Equal(new[] { "HOST|uid-112", "HOST|uid-118" }, session.Document.AllElements.OfType<DirectShape>().Select(d => d.ApplicationDataId).OrderBy(k => k));
+            DirectShape shape = session.Document.AllElements.OfType<DirectShape>().First(d => d.ApplicationDataId == "HOST|uid-112");
             Assert.Equal("BrimeVo.KingStuds", shape.ApplicationId);
-            Assert.Equal("HOST|uid-112", shape.ApplicationDataId);
             Assert.Contains("wall solid gap", body);
             var boxes = shape.get_Geometry(new Options()).OfType<Solid>().Select(s => s.GetBoundingBox()).OrderBy(b => b.Min.X).ToList();
             Assert.Equal(2, boxes.Count);
@@ -26,8 +27,8 @@ namespace BrimeVo.Tests
             Assert.All(boxes, b => { Assert.Equal(0, b.Min.Z, 6); Assert.Equal(10, b.Max.Z, 6); Assert.Equal(3.625 / 12, b.Max.Y - b.Min.Y, 4); });
 
             Assert.Equal(Result.Succeeded, session.Click("King Studs", Dialogs.Accept<KingStudForm>(), Session.Report((s, b) => body = b)));
-            Assert.Contains("Replaced: 1", body);
-            Assert.Single(session.Document.AllElements.OfType<DirectShape>());
+            Assert.Contains("Replaced: 2", body);
+            Assert.Equal(2, session.Document.AllElements.OfType<DirectShape>().Count());
         }
     }
 }

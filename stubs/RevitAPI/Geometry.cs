@@ -346,6 +346,31 @@ namespace Autodesk.Revit.DB
         private readonly List<Curve> _curves = new List<Curve>();
         public CurveLoop() { }
         public static CurveLoop Create(IList<Curve> curves) { CurveLoop loop = new CurveLoop(); foreach (Curve c in curves) loop.Append(c); return loop; }
+        /// <summary>A planar polygon loop offset by a distance, to the right of each edge about the normal.</summary>
+        public static CurveLoop CreateViaOffset(CurveLoop loop, double distance, XYZ normal)
+        {
+            List<XYZ> p = loop.Polygon();
+            int n = p.Count;
+            if (n < 3) throw new Autodesk.Revit.Exceptions.ArgumentException("The loop is not a closed polygon.");
+            XYZ[] shifted = new XYZ[n], dirs = new XYZ[n];
+            for (int i = 0; i < n; i++)
+            {
+                dirs[i] = (p[(i + 1) % n] - p[i]).Normalize();
+                shifted[i] = p[i] + dirs[i].CrossProduct(normal).Normalize() * distance;
+            }
+            List<XYZ> result = new List<XYZ>();
+            for (int i = 0; i < n; i++)
+            {
+                // Corner i: the previous edge's offset line meets this edge's.
+                int j = (i + n - 1) % n;
+                XYZ a = shifted[j], da = dirs[j], b = shifted[i], db = dirs[i];
+                XYZ cross = da.CrossProduct(db);
+                if (cross.GetLength() < 1e-9) { result.Add(b); continue; }
+                double t = (b - a).CrossProduct(db).DotProduct(cross) / cross.DotProduct(cross);
+                result.Add(a + da * t);
+            }
+            return FromPolygon(result);
+        }
         public static CurveLoop CreateViaCopy(CurveLoop other) { return Create(other.ToList()); }
         public static CurveLoop CreateViaTransform(CurveLoop loop, Transform t) { return Create(loop.Select(c => c.CreateTransformed(t)).ToList()); }
         public void Append(Curve curve) { _curves.Add(curve); }

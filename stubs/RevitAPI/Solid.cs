@@ -12,6 +12,8 @@ namespace Autodesk.Revit.DB
         public abstract double Area { get; }
         public ElementId MaterialElementId { get; internal set; }
         public Reference Reference { get; internal set; }
+        public virtual Mesh Triangulate(double levelOfDetail) { throw new Autodesk.Revit.Exceptions.InvalidOperationException("The face cannot be triangulated."); }
+        public virtual IList<CurveLoop> GetEdgesAsCurveLoops() { return new List<CurveLoop>(); }
     }
 
     public class PlanarFace : Face
@@ -19,14 +21,16 @@ namespace Autodesk.Revit.DB
         internal readonly List<List<XYZ>> Loops;
         internal PlanarFace(List<List<XYZ>> loops) { Loops = loops; MaterialElementId = ElementId.InvalidElementId; }
         public XYZ FaceNormal { get { return Newell(Loops[0]).Normalize(); } }
+        public bool OrientationMatchesSurfaceOrientation { get { return true; } }
         public XYZ Origin { get { return Loops[0][0]; } }
         public XYZ XVector { get { return (Loops[0][1] - Loops[0][0]).Normalize(); } }
         public XYZ YVector { get { return FaceNormal.CrossProduct(XVector); } }
         public override double Area { get { return Newell(Loops[0]).GetLength() / 2 - Loops.Skip(1).Sum(l => Newell(l).GetLength() / 2); } }
-        public IList<CurveLoop> GetEdgesAsCurveLoops() { return Loops.Select(CurveLoop.FromPolygon).ToList(); }
+        public override IList<CurveLoop> GetEdgesAsCurveLoops() { return Loops.Select(CurveLoop.FromPolygon).ToList(); }
         public EdgeArrayArray EdgeLoops { get { return new EdgeArrayArray(Loops.Select(l => new EdgeArray(Edges(l))).ToList()); } }
         private static List<Edge> Edges(List<XYZ> loop) { return Enumerable.Range(0, loop.Count).Select(i => new Edge(loop[i], loop[(i + 1) % loop.Count])).ToList(); }
         public Mesh Triangulate() { return new Mesh(this); }
+        public override Mesh Triangulate(double levelOfDetail) { return new Mesh(this); }
         public bool IsInside(XYZ point) { return Contains(point); }
 
         internal static XYZ Newell(IList<XYZ> loop)

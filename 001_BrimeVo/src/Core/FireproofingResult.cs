@@ -3,6 +3,42 @@ using System.Collections.Generic;
 
 namespace BrimeVo.Core
 {
+    // Where the members live: this model, or a link.
+    public class FireproofingSource
+    {
+        public Autodesk.Revit.DB.Document Document;
+        public Autodesk.Revit.DB.RevitLinkInstance Link;
+        public Autodesk.Revit.DB.Transform ToHost = Autodesk.Revit.DB.Transform.Identity;
+        public bool IsIfc;
+        public string StableKey = "HOST";
+        public string DisplayName = string.Empty;
+        public bool IsHost { get { return Link == null; } }
+        public override string ToString() { return DisplayName; }
+    }
+
+    public class FireproofingOptions
+    {
+        public FireproofingSource Source;
+        public FireproofingMemberMode MemberMode;
+        public bool IncludeBeams = true;
+        public bool IncludeColumns = true;
+        public bool IncludeBraces = true;
+        public bool IncludeJoists = true;
+        public bool IncludeIfcGenericModels;
+        public bool ActiveViewOnly;
+        public string ShapeFilter = string.Empty;
+        public string LevelFilter = string.Empty;
+        public double ThicknessFeet = 1.5 / 12.0;
+        public double EndExtensionFeet;
+        public FireproofingCoverage Coverage;
+        public Autodesk.Revit.DB.ElementId MaterialId = Autodesk.Revit.DB.ElementId.InvalidElementId;
+        public bool SubtractMember;
+        public bool ReplacePrevious = true;
+        public bool DiagnosticOnly;
+        /// <summary>Null unless members were picked; an empty set skips everything.</summary>
+        public HashSet<string> SelectedElementIds;
+    }
+
     public class FireproofingResult
     {
         public int Candidates;

@@ -539,7 +539,7 @@ namespace BrimeVo.Core
 
             // In Auto coverage, columns and joists get a box and other roles follow their contour.
             if (options.Coverage == FireproofingCoverage.BoxEnclosure
-                || (options.Coverage == FireproofingCoverage.Auto
+                || (options.Coverage == FireproofingCoverage.Smart
                     && (member.Role == "COLUMN" || member.Role == "JOIST")))
             {
                 XYZ axis = LongestAxis(member.Solids);

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -14,7 +15,11 @@ namespace BrimeVo.Tests
         {
             Session session = new Session("sample.xml");
             string body = null;
-            Result result = session.Click("Align Links", Dialogs.Accept<AlignLinkedCadForm>(), Session.Report((summary, text) => body = text));
+            Result result = session.Click("Align Links", Dialogs.Accept<AlignLinkedCadForm>(f =>
+            {
+                ComboBox reference = Dialogs.Field<ComboBox>(f, "_reference");
+                reference.SelectedIndex = Enumerable.Range(0, reference.Items.Count).First(i => reference.Items[i].ToString().Contains("Struct"));
+            }), Session.Report((summary, text) => body = text));
             Assert.Equal(Result.Succeeded, result);
             Assert.Contains("Rotation: -20°", body);
             Assert.Contains("Translation: X +30 ft   Y +20 ft   Z 0 ft", body);

@@ -11,7 +11,7 @@ namespace BrimeVo.Tests
     {
         private static System.Collections.Generic.IEnumerable<FamilyInstance> Placed(Session session)
         {
-            return session.Document.AllElements.OfType<FamilyInstance>().Where(i => i.Location is LocationCurve);
+            return session.Document.AllElements.OfType<FamilyInstance>().Where(i => i.GetTypeId() == new ElementId(71));
         }
 
         [Fact]

@@ -111,6 +111,21 @@ namespace Autodesk.Revit.DB
         internal bool PinnedValue { set { _pinned = value; } }
         public virtual ElementId LevelId { get { return LevelIdValue; } }
         public ElementId GroupId { get { return ElementId.InvalidElementId; } }
+        public ElementId OwnerViewId { get { ViewSpecificElement v = this as ViewSpecificElement; return v == null ? ElementId.InvalidElementId : v.OwnerView; } }
+
+        /// <summary>Extensible storage: each schema's field values, kept in the model file.</summary>
+        internal Dictionary<Guid, ExtensibleStorage.Entity> Entities = new Dictionary<Guid, ExtensibleStorage.Entity>();
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema)
+        {
+            ExtensibleStorage.Entity entity;
+            return Entities.TryGetValue(schema.GUID, out entity) ? entity : new ExtensibleStorage.Entity();
+        }
+        public void SetEntity(ExtensibleStorage.Entity entity)
+        {
+            Dictionary<Guid, ExtensibleStorage.Entity> old = new Dictionary<Guid, ExtensibleStorage.Entity>(Entities);
+            Changed(() => Entities = old);
+            Entities[entity.Schema.GUID] = entity;
+        }
         public bool IsValidObject { get { return Document != null && Document.GetElement(Id) == this; } }
         public ElementId GetTypeId() { return TypeIdValue; }
         public virtual Location Location { get { return null; } }
@@ -270,6 +285,27 @@ namespace Autodesk.Revit.DB
         internal virtual bool DependsOn(Element element, ElementId id) { return element.Dependencies().Contains(id); }
 
         public void Regenerate() { }
+
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup group)
+        {
+            Type type = group == ElementTypeGroup.TextNoteType ? typeof(TextNoteType) : group == ElementTypeGroup.FilledRegionType ? typeof(FilledRegionType) : typeof(ViewFamilyType);
+            return new FilteredElementCollector(this).OfClass(type).FirstElementId();
+        }
+
+        /// <summary>Writes each view as a plain one-page PDF naming the view and listing its elements.</summary>
+        public bool Export(string folder, IList<ElementId> viewIds, PDFExportOptions options)
+        {
+            foreach (ElementId id in viewIds)
+            {
+                View view = GetElement(id) as View;
+                if (view == null) throw new Autodesk.Revit.Exceptions.ArgumentException("viewIds holds an element that is not a view.");
+                List<string> lines = new List<string> { "View: " + view.Name };
+                lines.AddRange(AllElements.Where(e => e.OwnerViewId == id || view.Shows(e)).Select(e => e.GetType().Name + " " + e.Id + " " + e.Name + (e is TextNote ? " " + ((TextNote)e).Text : "")));
+                string name = string.IsNullOrEmpty(options.FileName) ? view.Name : options.FileName;
+                PdfText.Write(System.IO.Path.Combine(folder, name.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? name : name + ".pdf"), lines);
+            }
+            return true;
+        }
         public Units GetUnits() { return new Units(); }
         public Autodesk.Revit.Creation.Document Create { get { return new Autodesk.Revit.Creation.Document(this); } }
 

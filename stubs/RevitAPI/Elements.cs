@@ -51,6 +51,27 @@ namespace Autodesk.Revit.DB
         }
 
         public ViewCropRegionShapeManager GetCropRegionShapeManager() { return new ViewCropRegionShapeManager(this); }
+
+        internal Dictionary<ElementId, OverrideGraphicSettings> Overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings)
+        {
+            Dictionary<ElementId, OverrideGraphicSettings> old = new Dictionary<ElementId, OverrideGraphicSettings>(Overrides);
+            Changed(() => Overrides = old);
+            Overrides[id] = settings;
+        }
+
+        public bool CanViewBeDuplicated(ViewDuplicateOption option) { return !(this is ViewSheet) && TypeOfView != ViewType.Schedule; }
+
+        /// <summary>A copy of the view (level, directions, scale, crop), without its view-specific elements.</summary>
+        public ElementId Duplicate(ViewDuplicateOption option)
+        {
+            View copy = (View)Activator.CreateInstance(GetType(), true);
+            copy.TypeOfView = TypeOfView; copy.Right = Right; copy.Up = Up; copy.Direction = Direction; copy._scale = _scale;
+            copy._crop = _crop; copy._cropActive = _cropActive; copy.LevelIdValue = LevelIdValue; copy.TypeIdValue = TypeIdValue;
+            Document.Add(copy);
+            copy.Name = Name + " Copy 1";
+            return copy.Id;
+        }
         public bool IsTemplate { get; internal set; }
         public XYZ RightDirection { get { return Right; } }
         public XYZ UpDirection { get { return Up; } }
@@ -62,6 +83,7 @@ namespace Autodesk.Revit.DB
         /// <summary>What a view-scoped collector keeps.</summary>
         internal virtual bool Shows(Element element)
         {
+            if (element is ViewSpecificElement) return element.OwnerViewId == Id;
             return !(element is ElementType) && !(element is View) && !Hidden.Contains(element.Id) && element.Category != null;
         }
 
@@ -100,6 +122,15 @@ namespace Autodesk.Revit.DB
 
     public class View3D : View
     {
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            ViewFamilyType type = document.GetElement(viewFamilyTypeId) as ViewFamilyType;
+            if (type == null || type.ViewFamily != ViewFamily.ThreeDimensional) throw new Autodesk.Revit.Exceptions.ArgumentException("The view family type is not a 3D type.");
+            View3D view = document.Add(new View3D { TypeOfView = ViewType.ThreeD, TypeIdValue = viewFamilyTypeId, Right = new XYZ(1, -1, 0).Normalize(), Up = new XYZ(-1, -1, 2).Normalize(), Direction = new XYZ(-1, -1, -1).Normalize() });
+            view.Name = "{3D}";
+            return view;
+        }
+
         private BoundingBoxXYZ _section;
         private bool _sectionActive;
         internal override ViewType DefaultType { get { return ViewType.ThreeD; } }
@@ -125,6 +156,17 @@ namespace Autodesk.Revit.DB
     {
         private readonly View _view;
         internal ViewCropRegionShapeManager(View view) { _view = view; }
+        public IList<CurveLoop> GetCropShape() { CurveLoop loop = GetAnnotationCropShape(); return loop == null ? new List<CurveLoop>() : new List<CurveLoop> { loop }; }
+
+        /// <summary>Sets the crop box to the loop's extent in the view's frame.</summary>
+        public void SetCropShape(CurveLoop loop)
+        {
+            Transform toView = _view.Frame().Inverse;
+            BoundingBoxXYZ box = BoundingBoxXYZ.Of(loop.Polygon().Select(toView.OfPoint));
+            BoundingBoxXYZ old = _view.CropBox;
+            _view.CropBox = new BoundingBoxXYZ { Min = new XYZ(box.Min.X, box.Min.Y, old == null ? 0 : old.Min.Z), Max = new XYZ(box.Max.X, box.Max.Y, old == null ? 0 : old.Max.Z) };
+        }
+
         /// <summary>The annotation crop: the crop box's rectangle, in model coordinates.</summary>
         public CurveLoop GetAnnotationCropShape()
         {

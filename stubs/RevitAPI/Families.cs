@@ -175,17 +175,20 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>A ceiling: its boundary loops at an elevation, a thin slab above that, its face material.</summary>
-    public class Ceiling : HostObject
+    /// <summary>A slab: boundary loops at an elevation, a thickness above (ceiling) or below (floor), its face material.</summary>
+    public abstract class SlabElement : HostObject
     {
         private List<List<XYZ>> _loops = new List<List<XYZ>>();
         private double _elevation, _thickness = 0.1;
         private ElementId _material = ElementId.InvalidElementId;
+        internal abstract bool Below { get; }
 
         internal override IEnumerable<Solid> Solids()
         {
             if (_loops.Count == 0) return Enumerable.Empty<Solid>();
-            Solid solid = GeometryCreationUtilities.Prism(_loops[0], _loops.Skip(1).ToList(), XYZ.BasisZ, _thickness);
+            double baseZ = Below ? _elevation - _thickness : _elevation;
+            Func<XYZ, XYZ> at = p => new XYZ(p.X, p.Y, baseZ);
+            Solid solid = GeometryCreationUtilities.Prism(_loops[0].Select(at).ToList(), _loops.Skip(1).Select(l => l.Select(at).ToList()).ToList(), XYZ.BasisZ, _thickness);
             for (int i = 0; i < solid.FaceList.Count; i++) { solid.FaceList[i].MaterialElementId = _material; solid.FaceList[i].Reference = FaceReference(i); }
             return new[] { solid };
         }
@@ -193,20 +196,24 @@ namespace Autodesk.Revit.DB
         internal override void Read(XElement node, ModelReader reader)
         {
             _elevation = (double?)node.Attribute("elevation") ?? 0;
-            _thickness = (double?)node.Attribute("thickness") ?? 0.1;
+            _thickness = (double?)node.Attribute("thickness") ?? (Below ? 1 : 0.1);
             _material = ModelReader.Id((string)node.Attribute("material"));
-            _loops = node.Elements("Loop").Select(l => ((string)l.Attribute("points")).Split(' ')
-                .Select(p => XYZ.Parse(p)).Select(p => new XYZ(p.X, p.Y, _elevation)).ToList()).ToList();
+            _loops = node.Elements("Loop").Select(l => ((string)l.Attribute("points")).Split(' ').Select(p => XYZ.Parse(p)).ToList()).ToList();
         }
 
         internal override void Write(XElement node)
         {
             node.SetAttributeValue("elevation", XYZ.R(_elevation));
+            node.SetAttributeValue("thickness", XYZ.R(_thickness));
             node.SetAttributeValue("material", _material.ToString());
             foreach (List<XYZ> loop in _loops)
                 node.Add(new XElement("Loop", new XAttribute("points", string.Join(" ", loop.Select(p => XYZ.R(p.X) + "," + XYZ.R(p.Y))))));
         }
     }
+
+    public class Ceiling : SlabElement { internal override bool Below { get { return false; } } }
+
+    public class Floor : SlabElement { internal override bool Below { get { return true; } } }
 
     public class Material : Element
     {
@@ -346,6 +353,13 @@ namespace Autodesk.Revit.Creation
             if (family == null || (family.FamilyPlacementType != FamilyPlacementType.CurveBased && family.FamilyPlacementType != FamilyPlacementType.CurveDrivenStructural))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be placed on a curve.");
             return FamilyInstance.OnCurve(_document, curve, symbol, level, structuralType);
+        }
+
+        public DetailCurve NewDetailCurve(View view, Curve curve)
+        {
+            DetailCurve detail = _document.Add(new DetailCurve { GeometryCurve = curve, Category = new Category(BuiltInCategory.OST_Lines) });
+            detail.Place(view);
+            return detail;
         }
 
         public Dimension NewDimension(View view, Line line, ReferenceArray references)

@@ -73,6 +73,14 @@ namespace Autodesk.Revit.DB
             element.TypeIdValue = Id((string)node.Attribute("type"));
             element.LevelIdValue = Id((string)node.Attribute("level"));
             element.PinnedValue = (bool?)node.Attribute("pinned") ?? false;
+            foreach (XElement e in node.Elements("Entity"))
+            {
+                Guid guid = Guid.Parse((string)e.Attribute("schema"));
+                var schema = ExtensibleStorage.Schema.Register(guid, (string)e.Attribute("name"), new[] { (string)e.Attribute("field") });
+                var entity = new ExtensibleStorage.Entity(schema);
+                entity.Values[(string)e.Attribute("field")] = e.Value;
+                element.Entities[guid] = entity;
+            }
             foreach (XElement b in node.Elements("Box"))
                 element.Boxes.Add(new BoundingBoxXYZ { Min = XYZ.Parse((string)b.Attribute("min")), Max = XYZ.Parse((string)b.Attribute("max")) });
             foreach (XElement p in node.Elements("Param"))
@@ -138,6 +146,9 @@ namespace Autodesk.Revit.DB
                     if (v != null) param.SetAttributeValue("value", v is double ? XYZ.R((double)v) : Convert.ToString(v, CultureInfo.InvariantCulture));
                     node.Add(param);
                 }
+                foreach (var entity in element.Entities.Values)
+                    foreach (var value in entity.Values)
+                        node.Add(new XElement("Entity", new XAttribute("schema", entity.Schema.GUID), new XAttribute("name", entity.Schema.SchemaName ?? ""), new XAttribute("field", value.Key), value.Value));
                 foreach (BoundingBoxXYZ b in element.Boxes)
                     node.Add(new XElement("Box", new XAttribute("min", b.Min.ToText()), new XAttribute("max", b.Max.ToText())));
                 foreach (Solid solid in element.SavedSolids())

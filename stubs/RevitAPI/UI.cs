@@ -44,6 +44,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionName { get { return "Autodesk Revit " + VersionNumber; } }
         public string VersionNumber { get { return "2024"; } }
         public string VersionBuild { get { return "24.0.0.0"; } }
+        public double ShortCurveTolerance { get { return 1.0 / 256.0; } }
     }
 }
 

@@ -307,6 +307,7 @@ namespace Autodesk.Revit.DB
             return true;
         }
         public Units GetUnits() { return new Units(); }
+        public SiteLocation SiteLocation { get { return AllElements.OfType<SiteLocation>().FirstOrDefault(); } }
         public Autodesk.Revit.Creation.Document Create { get { return new Autodesk.Revit.Creation.Document(this); } }
 
         internal void Changed(Action undo)

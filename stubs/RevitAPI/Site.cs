@@ -18,6 +18,38 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>The project's site location; latitude and longitude in radians.</summary>
+    public class SiteLocation : Element
+    {
+        public double Latitude { get; set; }
+        public double Longitude { get; set; }
+        internal override void Read(System.Xml.Linq.XElement node, ModelReader reader)
+        {
+            Latitude = ((double?)node.Attribute("latitude") ?? 0) * Math.PI / 180;
+            Longitude = ((double?)node.Attribute("longitude") ?? 0) * Math.PI / 180;
+        }
+        internal override void Write(System.Xml.Linq.XElement node)
+        {
+            node.SetAttributeValue("latitude", XYZ.R(Latitude * 180 / Math.PI));
+            node.SetAttributeValue("longitude", XYZ.R(Longitude * 180 / Math.PI));
+        }
+    }
+
+    public class ToposolidType : ElementType { }
+
+    /// <summary>Terrain through points, on a level (saved with its points).</summary>
+    public class Toposolid : Architecture.TopographySurface
+    {
+        public static Toposolid Create(Document document, IList<XYZ> points, ElementId typeId, ElementId levelId)
+        {
+            if (points == null || points.Count < 3) throw new Autodesk.Revit.Exceptions.ArgumentException("At least three points are needed.");
+            if (!(document.GetElement(typeId) is ToposolidType) || !(document.GetElement(levelId) is Level)) throw new Autodesk.Revit.Exceptions.ArgumentException("typeId or levelId is invalid.");
+            Toposolid solid = document.Add(new Toposolid { Points = points.ToList(), TypeIdValue = typeId, LevelIdValue = levelId, Category = new Category(BuiltInCategory.OST_Toposolid) });
+            solid.AddParameter("Comments", StorageType.String, "");
+            return solid;
+        }
+    }
+
     public class CylindricalFace : Face
     {
         private CylindricalFace() { }

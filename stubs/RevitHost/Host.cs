@@ -5,6 +5,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -23,9 +24,29 @@ namespace RevitHost
         public UIApplication UIApplication { get; private set; }
         public string ModelPath { get; private set; }
 
+        /// <summary>
+        /// With BRIMEVO_TERRAIN_SERVER set (e.g. http://127.0.0.1:8765), the outside elevation and
+        /// tile servers' addresses go to that local server instead.
+        /// </summary>
+        public static void RedirectOutsideServers()
+        {
+            string server = Environment.GetEnvironmentVariable("BRIMEVO_TERRAIN_SERVER");
+            if (string.IsNullOrEmpty(server)) return;
+            foreach (string prefix in new[] { "https://elevation.nationalmap.gov/", "https://epqs.nationalmap.gov/", "https://tile.openstreetmap.org/" })
+                WebRequest.RegisterPrefix(prefix, new Redirect(server.TrimEnd('/')));
+        }
+
+        private sealed class Redirect : IWebRequestCreate
+        {
+            private readonly string _server;
+            public Redirect(string server) { _server = server; }
+            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(_server + uri.PathAndQuery); }
+        }
+
         /// <summary>Reads the manifest (Assembly relative to it, FullClassName) and starts the application.</summary>
         public static Host Start(string manifestPath)
         {
+            RedirectOutsideServers();
             XElement addin = XDocument.Load(manifestPath).Root.Elements("AddIn").First(a => (string)a.Attribute("Type") == "Application");
             string assemblyPath = ((string)addin.Element("Assembly")).Replace('\\', Path.DirectorySeparatorChar);
             if (!Path.IsPathRooted(assemblyPath)) assemblyPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(manifestPath)), assemblyPath);

@@ -1,0 +1,57 @@
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Xunit;
+
+namespace BrimeVo.Tests
+{
+    public class TerrainTests
+    {
+        [Fact]
+        public void CsvPointsBecomeAToposolidRelativeToThePickedAnchor()
+        {
+            Session session = new Session("terrain.xml");
+            string csv = Path.Combine(Path.GetDirectoryName(session.ModelPath), "terrain.csv");
+            Assert.Equal(Result.Succeeded, session.Click("Existing Terrain", Dialogs.Accept<Form>(f =>
+            {
+                Dialogs.Field<ComboBox>(f, "_source").SelectedIndex = 1;
+                Dialogs.Field<TextBox>(f, "_path").Text = csv;
+                Dialogs.Field<TextBox>(f, "_anchorZ").Text = "100";
+            }), Dialogs.Press(DialogResult.OK), Session.Report((s, b) => { })));
+            Toposolid terrain = session.Document.AllElements.OfType<Toposolid>().Single();
+            Assert.Equal(new[] { "10,10,0", "60,10,1", "10,60,2", "60,60,3" }, terrain.GetPoints().Select(p => p.X + "," + p.Y + "," + p.Z));
+            Assert.StartsWith("BrimeVo existing terrain", terrain.LookupParameter("Comments").AsString());
+        }
+
+        [Fact]
+        public void UsgsRouteAsksTheLocalServerAndFollowsItsGrid()
+        {
+            int port;
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start(); port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            using (var server = new TerrainServer.Server("http://127.0.0.1:" + port + "/", Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "elevation-grid.txt")))
+            {
+                server.Start();
+                System.Environment.SetEnvironmentVariable("BRIMEVO_TERRAIN_SERVER", "http://127.0.0.1:" + port);
+                Session session = new Session("terrain.xml");
+                Assert.Equal(Result.Succeeded, session.Click("Existing Terrain", Dialogs.Accept<Form>(f =>
+                {
+                    Dialogs.Field<ComboBox>(f, "_source").SelectedIndex = 0;
+                    Assert.Equal("39.0000000", Dialogs.Field<TextBox>(f, "_latitude").Text);
+                    Dialogs.Field<TextBox>(f, "_width").Text = "90";
+                    Dialogs.Field<TextBox>(f, "_depth").Text = "90";
+                    Dialogs.Field<TextBox>(f, "_spacing").Text = "30";
+                    Dialogs.Field<TextBox>(f, "_rotation").Text = "0";
+                }), Dialogs.Press(DialogResult.OK), Session.Report((s, b) => { })));
+                var points = session.Document.AllElements.OfType<Toposolid>().Single().GetPoints();
+                Assert.Equal(16, points.Count);
+                // The grid rises to the north and east, and the anchor (10,10) sits at the source elevation of (39, -98).
+                XYZ south = points.OrderBy(p => p.Y).ThenBy(p => p.X).First(), north = points.OrderByDescending(p => p.Y).ThenBy(p => p.X).First();
+                Assert.True(north.Z > south.Z);
+                Assert.InRange(points.Average(p => p.Z), -1, 1);
+            }
+        }
+    }
+}

@@ -31,9 +31,11 @@ namespace BrimeVo.Tests
             int port;
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start(); port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            using (var server = new TerrainServer.Server("http://127.0.0.1:" + port + "/", Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "elevation-grid.txt")))
+            // The terrain server runs as its own process, as the README starts it.
+            string exe = Path.Combine(Session.Root(), "stubs", "TerrainServer", "bin", "Debug", "net48", "TerrainServer.exe");
+            using (var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true }))
             {
-                server.Start();
+                server.StandardOutput.ReadLine();
                 System.Environment.SetEnvironmentVariable("BRIMEVO_TERRAIN_SERVER", "http://127.0.0.1:" + port);
                 Session session = new Session("terrain.xml");
                 Assert.Equal(Result.Succeeded, session.Click("Existing Terrain", Dialogs.Accept<Form>(f =>
@@ -51,6 +53,7 @@ namespace BrimeVo.Tests
                 XYZ south = points.OrderBy(p => p.Y).ThenBy(p => p.X).First(), north = points.OrderByDescending(p => p.Y).ThenBy(p => p.X).First();
                 Assert.True(north.Z > south.Z);
                 Assert.InRange(points.Average(p => p.Z), -1, 1);
+                server.Kill();
             }
         }
     }

@@ -62,6 +62,7 @@ namespace Autodesk.Revit.DB
             _owner = owner; Definition = new Definition(name); StorageType = type; _value = value; IsReadOnly = readOnly;
         }
         public Definition Definition { get; private set; }
+        public Element Element { get { return _owner; } }
         public StorageType StorageType { get; private set; }
         public bool IsReadOnly { get; internal set; }
         public bool HasValue { get { return _value != null; } }
@@ -166,6 +167,9 @@ namespace Autodesk.Revit.DB
         }
 
         internal virtual void OnParameterChanged(Parameter parameter) { }
+
+        /// <summary>Connector links read from the model file: connector index to "elementId:index".</summary>
+        internal readonly List<KeyValuePair<int, string>> PendingLinks = new List<KeyValuePair<int, string>>();
 
         public virtual BoundingBoxXYZ get_BoundingBox(View view)
         {
@@ -284,7 +288,10 @@ namespace Autodesk.Revit.DB
 
         internal virtual bool DependsOn(Element element, ElementId id) { return element.Dependencies().Contains(id); }
 
-        public void Regenerate() { }
+        public void Regenerate() { Mep.Regenerate(this); }
+
+        /// <summary>Elements whose connectors moved since the last regeneration.</summary>
+        internal readonly List<Element> Dirty = new List<Element>();
 
         public ElementId GetDefaultElementTypeId(ElementTypeGroup group)
         {
@@ -320,6 +327,7 @@ namespace Autodesk.Revit.DB
 
         internal void UndoTo(int mark)
         {
+            Dirty.Clear();
             for (int i = _undo.Count - 1; i >= mark; i--) _undo[i]();
             _undo.RemoveRange(mark, _undo.Count - mark);
         }

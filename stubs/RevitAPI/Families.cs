@@ -58,6 +58,38 @@ namespace Autodesk.Revit.DB
 
         internal override IEnumerable<ElementId> Dependencies() { return new[] { HostId }; }
 
+        internal readonly List<Connector> Connectors = new List<Connector>();
+        private MEPModel _mepModel;
+        public MEPModel MEPModel { get { return _mepModel; } }
+
+        /// <summary>A transition's small end sits at the large end's centre plus OffsetHeight.</summary>
+        internal override void OnParameterChanged(Parameter parameter)
+        {
+            MechanicalFitting fitting = _mepModel as MechanicalFitting;
+            if (parameter.Definition.Name != "OffsetHeight" || fitting == null || fitting.PartType != PartType.Transition || Connectors.Count != 2) return;
+            Connector large = Connectors[0].Height >= Connectors[1].Height ? Connectors[0] : Connectors[1], small = large == Connectors[0] ? Connectors[1] : Connectors[0];
+            XYZ along = small.Origin - large.Origin;
+            small.SetOrigin(new XYZ(small.Origin.X, small.Origin.Y, large.Origin.Z + parameter.AsDouble()));
+            Document.Dirty.Add(this);
+        }
+
+        private void ReadConnectors(XElement node)
+        {
+            foreach (XElement c in node.Elements("Connector"))
+            {
+                double d = (double?)c.Attribute("diameter") ?? 0;
+                Connector connector = new Connector(this, Connectors.Count)
+                {
+                    Shape = d > 0 ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular, Width = (double?)c.Attribute("width") ?? 0, Height = (double?)c.Attribute("height") ?? 0,
+                    Radius = d / 2, Domain = (Domain)Enum.Parse(typeof(Domain), (string)c.Attribute("domain") ?? "DomainHvac"), Direction = XYZ.Parse((string)c.Attribute("dir")) ?? XYZ.BasisX
+                };
+                connector.SetOrigin(XYZ.Parse((string)c.Attribute("at")), false);
+                Connectors.Add(connector);
+            }
+            string part = (string)node.Attribute("partType");
+            if (part != null) _mepModel = new MechanicalFitting { Owner = this, PartType = (PartType)Enum.Parse(typeof(PartType), part) };
+        }
+
         /// <summary>A door's or window's opening in its host wall: along-wall range and sill/head above the wall base.</summary>
         internal double[] OpeningIn(Wall wall)
         {
@@ -100,6 +132,7 @@ namespace Autodesk.Revit.DB
             XYZ from = XYZ.Parse((string)node.Attribute("from"));
             if (from != null) _location = new LocationCurve(this, Line.CreateBound(from, XYZ.Parse((string)node.Attribute("to"))));
             else _location = new LocationPoint(Placement.Origin, Math.Atan2(Placement.BasisX.Y, Placement.BasisX.X));
+            ReadConnectors(node);
         }
 
         internal override void Write(XElement node)
@@ -109,6 +142,9 @@ namespace Autodesk.Revit.DB
             if (StructuralType != StructuralType.NonStructural) node.SetAttributeValue("structural", StructuralType);
             LocationCurve lc = _location as LocationCurve;
             if (lc != null) { node.SetAttributeValue("from", lc.Curve.GetEndPoint(0).ToText()); node.SetAttributeValue("to", lc.Curve.GetEndPoint(1).ToText()); }
+            MechanicalFitting fitting = _mepModel as MechanicalFitting;
+            if (fitting != null) node.SetAttributeValue("partType", fitting.PartType);
+            Mep.WriteLinks(node, Connectors);
         }
 
         internal static FamilyInstance OnCurve(Document document, Curve curve, FamilySymbol symbol, Level level, StructuralType type)
@@ -124,7 +160,11 @@ namespace Autodesk.Revit.DB
             return instance;
         }
 
-        internal override void Move(XYZ vector) { base.Move(vector); MoveLocation(Transform.CreateTranslation(vector)); }
+        internal override void Move(XYZ vector)
+        {
+            if (Connectors.Count > 0) { Mep.Translate(this, vector); return; }
+            base.Move(vector); MoveLocation(Transform.CreateTranslation(vector));
+        }
         internal override void Rotate(Transform rotation) { base.Rotate(rotation); MoveLocation(rotation); }
         private void MoveLocation(Transform t)
         {

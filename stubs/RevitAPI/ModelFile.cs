@@ -40,6 +40,7 @@ namespace Autodesk.Revit.DB
             }
             foreach (XElement node in root.Elements().Where(n => n.Attribute("id") != null))
                 document.GetElement(new ElementId((long)node.Attribute("id"))).Read(node, this);
+            Mep.Link(document);
             ElementId active = Id((string)root.Attribute("activeView"));
             if (active != ElementId.InvalidElementId) document.ActiveView = document.GetElement(active) as View;
             document.SelectionIds.AddRange(Ids((string)root.Attribute("selection")));
@@ -83,6 +84,13 @@ namespace Autodesk.Revit.DB
             }
             foreach (XElement b in node.Elements("Box"))
                 element.Boxes.Add(new BoundingBoxXYZ { Min = XYZ.Parse((string)b.Attribute("min")), Max = XYZ.Parse((string)b.Attribute("max")) });
+            int index = 0;
+            foreach (XElement c in node.Elements("Connector"))
+            {
+                foreach (string link in ((string)c.Attribute("links") ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    element.PendingLinks.Add(new KeyValuePair<int, string>(index, link));
+                index++;
+            }
             foreach (XElement p in node.Elements("Param"))
             {
                 StorageType type = (StorageType)Enum.Parse(typeof(StorageType), (string)p.Attribute("type") ?? "String");

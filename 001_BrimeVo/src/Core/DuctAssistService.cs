@@ -344,7 +344,7 @@ namespace BrimeVo.Core
         {
             // A positive result means the small end's face sits above the large end's face. Zero
             // means the chosen face is flat.
-            return face == DuctTransitionFace.Bottom
+            return face == DuctTransitionFace.FlatBottom
                 ? (info.Small.CenterZ - info.Small.HalfHeight) - (info.Large.CenterZ - info.Large.HalfHeight)
                 : (info.Small.CenterZ + info.Small.HalfHeight) - (info.Large.CenterZ + info.Large.HalfHeight);
         }

@@ -125,9 +125,9 @@ namespace BrimeVo.UI
                 }
                 TargetAboveLevel = target;
                 // Centerline is the fallback when neither Bottom nor Top is checked.
-                ElevationFace = _bottom.Checked ? DuctElevationFace.Bottom : _top.Checked ? DuctElevationFace.Top : DuctElevationFace.Centerline;
+                ElevationFace = _bottom.Checked ? DuctElevationFace.Bottom : _top.Checked ? DuctElevationFace.Top : DuctElevationFace.Center;
             }
-            else TransitionFace = _top.Checked ? DuctTransitionFace.Top : DuctTransitionFace.Bottom;
+            else TransitionFace = _top.Checked ? DuctTransitionFace.FlatTop : DuctTransitionFace.FlatBottom;
             DialogResult = DialogResult.OK;
         }
 

@@ -73,6 +73,14 @@ namespace Autodesk.Revit.DB
             Document.Dirty.Add(this);
         }
 
+        internal void Init(XYZ origin, PartType kind, BuiltInCategory category)
+        {
+            Placement = Transform.CreateTranslation(origin);
+            _location = new LocationPoint(origin, 0);
+            _mepModel = new MechanicalFitting { Owner = this, PartType = kind };
+            Category = new Category(category);
+        }
+
         private void ReadConnectors(XElement node)
         {
             foreach (XElement c in node.Elements("Connector"))
@@ -401,6 +409,12 @@ namespace Autodesk.Revit.Creation
             detail.Place(view);
             return detail;
         }
+
+        public FamilyInstance NewElbowFitting(Connector a, Connector b) { return Autodesk.Revit.DB.Plumbing.Pipe.Fitting(PartType.Elbow, a, b); }
+        public FamilyInstance NewTransitionFitting(Connector a, Connector b) { return Autodesk.Revit.DB.Plumbing.Pipe.Fitting(PartType.Transition, a, b); }
+        public FamilyInstance NewUnionFitting(Connector a, Connector b) { return Autodesk.Revit.DB.Plumbing.Pipe.Fitting(PartType.Union, a, b); }
+        public FamilyInstance NewTeeFitting(Connector a, Connector b, Connector c) { return Autodesk.Revit.DB.Plumbing.Pipe.Fitting(PartType.Tee, a, b, c); }
+        public FamilyInstance NewCrossFitting(Connector a, Connector b, Connector c, Connector d) { return Autodesk.Revit.DB.Plumbing.Pipe.Fitting(PartType.Cross, a, b, c, d); }
 
         public Dimension NewDimension(View view, Line line, ReferenceArray references)
         {

@@ -188,7 +188,9 @@ namespace Autodesk.Revit.DB
             MEPCurve curve = element as MEPCurve;
             if (curve != null) return curve.Connectors;
             FamilyInstance fi = element as FamilyInstance;
-            return fi == null ? Enumerable.Empty<Connector>() : fi.Connectors;
+            if (fi != null) return fi.Connectors;
+            FabricationPart part = element as FabricationPart;
+            return part == null ? Enumerable.Empty<Connector>() : part.Connectors;
         }
 
         internal static void WriteLinks(XElement node, IList<Connector> connectors)
@@ -223,7 +225,90 @@ namespace Autodesk.Revit.DB.Mechanical
     public class Duct : MEPCurve { }
 }
 
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A fabrication part: its connectors, and whether it is a straight.</summary>
+    public class FabricationPart : Element
+    {
+        internal readonly List<Connector> Connectors = new List<Connector>();
+        private bool _straight;
+        public ConnectorManager ConnectorManager { get { return new ConnectorManager(Connectors); } }
+        public bool IsAStraight() { return _straight; }
+        internal override void Read(XElement node, ModelReader reader)
+        {
+            _straight = (bool?)node.Attribute("straight") ?? false;
+            foreach (XElement c in node.Elements("Connector"))
+            {
+                double d = (double?)c.Attribute("diameter") ?? 0;
+                Connector connector = new Connector(this, Connectors.Count)
+                {
+                    Shape = d > 0 ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular, Radius = d / 2, Width = (double?)c.Attribute("width") ?? 0,
+                    Height = (double?)c.Attribute("height") ?? 0, Domain = Domain.DomainPiping, Direction = XYZ.Parse((string)c.Attribute("dir")) ?? XYZ.BasisX
+                };
+                connector.SetOrigin(XYZ.Parse((string)c.Attribute("at")), false);
+                Connectors.Add(connector);
+            }
+        }
+        internal override void Write(XElement node) { if (_straight) node.SetAttributeValue("straight", true); Mep.WriteLinks(node, Connectors); }
+    }
+}
+
 namespace Autodesk.Revit.DB.Plumbing
 {
-    public class Pipe : MEPCurve { }
+    /// <summary>A pipe type and its routing preferences: the fitting kinds it has a rule for.</summary>
+    public class PipeType : ElementType
+    {
+        internal readonly HashSet<string> Rules = new HashSet<string>();
+        internal override void Read(XElement node, ModelReader reader) { foreach (XElement r in node.Elements("Rule")) Rules.Add((string)r.Attribute("kind")); }
+        internal override void Write(XElement node) { foreach (string r in Rules) node.Add(new XElement("Rule", new XAttribute("kind", r))); }
+    }
+
+    public class PipingSystemType : ElementType { }
+
+    public class Pipe : MEPCurve
+    {
+        public PipeType PipeType { get { return Document.GetElement(TypeIdValue) as PipeType; } }
+
+        public static Pipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint)
+        {
+            if (!(document.GetElement(pipeTypeId) is PipeType) || !(document.GetElement(systemTypeId) is PipingSystemType) || !(document.GetElement(levelId) is Level))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The pipe type, system type or level is invalid.");
+            Pipe pipe = new Pipe { TypeIdValue = pipeTypeId, LevelIdValue = levelId, Category = new Category(BuiltInCategory.OST_PipeCurves) };
+            pipe.Init(startPoint, endPoint, ConnectorProfileType.Round, 0, 0, 1.0 / 24, Domain.DomainPiping);
+            document.Add(pipe);
+            pipe.AddParameter("Diameter", StorageType.Double, 1.0 / 12);
+            pipe.AddParameter("System Type", StorageType.ElementId, systemTypeId, true);
+            return pipe;
+        }
+
+        internal override void OnParameterChanged(Parameter parameter)
+        {
+            if (parameter.Definition.Name == "Diameter") foreach (Connector c in Connectors) c.Radius = parameter.AsDouble() / 2;
+        }
+
+        internal override Parameter BuiltInParameterValue(BuiltInParameter parameter) { return null; }
+
+        /// <summary>A fitting joined to these pipe connectors, if the first pipe's type has a rule for its kind.</summary>
+        internal static FamilyInstance Fitting(PartType kind, params Connector[] connectors)
+        {
+            Pipe pipe = connectors[0].Owner as Pipe;
+            if (pipe == null || connectors.Any(c => !(c.Owner is Pipe) || c.IsConnected))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The connectors must be free pipe connectors.");
+            if (pipe.PipeType == null || !pipe.PipeType.Rules.Contains(kind.ToString()))
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("failed to insert " + kind.ToString().ToLowerInvariant() + ": the pipe type's routing preferences have no rule for it.");
+            Document document = pipe.Document;
+            XYZ centre = connectors.Aggregate(XYZ.Zero, (a, c) => a + c.Origin) / connectors.Length;
+            FamilyInstance fitting = document.Add(new FamilyInstance());
+            fitting.Init(centre, kind, BuiltInCategory.OST_PipeFitting);
+            foreach (Connector c in connectors)
+            {
+                Connector own = new Connector(fitting, fitting.Connectors.Count) { Shape = c.Shape, Radius = c.Radius, Domain = c.Domain, Direction = -c.Direction };
+                own.SetOrigin(c.Origin, false);
+                fitting.Connectors.Add(own);
+                own.ConnectTo(c);
+                document.Changed(() => { own.Links.Remove(c); c.Links.Remove(own); });
+            }
+            return fitting;
+        }
+    }
 }

@@ -40,7 +40,9 @@ namespace BrimeVo.Tests
         public void ParallelWallsShareOneFacadeGrid()
         {
             Session session = new Session("facade.xml");
-            Assert.Equal(Result.Succeeded, session.Click("Board & Batten", Dialogs.Accept<BoardBattenForm>(), Session.Report((s, b) => { })));
+            string body = null;
+            Assert.Equal(Result.Succeeded, session.Click("Board & Batten", Dialogs.Accept<BoardBattenForm>(), Session.Report((s, b) => body = b)));
+            Assert.Contains("Wall 102 (Curved): skipped - straight walls only", body);
             double[][] battens = Battens(session);
             Assert.Contains(battens, b => b[1] >= 10);
             Assert.Contains(battens, b => b[1] < 10);

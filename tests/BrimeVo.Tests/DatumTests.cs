@@ -32,12 +32,21 @@ namespace BrimeVo.Tests
                 Dialogs.Field<RadioButton>(f, "_rbOffset").Checked = true;
                 Dialogs.Field<TextBox>(f, "_txtDistance").Text = "2' 6\"";
                 Dialogs.Field<RadioButton>(f, "_rbLengthen").Checked = true;
-            }), Session.Report((s, b) => Assert.Contains("3 of 3 datums adjusted", s))));
+            }), Session.Report((s, b) => { Assert.Contains("3 of 4 datums adjusted", s); Assert.Contains("Grid C: skipped - arc grids are not adjusted", b); })));
             Assert.Equal(42.5, End(session, 50, 10, 1).Y, 9);
             Assert.Equal(42.5, End(session, 51, 10, 1).Y, 9);
             Assert.Equal(12.5, End(session, 52, 10, 1).X, 9);
             Assert.Equal(0, End(session, 50, 10, 0).Y, 9);
             Assert.Equal(30, End(session, 50, 11, 1).Y, 9);
+
+            // Shortening both ends by 25 ft would collapse or flip every straight grid: nothing moves.
+            Assert.Equal(Result.Succeeded, session.Click("Adjust Extents", Dialogs.Accept<AdjustExtentsForm>(f =>
+            {
+                Dialogs.Field<TextBox>(f, "_txtDistance").Text = "25'";
+                Dialogs.Field<RadioButton>(f, "_rbShorten").Checked = true;
+                Dialogs.Field<RadioButton>(f, "_rbEndBoth").Checked = true;
+            }), Session.Report((s, b) => { Assert.Contains("0 of 4 datums adjusted", s); Assert.Contains("Grid A: skipped - the move would collapse or flip it", b); })));
+            Assert.Equal(42.5, End(session, 50, 10, 1).Y, 9);
         }
 
         [Fact]

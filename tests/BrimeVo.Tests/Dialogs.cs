@@ -104,7 +104,8 @@ namespace BrimeVo.Tests
         public readonly RevitHost.Host Host;
         public readonly string ModelPath;
 
-        public Session(string model)
+        /// <param name="picks">When given, the answers to the command's picks, replacing the model's own.</param>
+        public Session(string model, string picks = null)
         {
             string folder = Path.Combine(Path.GetTempPath(), "brimevo-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -113,6 +114,13 @@ namespace BrimeVo.Tests
                 .Concat(Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "models"))))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
             ModelPath = Path.Combine(folder, model);
+            if (picks != null)
+            {
+                var xml = System.Xml.Linq.XDocument.Load(ModelPath);
+                System.Xml.Linq.Extensions.Remove(xml.Root.Elements("Picks"));
+                xml.Root.AddFirst(System.Xml.Linq.XElement.Parse("<Picks>" + picks + "</Picks>"));
+                xml.Save(ModelPath);
+            }
             Host = RevitHost.Host.Start(Manifest);
             Host.Open(ModelPath);
         }

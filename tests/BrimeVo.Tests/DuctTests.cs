@@ -24,7 +24,8 @@ namespace BrimeVo.Tests
                 Dialogs.Field<TextBox>(f, "_height").Text = "9'-0\"";
                 Dialogs.Field<RadioButton>(f, "_bottom").Checked = true;
             }), Session.Report((s, b) => { summary = s; body = b; })));
-            Assert.Equal("1 changed, 0 unchanged, 1 skipped", summary.Split('\n').Last());
+            Assert.Equal("1 changed, 0 unchanged, 2 skipped", summary.Split('\n').Last());
+            Assert.Contains("Element 34: pinned or in a model group", body);
             Assert.Equal(9.5, CenterZ(session, 30), 9);
             Assert.Equal(8, CenterZ(session, 31), 9);
             Assert.Equal(8, CenterZ(session, 33), 9);

@@ -30,6 +30,31 @@ namespace BrimeVo.Tests
             Assert.Contains("GAP 23 'Ball Valve' at (110.25, 10.25, 10)", body);
         }
 
+        [Fact]
+        public void PreviewCreatesNothingAndAMissingElbowRuleIsAGap()
+        {
+            Session session = new Session("fabhost.xml", "<Element link=\"30\" id=\"20\" /><Element link=\"30\" id=\"20\" />");
+            string summary = null, body = null;
+            System.Action<Form> choose = f =>
+            {
+                ComboBox source = Dialogs.Field<ComboBox>(f, "_source");
+                source.SelectedIndex = source.Items.Count - 1;
+            };
+            Assert.Equal(Result.Succeeded, session.Click("Fabrication to Pipe", Dialogs.Accept<FabricationPipeTraceForm>(f => { choose(f); Dialogs.Field<CheckBox>(f, "_preview").Checked = true; }),
+                Session.Report((s, b) => summary = s)));
+            Assert.Contains("2 straight(s), 0 pipe(s), 0 fitting(s), 1 gap(s) - preview", summary);
+            Assert.Empty(session.Document.AllElements.OfType<Pipe>());
+
+            Assert.Equal(Result.Succeeded, session.Click("Fabrication to Pipe", Dialogs.Accept<FabricationPipeTraceForm>(f =>
+            {
+                choose(f);
+                ComboBox types = Dialogs.Field<ComboBox>(f, "_pipeType");
+                types.SelectedIndex = Enumerable.Range(0, types.Items.Count).First(i => types.Items[i].ToString().Contains("no elbows"));
+            }), Session.Report((s, b) => body = b)));
+            Assert.Equal(2, session.Document.AllElements.OfType<Pipe>().Count());
+            Assert.Contains("GAP 21 'Elbow 90' at (110.125, 0.125, 10) - fitting failed", body);
+        }
+
         private static string XYZText(XYZ p) { return System.Math.Round(p.X, 6) + "," + System.Math.Round(p.Y, 6) + "," + System.Math.Round(p.Z, 6); }
     }
 }

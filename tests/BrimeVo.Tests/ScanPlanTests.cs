@@ -40,5 +40,14 @@ namespace BrimeVo.Tests
             Assert.Contains("2 station(s)", summary);
             Assert.DoesNotContain(session.Document.AllElements.OfType<TextNote>(), t => t.Text == "S03");
         }
+    
+        [Fact]
+        public void SuggestedGridRefusesABoxUnderThreeFeet()
+        {
+            Session session = new Session("scanroom.xml", "<Box min=\"10,10,0\" max=\"12,20,0\" />");
+            Assert.Equal(Result.Failed, session.Click("Scan Plan", Dialogs.Accept<ScanPlanForm>(f => Dialogs.Field<RadioButton>(f, "_automatic").Checked = true),
+                Dialogs.Press(DialogResult.OK)));
+            Assert.DoesNotContain(session.Document.AllElements, e => e is View && e.Name.StartsWith("BrimeVo"));
+        }
     }
 }

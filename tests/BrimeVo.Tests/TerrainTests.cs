@@ -26,6 +26,22 @@ namespace BrimeVo.Tests
         }
 
         [Fact]
+        public void ACsvWithTwoPointsIsRefusedWithTheServiceMessage()
+        {
+            Session session = new Session("terrain.xml");
+            string csv = Path.Combine(Path.GetDirectoryName(session.ModelPath), "two.csv");
+            File.WriteAllText(csv, "0,0,100\n50,0,101\n");
+            string text = null;
+            Assert.Equal(Result.Failed, session.Click("Existing Terrain", Dialogs.Accept<Form>(f =>
+            {
+                Dialogs.Field<ComboBox>(f, "_source").SelectedIndex = 1;
+                Dialogs.Field<TextBox>(f, "_path").Text = csv;
+            }), f => { text = f.Text; f.DialogResult = DialogResult.OK; }));
+            Assert.Equal("Existing Terrain", text);
+            Assert.Empty(session.Document.AllElements.OfType<Toposolid>());
+        }
+
+        [Fact]
         public void UsgsRouteAsksTheLocalServerAndFollowsItsGrid()
         {
             int port;

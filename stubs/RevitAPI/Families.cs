@@ -20,12 +20,19 @@ namespace Autodesk.Revit.DB
     public class Family : Element
     {
         public FamilyPlacementType FamilyPlacementType { get; internal set; }
-        public Category FamilyCategory { get { return Category; } }
+        /// <summary>The category of the family's instances; a family element itself has none, as in Revit.</summary>
+        public Category FamilyCategory { get; private set; }
         internal override void Read(XElement node, ModelReader reader)
         {
+            FamilyCategory = Category;
+            Category = null;
             FamilyPlacementType = (FamilyPlacementType)Enum.Parse(typeof(FamilyPlacementType), (string)node.Attribute("placement") ?? "OneLevelBased");
         }
-        internal override void Write(XElement node) { node.SetAttributeValue("placement", FamilyPlacementType); }
+        internal override void Write(XElement node)
+        {
+            node.SetAttributeValue("placement", FamilyPlacementType);
+            if (FamilyCategory != null) node.SetAttributeValue("category", FamilyCategory.BuiltInCategory.ToString());
+        }
     }
 
     public class FamilySymbol : ElementType
@@ -158,7 +165,7 @@ namespace Autodesk.Revit.DB
         internal static FamilyInstance OnCurve(Document document, Curve curve, FamilySymbol symbol, Level level, StructuralType type)
         {
             FamilyInstance instance = document.Add(new FamilyInstance { TypeIdValue = symbol.Id, StructuralType = type });
-            instance.Category = symbol.Family == null ? symbol.Category : symbol.Family.Category;
+            instance.Category = symbol.Family == null ? symbol.Category : symbol.Family.FamilyCategory;
             instance.LevelIdValue = level == null ? ElementId.InvalidElementId : level.Id;
             instance._location = new LocationCurve(instance, curve);
             XYZ d = (curve.GetEndPoint(1) - curve.GetEndPoint(0)).Normalize();

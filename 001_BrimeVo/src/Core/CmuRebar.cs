@@ -246,7 +246,7 @@ namespace BrimeVo.Core
         }
 
         /// <summary>
-        /// Positions are distances from the location-line start. Example for EndOffset with length
+        /// Positions are distances from the location-line start. Example for FromStart with length
         /// 20, spacing 4, start offset 0.667, clearance 0.333: 0.667, 4.667, 8.667, 12.667, 16.667.
         /// </summary>
         internal static List<double> StationPositions(double length, CmuRebarOptions options)

@@ -537,7 +537,7 @@ namespace BrimeVo.Core
             // webs). ClassifyRole uses the same threshold.
             bool assembly = member.Solids.Count > AssemblySolidThreshold;
 
-            // In Auto coverage, columns and joists get a box and other roles follow their contour.
+            // In Smart coverage, columns and joists get a box and other roles follow their contour.
             if (options.Coverage == FireproofingCoverage.BoxEnclosure
                 || (options.Coverage == FireproofingCoverage.Smart
                     && (member.Role == "COLUMN" || member.Role == "JOIST")))

@@ -96,7 +96,6 @@ namespace Autodesk.Revit.DB
             return region;
         }
         public void SetLineStyleId(ElementId id) { ElementId old = LineStyle; Changed(() => LineStyle = old); LineStyle = id; }
-        public IList<CurveLoop> GetBoundaries() { return Loops.Select(CurveLoop.FromPolygon).ToList(); }
         public static IList<ElementId> GetValidLineStyleIdsForFilledRegion(Document document)
         {
             return new FilteredElementCollector(document).OfClass(typeof(GraphicsStyle)).ToElementIds().ToList();
@@ -140,7 +139,6 @@ namespace Autodesk.Revit.DB
     public class PDFExportOptions
     {
         public string FileName { get; set; }
-        public bool Combine { get; set; }
     }
 
     public enum FindReferenceTarget { Element, Mesh, Edge, Curve, Face, All }

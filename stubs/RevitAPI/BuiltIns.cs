@@ -70,21 +70,4 @@ namespace Autodesk.Revit.DB
             throw new FormatException("Unknown category " + text);
         }
     }
-
-    internal static class LengthText
-    {
-        /// <summary>Feet and fractional inches, to 1/256", as Revit's imperial project units show lengths.</summary>
-        internal static string FormatLength(double feet)
-        {
-            string sign = feet < 0 ? "-" : "";
-            double totalInches = Math.Round(Math.Abs(feet) * 12 * 256) / 256;
-            int ft = (int)Math.Floor(totalInches / 12 + 1e-9);
-            double inches = totalInches - ft * 12;
-            int whole = (int)Math.Floor(inches + 1e-9);
-            int num = (int)Math.Round((inches - whole) * 256), den = 256;
-            while (num > 0 && num % 2 == 0) { num /= 2; den /= 2; }
-            string text = whole.ToString(CultureInfo.InvariantCulture) + (num > 0 ? " " + num + "/" + den : "");
-            return sign + ft + "' - " + text + "\"";
-        }
-    }
 }

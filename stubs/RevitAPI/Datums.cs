@@ -66,7 +66,6 @@ namespace Autodesk.Revit.DB
             else Change(view, s => s.Curve = curve);
         }
 
-        public DatumExtentType GetDatumExtentTypeInView(DatumEnds end, View view) { return State(view).Extent[(int)end]; }
 
         public void SetDatumExtentType(DatumEnds end, View view, DatumExtentType type)
         {
@@ -118,7 +117,6 @@ namespace Autodesk.Revit.DB
     public class Grid : DatumPlane
     {
         public bool IsCurved { get { return GetCurvesInView(DatumExtentType.Model, null).FirstOrDefault() is Arc; } }
-        public Curve Curve { get { return GetCurvesInView(DatumExtentType.Model, null).FirstOrDefault(); } }
     }
 
     public class ViewSection : View
@@ -128,8 +126,7 @@ namespace Autodesk.Revit.DB
 
     public class ForgeTypeId
     {
-        internal ForgeTypeId(string id) { TypeId = id; }
-        public string TypeId { get; private set; }
+        internal ForgeTypeId(string id) { }
     }
 
     public static class SpecTypeId

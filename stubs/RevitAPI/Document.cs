@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInCategory category) { Value = (long)category; }
         public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
         public long Value { get; private set; }
-        public int IntegerValue { get { return (int)Value; } }
         public override bool Equals(object obj) { ElementId other = obj as ElementId; return !ReferenceEquals(other, null) && other.Value == Value; }
         public override int GetHashCode() { return Value.GetHashCode(); }
         public override string ToString() { return Value.ToString(System.Globalization.CultureInfo.InvariantCulture); }
@@ -40,7 +39,6 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; private set; }
         public string Name { get; private set; }
         public BuiltInCategory BuiltInCategory { get; private set; }
-        public static Category GetCategory(Document document, BuiltInCategory category) { return new Category(category); }
         public override bool Equals(object obj) { Category other = obj as Category; return other != null && other.Id == Id; }
         public override int GetHashCode() { return Id.GetHashCode(); }
     }
@@ -72,13 +70,6 @@ namespace Autodesk.Revit.DB
         public double AsDouble() { return _value is double ? (double)_value : _value is int ? (int)_value : 0.0; }
         public int AsInteger() { return _value is int ? (int)_value : _value is double ? (int)(double)_value : 0; }
         public ElementId AsElementId() { return _value as ElementId ?? ElementId.InvalidElementId; }
-        public string AsValueString()
-        {
-            if (_value == null) return null;
-            if (_value is double) return LengthText.FormatLength((double)_value);
-            if (_value is ElementId) { Element e = _owner.Document.GetElement((ElementId)_value); return e == null ? "" : e.Name; }
-            return Convert.ToString(_value, System.Globalization.CultureInfo.InvariantCulture);
-        }
         public bool Set(string value) { return SetRaw(value, StorageType.String); }
         public bool Set(double value) { return SetRaw(value, StorageType.Double); }
         public bool Set(int value) { return StorageType == StorageType.Double ? SetRaw((double)value, StorageType.Double) : SetRaw(value, StorageType.Integer); }
@@ -127,7 +118,6 @@ namespace Autodesk.Revit.DB
             Changed(() => Entities = old);
             Entities[entity.Schema.GUID] = entity;
         }
-        public bool IsValidObject { get { return Document != null && Document.GetElement(Id) == this; } }
         public ElementId GetTypeId() { return TypeIdValue; }
         public virtual Location Location { get { return null; } }
 
@@ -214,7 +204,6 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
         private readonly List<Action> _undo = new List<Action>();
         private long _nextId = 1;
-        internal int OpenTransactions;
         internal Transaction Open;
         private View _activeView;
 
@@ -222,8 +211,6 @@ namespace Autodesk.Revit.DB
         public string Title { get; set; }
         public string PathName { get; internal set; }
         public bool IsLinked { get; internal set; }
-        public bool IsFamilyDocument { get { return false; } }
-        public bool IsModifiable { get { return Open != null; } }
         public Autodesk.Revit.ApplicationServices.Application Application { get; internal set; }
         public View ActiveView { get { return _activeView; } set { _activeView = value; } }
         internal readonly List<ElementId> SelectionIds = new List<ElementId>();
@@ -332,7 +319,7 @@ namespace Autodesk.Revit.DB
             _undo.RemoveRange(mark, _undo.Count - mark);
         }
 
-        internal void ForgetUndo() { if (OpenTransactions == 0) _undo.Clear(); }
+        internal void ForgetUndo() { _undo.Clear(); }
     }
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
@@ -346,7 +333,6 @@ namespace Autodesk.Revit.DB
         public string Name { get; private set; }
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         public TransactionStatus GetStatus() { return _status; }
-        public bool HasStarted() { return _status == TransactionStatus.Started; }
         public TransactionStatus Start(string name) { Name = name; return Start(); }
         public TransactionStatus Start()
         {
@@ -384,7 +370,6 @@ namespace Autodesk.Revit.DB
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         public SubTransaction(Document document) { _document = document; }
         public TransactionStatus GetStatus() { return _status; }
-        public bool HasStarted() { return _status == TransactionStatus.Started; }
         public TransactionStatus Start()
         {
             if (_document.Open == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A SubTransaction can only be started inside an open Transaction.");
@@ -398,38 +383,6 @@ namespace Autodesk.Revit.DB
         public void Dispose() { if (_status == TransactionStatus.Started && _document.Open != null) RollBack(); }
     }
 
-    public class TransactionGroup : IDisposable
-    {
-        private readonly Document _document;
-        private int _mark;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
-        public TransactionGroup(Document document) { _document = document; }
-        public TransactionGroup(Document document, string name) : this(document) { }
-        public TransactionStatus Start()
-        {
-            if (_document.Open != null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction is open.");
-            _document.OpenTransactions++;
-            _mark = _document.UndoMark;
-            _status = TransactionStatus.Started;
-            return _status;
-        }
-        public TransactionStatus Start(string name) { return Start(); }
-        public bool HasStarted() { return _status == TransactionStatus.Started; }
-        public TransactionStatus GetStatus() { return _status; }
-        public TransactionStatus Assimilate() { return End(TransactionStatus.Committed, false); }
-        public TransactionStatus Commit() { return End(TransactionStatus.Committed, false); }
-        public TransactionStatus RollBack() { return End(TransactionStatus.RolledBack, true); }
-        private TransactionStatus End(TransactionStatus status, bool undo)
-        {
-            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The group has not been started.");
-            if (undo) _document.UndoTo(_mark);
-            _document.OpenTransactions--;
-            _document.ForgetUndo();
-            _status = status;
-            return status;
-        }
-        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
-    }
 
     public abstract class ElementFilter
     {
@@ -451,20 +404,7 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element element) { return element.Category != null && _categories.Contains(element.Category.Id); }
     }
 
-    public class ElementClassFilter : ElementFilter
-    {
-        private readonly Type _type;
-        public ElementClassFilter(Type type) { _type = type; }
-        internal override bool Passes(Element element) { return _type.IsInstanceOfType(element); }
-    }
 
-    public class LogicalOrFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-        public LogicalOrFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
-        public LogicalOrFilter(ElementFilter a, ElementFilter b) { _filters = new List<ElementFilter> { a, b }; }
-        internal override bool Passes(Element element) { return _filters.Any(f => f.Passes(element)); }
-    }
 
     /// <summary>Filters the document's elements; a view-scoped collector keeps what the view shows.</summary>
     public class FilteredElementCollector : IEnumerable<Element>
@@ -488,14 +428,10 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector(Document document, ICollection<ElementId> ids) { _items = ids.Select(document.GetElement).Where(e => e != null).ToList(); }
         public FilteredElementCollector OfClass(Type type) { _items = _items.Where(e => type.IsInstanceOfType(e)); return this; }
         public FilteredElementCollector OfCategory(BuiltInCategory category) { ElementId id = new ElementId(category); _items = _items.Where(e => e.Category != null && e.Category.Id == id); return this; }
-        public FilteredElementCollector OfCategoryId(ElementId id) { _items = _items.Where(e => e.Category != null && e.Category.Id == id); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { _items = _items.Where(e => !(e is ElementType)); return this; }
-        public FilteredElementCollector WhereElementIsElementType() { _items = _items.Where(e => e is ElementType); return this; }
         public FilteredElementCollector WherePasses(ElementFilter filter) { _items = _items.Where(filter.Passes); return this; }
-        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { _items = _items.Where(e => !ids.Contains(e.Id)); return this; }
         public IList<Element> ToElements() { return _items.ToList(); }
         public ICollection<ElementId> ToElementIds() { return _items.Select(e => e.Id).ToList(); }
-        public Element FirstElement() { return _items.FirstOrDefault(); }
         public ElementId FirstElementId() { Element e = _items.FirstOrDefault(); return e == null ? ElementId.InvalidElementId : e.Id; }
         public int GetElementCount() { return _items.Count(); }
         public IEnumerator<Element> GetEnumerator() { return _items.ToList().GetEnumerator(); }

@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB
         private bool _cropActive;
         public ViewType ViewType { get { return TypeOfView; } }
         public bool CropBoxActive { get { return _cropActive; } set { bool old = _cropActive; Changed(() => _cropActive = old); _cropActive = value; } }
-        public bool CropBoxVisible { get; set; }
 
         /// <summary>The crop box: Min/Max in the view's own frame (Right, Up, ViewDirection).</summary>
         public BoundingBoxXYZ CropBox
@@ -75,7 +74,6 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate { get; internal set; }
         public XYZ RightDirection { get { return Right; } }
         public XYZ UpDirection { get { return Up; } }
-        public XYZ ViewDirection { get { return Direction; } }
         public XYZ Origin { get { return XYZ.Zero; } }
         public int Scale { get { return _scale; } set { int old = _scale; Changed(() => _scale = old); _scale = value; } }
         public virtual Level GenLevel { get { return Document.GetElement(LevelIdValue) as Level; } }
@@ -136,7 +134,6 @@ namespace Autodesk.Revit.DB
         internal override ViewType DefaultType { get { return ViewType.ThreeD; } }
         public bool IsSectionBoxActive { get { return _sectionActive; } set { bool old = _sectionActive; Changed(() => _sectionActive = old); _sectionActive = value; } }
         public BoundingBoxXYZ GetSectionBox() { return _section == null ? null : new BoundingBoxXYZ { Min = _section.Min, Max = _section.Max }; }
-        public void SetSectionBox(BoundingBoxXYZ box) { BoundingBoxXYZ old = _section; Changed(() => _section = old); _section = box; }
         internal override void Read(XElement node, ModelReader reader)
         {
             base.Read(node, reader);

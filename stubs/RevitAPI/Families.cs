@@ -61,7 +61,6 @@ namespace Autodesk.Revit.DB
         public StructuralType StructuralType { get; internal set; }
         public override Location Location { get { return _location; } }
         public XYZ HandOrientation { get { return Placement.BasisX; } }
-        public XYZ FacingOrientation { get { return Placement.BasisY; } }
 
         internal override IEnumerable<ElementId> Dependencies() { return new[] { HostId }; }
 
@@ -201,7 +200,7 @@ namespace Autodesk.Revit.DB
 
         internal Reference FaceReference(int index)
         {
-            return new Reference(Id, null) { Stable = UniqueId + ":" + index + ":SURFACE", ElementReferenceType = ElementReferenceType.REFERENCE_TYPE_SURFACE, FaceIndex = index };
+            return new Reference(Id, null) { Stable = UniqueId + ":" + index + ":SURFACE", FaceIndex = index };
         }
     }
 
@@ -209,7 +208,6 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>The downward-facing planar faces.</summary>
         public static IList<Reference> GetBottomFaces(HostObject host) { return Faces(host, f => f.FaceNormal.Z < -0.999); }
-        public static IList<Reference> GetTopFaces(HostObject host) { return Faces(host, f => f.FaceNormal.Z > 0.999); }
 
         /// <summary>A wall's exterior or interior side face.</summary>
         public static IList<Reference> GetSideFaces(HostObject host, ShellLayerType side)
@@ -273,12 +271,9 @@ namespace Autodesk.Revit.DB
     public class Material : Element
     {
         public ElementId SurfaceForegroundPatternId { get; internal set; }
-        public ElementId CutForegroundPatternId { get { return ElementId.InvalidElementId; } }
-        public string MaterialClass { get; internal set; }
         internal override void Read(XElement node, ModelReader reader)
         {
             SurfaceForegroundPatternId = ModelReader.Id((string)node.Attribute("surfacePattern"));
-            MaterialClass = (string)node.Attribute("class") ?? "";
         }
         internal override void Write(XElement node) { node.SetAttributeValue("surfacePattern", SurfaceForegroundPatternId.ToString()); }
     }

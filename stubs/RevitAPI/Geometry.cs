@@ -28,7 +28,6 @@ namespace Autodesk.Revit.DB
         public XYZ Add(XYZ other) { return this + other; }
         public XYZ Subtract(XYZ other) { return this - other; }
         public XYZ Multiply(double k) { return this * k; }
-        public XYZ Divide(double k) { return this / k; }
         public XYZ Negate() { return -this; }
         public double DotProduct(XYZ o) { return X * o.X + Y * o.Y + Z * o.Z; }
         public XYZ CrossProduct(XYZ o) { return new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X); }
@@ -37,21 +36,8 @@ namespace Autodesk.Revit.DB
         public double DistanceTo(XYZ o) { return (this - o).GetLength(); }
         public XYZ Normalize() { double l = GetLength(); return l < 1e-12 ? new XYZ(0, 0, 0) : this / l; }
         public bool IsZeroLength() { return GetLength() < 1e-9; }
-        public bool IsUnitLength() { return Math.Abs(GetLength() - 1) < 1e-9; }
         public bool IsAlmostEqualTo(XYZ o) { return IsAlmostEqualTo(o, 1e-9); }
         public bool IsAlmostEqualTo(XYZ o, double tolerance) { return DistanceTo(o) <= tolerance; }
-        public double AngleTo(XYZ o)
-        {
-            double d = GetLength() * o.GetLength();
-            return d < 1e-12 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(o) / d)));
-        }
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            XYZ a = (this - normal * DotProduct(normal)), b = (right - normal * right.DotProduct(normal));
-            double angle = Math.Atan2(normal.DotProduct(a.CrossProduct(b)), a.DotProduct(b));
-            angle = -angle;
-            return angle < 0 ? angle + 2 * Math.PI : angle;
-        }
         public override string ToString() { return "(" + F(X) + ", " + F(Y) + ", " + F(Z) + ")"; }
         private static string F(double v) { return v.ToString("0.000000000", CultureInfo.InvariantCulture); }
 
@@ -83,9 +69,7 @@ namespace Autodesk.Revit.DB
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
         public bool IsIdentity { get { return Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ); } }
-        public bool IsTranslation { get { return BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ); } }
         public double Scale { get { return BasisX.GetLength(); } }
-        public double Determinant { get { return BasisX.TripleProduct(BasisY, BasisZ); } }
         public static Transform CreateTranslation(XYZ vector) { Transform t = Identity; t.Origin = vector; return t; }
         public static Transform CreateRotation(XYZ axis, double angle) { return CreateRotationAtPoint(axis, angle, XYZ.Zero); }
         public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
@@ -94,14 +78,6 @@ namespace Autodesk.Revit.DB
             Func<XYZ, XYZ> rot = v => v * Math.Cos(angle) + k.CrossProduct(v) * Math.Sin(angle) + k * (k.DotProduct(v) * (1 - Math.Cos(angle)));
             Transform t = new Transform(XYZ.Zero, rot(XYZ.BasisX), rot(XYZ.BasisY), rot(XYZ.BasisZ));
             t.Origin = origin - t.OfVector(origin);
-            return t;
-        }
-        public static Transform CreateReflection(Plane plane)
-        {
-            XYZ n = plane.Normal.Normalize();
-            Func<XYZ, XYZ> refl = v => v - n * (2 * v.DotProduct(n));
-            Transform t = new Transform(XYZ.Zero, refl(XYZ.BasisX), refl(XYZ.BasisY), refl(XYZ.BasisZ));
-            t.Origin = plane.Origin - t.OfVector(plane.Origin);
             return t;
         }
         public XYZ OfPoint(XYZ p) { return Origin + OfVector(p); }
@@ -124,7 +100,6 @@ namespace Autodesk.Revit.DB
                 return t;
             }
         }
-        public bool AlmostEqual(Transform o) { return Origin.IsAlmostEqualTo(o.Origin) && BasisX.IsAlmostEqualTo(o.BasisX) && BasisY.IsAlmostEqualTo(o.BasisY) && BasisZ.IsAlmostEqualTo(o.BasisZ); }
     }
 
     public class Plane
@@ -139,9 +114,6 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; private set; }
         public XYZ XVec { get; private set; }
         public XYZ YVec { get; private set; }
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) { return new Plane(normal, origin, null); }
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ x, XYZ y) { return new Plane(x.CrossProduct(y), origin, x); }
-        public static Plane CreateByThreePoints(XYZ a, XYZ b, XYZ c) { return new Plane((b - a).CrossProduct(c - a), a, b - a); }
         public void Project(XYZ point, out UV uv, out double distance)
         {
             XYZ d = point - Origin;
@@ -192,23 +164,6 @@ namespace Autodesk.Revit.DB
         public Outline(XYZ min, XYZ max) { MinimumPoint = min; MaximumPoint = max; }
         public XYZ MinimumPoint { get; set; }
         public XYZ MaximumPoint { get; set; }
-        public bool IsEmpty { get { return MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z; } }
-        public bool Contains(XYZ p, double tolerance)
-        {
-            return p.X >= MinimumPoint.X - tolerance && p.X <= MaximumPoint.X + tolerance && p.Y >= MinimumPoint.Y - tolerance
-                && p.Y <= MaximumPoint.Y + tolerance && p.Z >= MinimumPoint.Z - tolerance && p.Z <= MaximumPoint.Z + tolerance;
-        }
-        public void AddPoint(XYZ p)
-        {
-            MinimumPoint = new XYZ(Math.Min(p.X, MinimumPoint.X), Math.Min(p.Y, MinimumPoint.Y), Math.Min(p.Z, MinimumPoint.Z));
-            MaximumPoint = new XYZ(Math.Max(p.X, MaximumPoint.X), Math.Max(p.Y, MaximumPoint.Y), Math.Max(p.Z, MaximumPoint.Z));
-        }
-        public bool Intersects(Outline o, double tolerance)
-        {
-            return !(o.MinimumPoint.X > MaximumPoint.X + tolerance || o.MaximumPoint.X < MinimumPoint.X - tolerance
-                || o.MinimumPoint.Y > MaximumPoint.Y + tolerance || o.MaximumPoint.Y < MinimumPoint.Y - tolerance
-                || o.MinimumPoint.Z > MaximumPoint.Z + tolerance || o.MaximumPoint.Z < MinimumPoint.Z - tolerance);
-        }
     }
 
     public abstract class GeometryObject
@@ -222,7 +177,6 @@ namespace Autodesk.Revit.DB
         internal GeometryElement(List<GeometryObject> items) { _items = items; }
         public IEnumerator<GeometryObject> GetEnumerator() { return _items.GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
-        public GeometryElement GetTransformed(Transform t) { return new GeometryElement(_items.Select(i => i is Solid ? (GeometryObject)SolidUtils.CreateTransformed((Solid)i, t) : i).ToList()); }
     }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
@@ -235,24 +189,21 @@ namespace Autodesk.Revit.DB
         public View View { get; set; }
     }
 
-    public enum IntersectionResultArrayFlag { }
 
     public abstract class Curve : GeometryObject
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
-        public bool IsBound { get { return true; } }
         public abstract XYZ Evaluate(double parameter, bool normalized);
         public abstract Curve CreateTransformed(Transform transform);
         public abstract IList<XYZ> Tessellate();
-        public abstract Curve CreateReversed();
         public virtual Transform ComputeDerivatives(double parameter, bool normalized)
         {
             double h = 1e-6;
             double a = Math.Max(0, parameter - h), b = Math.Min(1, parameter + h);
             if (!normalized) { a = parameter - h; b = parameter + h; }
-            XYZ d = (Evaluate(b, normalized) - Evaluate(a, normalized)) / ((b - a) / (normalized ? 1 : 1));
-            return new Transform(Evaluate(parameter, normalized), normalized ? d : d, XYZ.Zero, XYZ.Zero);
+            XYZ d = (Evaluate(b, normalized) - Evaluate(a, normalized)) / (b - a);
+            return new Transform(Evaluate(parameter, normalized), d, XYZ.Zero, XYZ.Zero);
         }
         public IntersectionResult Project(XYZ point)
         {
@@ -269,7 +220,6 @@ namespace Autodesk.Revit.DB
             return new IntersectionResult { XYZPoint = best, Distance = bestD, Parameter = bestParam };
         }
         public double GetEndParameter(int index) { return index == 0 ? 0 : Length; }
-        public XYZ Direction0 { get { return (Evaluate(1e-6, true) - GetEndPoint(0)).Normalize(); } }
     }
 
     public class IntersectionResult
@@ -288,7 +238,6 @@ namespace Autodesk.Revit.DB
             if (a.DistanceTo(b) < 1.0 / 1024) throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small for Revit's tolerance.");
             return new Line(a, b);
         }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) { return new Line(origin, origin + direction.Normalize() * 1e6) { }; }
         public XYZ Origin { get { return _a; } }
         public XYZ Direction { get { return (_b - _a).Normalize(); } }
         public override XYZ GetEndPoint(int index) { return index == 0 ? _a : _b; }
@@ -296,7 +245,6 @@ namespace Autodesk.Revit.DB
         public override XYZ Evaluate(double parameter, bool normalized) { double t = normalized ? parameter : parameter / Length; return _a + (_b - _a) * t; }
         public override Curve CreateTransformed(Transform t) { return new Line(t.OfPoint(_a), t.OfPoint(_b)); }
         public override IList<XYZ> Tessellate() { return new List<XYZ> { _a, _b }; }
-        public override Curve CreateReversed() { return new Line(_b, _a); }
         public override Transform ComputeDerivatives(double parameter, bool normalized)
         {
             return new Transform(Evaluate(parameter, normalized), normalized ? _b - _a : Direction, XYZ.Zero, XYZ.Zero);
@@ -326,8 +274,6 @@ namespace Autodesk.Revit.DB
         public XYZ Center { get { return _center; } }
         public double Radius { get { return _radius; } }
         public XYZ Normal { get { return _x.CrossProduct(_y); } }
-        public XYZ XDirection { get { return _x; } }
-        public XYZ YDirection { get { return _y; } }
         private XYZ At(double angle) { return _center + _x * (_radius * Math.Cos(angle)) + _y * (_radius * Math.Sin(angle)); }
         public override XYZ GetEndPoint(int index) { return At(index == 0 ? _start : _end); }
         public override double Length { get { return _radius * (_end - _start); } }
@@ -338,7 +284,6 @@ namespace Autodesk.Revit.DB
             int n = Math.Max(2, (int)Math.Ceiling((_end - _start) / (Math.PI / 24)));
             return Enumerable.Range(0, n + 1).Select(i => At(_start + (_end - _start) * i / n)).ToList();
         }
-        public override Curve CreateReversed() { return new Arc(_center, _radius, -_end, -_start, _x, -_y); }
     }
 
     public class CurveLoop : IEnumerable<Curve>
@@ -371,12 +316,9 @@ namespace Autodesk.Revit.DB
             }
             return FromPolygon(result);
         }
-        public static CurveLoop CreateViaCopy(CurveLoop other) { return Create(other.ToList()); }
         public static CurveLoop CreateViaTransform(CurveLoop loop, Transform t) { return Create(loop.Select(c => c.CreateTransformed(t)).ToList()); }
         public void Append(Curve curve) { _curves.Add(curve); }
-        public int NumberOfCurves() { return _curves.Count; }
         public bool IsOpen() { return _curves.Count == 0 || !_curves[0].GetEndPoint(0).IsAlmostEqualTo(_curves[_curves.Count - 1].GetEndPoint(1), 1e-6); }
-        public double GetExactLength() { return _curves.Sum(c => c.Length); }
         public void Transform(Transform t) { for (int i = 0; i < _curves.Count; i++) _curves[i] = _curves[i].CreateTransformed(t); }
         public IEnumerator<Curve> GetEnumerator() { return _curves.GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }

@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
             _origin = origin;
         }
 
-        public void ConnectTo(Connector other) { if (!Links.Contains(other)) { Links.Add(other); other.Links.Add(this); } }
+        internal void ConnectTo(Connector other) { if (!Links.Contains(other)) { Links.Add(other); other.Links.Add(this); } }
     }
 
     public class ConnectorSet : IEnumerable

@@ -9,8 +9,6 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE, REFERENCE_TYPE_FOREIGN, REFERENCE_TYPE_INSTANCE, REFERENCE_TYPE_CUT_EDGE, REFERENCE_TYPE_MESH, REFERENCE_TYPE_SUBELEMENT }
-
     public class Reference
     {
         public Reference(Element element) { ElementId = element.Id; LinkedElementId = ElementId.InvalidElementId; }
@@ -18,12 +16,11 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; internal set; }
         public ElementId LinkedElementId { get; internal set; }
         public XYZ GlobalPoint { get; internal set; }
-        public ElementReferenceType ElementReferenceType { get; internal set; }
         /// <summary>Stable form "uniqueId[:face[/hatch]]".</summary>
         internal string Stable;
         public Reference CreateLinkReference(RevitLinkInstance instance)
         {
-            return new Reference(instance.Id, ElementId) { Stable = Stable, GlobalPoint = GlobalPoint == null ? null : instance.GetTotalTransform().OfPoint(GlobalPoint), ElementReferenceType = ElementReferenceType,
+            return new Reference(instance.Id, ElementId) { Stable = Stable, GlobalPoint = GlobalPoint == null ? null : instance.GetTotalTransform().OfPoint(GlobalPoint),
                 LinkDocument = instance.GetLinkDocument(), ToHost = instance.GetTotalTransform(), FaceIndex = FaceIndex };
         }
         internal Document LinkDocument;
@@ -80,7 +77,6 @@ namespace Autodesk.Revit.UI.Selection
         internal Selection(Document document) { _document = document; }
 
         public ICollection<ElementId> GetElementIds() { return _document.SelectionIds.Where(id => _document.GetElement(id) != null).ToList(); }
-        public void SetElementIds(ICollection<ElementId> ids) { _document.SelectionIds.Clear(); _document.SelectionIds.AddRange(ids); }
 
         public Reference PickObject(ObjectType type) { return PickObject(type, null, null); }
         public Reference PickObject(ObjectType type, string prompt) { return PickObject(type, null, prompt); }
@@ -107,7 +103,6 @@ namespace Autodesk.Revit.UI.Selection
 
         public XYZ PickPoint() { return PickPoint(null); }
         public XYZ PickPoint(string prompt) { return XYZ.Parse((string)Next("Point").Attribute("at")); }
-        public XYZ PickPoint(ObjectSnapTypes snaps, string prompt) { return PickPoint(prompt); }
 
         public PickedBox PickBox(PickBoxStyle style) { return PickBox(style, null); }
         public PickedBox PickBox(PickBoxStyle style, string prompt)
@@ -148,7 +143,4 @@ namespace Autodesk.Revit.UI.Selection
             return filter.AllowElement(element) && (reference.LinkedElementId == ElementId.InvalidElementId || filter.AllowReference(reference, reference.GlobalPoint));
         }
     }
-
-    [Flags]
-    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32, Perpendicular = 64, Tangents = 128, Quadrants = 256, Points = 512 }
 }

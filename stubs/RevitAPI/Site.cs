@@ -72,7 +72,6 @@ namespace Autodesk.Revit.DB.Architecture
             surface.AddParameter("Comments", StorageType.String, "");
             return surface;
         }
-        public IList<XYZ> GetPoints() { return Points.ToList(); }
         internal override void Write(System.Xml.Linq.XElement node)
         {
             foreach (XYZ p in Points) node.Add(new System.Xml.Linq.XElement("Point", new System.Xml.Linq.XAttribute("at", p.ToText())));

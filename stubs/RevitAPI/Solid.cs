@@ -23,15 +23,10 @@ namespace Autodesk.Revit.DB
         public XYZ FaceNormal { get { return Newell(Loops[0]).Normalize(); } }
         public bool OrientationMatchesSurfaceOrientation { get { return true; } }
         public XYZ Origin { get { return Loops[0][0]; } }
-        public XYZ XVector { get { return (Loops[0][1] - Loops[0][0]).Normalize(); } }
-        public XYZ YVector { get { return FaceNormal.CrossProduct(XVector); } }
         public override double Area { get { return Newell(Loops[0]).GetLength() / 2 - Loops.Skip(1).Sum(l => Newell(l).GetLength() / 2); } }
         public override IList<CurveLoop> GetEdgesAsCurveLoops() { return Loops.Select(CurveLoop.FromPolygon).ToList(); }
-        public EdgeArrayArray EdgeLoops { get { return new EdgeArrayArray(Loops.Select(l => new EdgeArray(Edges(l))).ToList()); } }
-        private static List<Edge> Edges(List<XYZ> loop) { return Enumerable.Range(0, loop.Count).Select(i => new Edge(loop[i], loop[(i + 1) % loop.Count])).ToList(); }
         public Mesh Triangulate() { return new Mesh(this); }
         public override Mesh Triangulate(double levelOfDetail) { return new Mesh(this); }
-        public bool IsInside(XYZ point) { return Contains(point); }
 
         internal static XYZ Newell(IList<XYZ> loop)
         {
@@ -73,17 +68,9 @@ namespace Autodesk.Revit.DB
             List<XYZ> loop = face.Loops[0];
             for (int i = 1; i + 1 < loop.Count; i++) _triangles.Add(new[] { loop[0], loop[i], loop[i + 1] });
         }
-        public int NumTriangles { get { return _triangles.Count; } }
-        public MeshTriangle get_Triangle(int index) { return new MeshTriangle(_triangles[index]); }
         public IList<XYZ> Vertices { get { return _triangles.SelectMany(t => t).Distinct().ToList(); } }
     }
 
-    public class MeshTriangle
-    {
-        private readonly XYZ[] _points;
-        internal MeshTriangle(XYZ[] points) { _points = points; }
-        public XYZ get_Vertex(int index) { return _points[index]; }
-    }
 
     public class Edge : GeometryObject
     {
@@ -91,7 +78,6 @@ namespace Autodesk.Revit.DB
         internal Edge(XYZ a, XYZ b) { _a = a; _b = b; }
         public Curve AsCurve() { return Line.CreateBound(_a, _b); }
         public IList<XYZ> Tessellate() { return new List<XYZ> { _a, _b }; }
-        public double ApproximateLength { get { return _a.DistanceTo(_b); } }
     }
 
     public class EdgeArray : IEnumerable<Edge>
@@ -103,14 +89,6 @@ namespace Autodesk.Revit.DB
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class EdgeArrayArray : IEnumerable<EdgeArray>
-    {
-        private readonly List<EdgeArray> _loops;
-        internal EdgeArrayArray(List<EdgeArray> loops) { _loops = loops; }
-        public int Size { get { return _loops.Count; } }
-        public IEnumerator<EdgeArray> GetEnumerator() { return _loops.GetEnumerator(); }
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
-    }
 
     public class FaceArray : IEnumerable<Face>
     {
@@ -139,7 +117,7 @@ namespace Autodesk.Revit.DB
                 double v = 0;
                 foreach (PlanarFace f in FaceList)
                     foreach (List<XYZ> loop in f.Loops)
-                        v += loop[0].DotProduct(PlanarFace.Newell(loop)) / 2 * (loop == f.Loops[0] ? 1 : 1);
+                        v += loop[0].DotProduct(PlanarFace.Newell(loop)) / 2;
                 return Math.Abs(v / 3) < 1e-12 ? 0 : v / 3;
             }
         }
@@ -228,11 +206,8 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum SolidCurveIntersectionMode { CurveSegmentsInside, CurveSegmentsOutside }
-
     public class SolidCurveIntersectionOptions
     {
-        public SolidCurveIntersectionMode ResultType { get; set; }
     }
 
     public class SolidCurveIntersection
@@ -297,6 +272,5 @@ namespace Autodesk.Revit.DB
     public static class SolidUtils
     {
         public static Solid CreateTransformed(Solid solid, Transform transform) { return solid.Transformed(transform); }
-        public static Solid Clone(Solid solid) { return solid.Transformed(Transform.Identity); }
     }
 }

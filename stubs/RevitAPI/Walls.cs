@@ -29,7 +29,6 @@ namespace Autodesk.Revit.DB
         public int GetLastCoreLayerIndex() { return Last; }
         public bool IsVerticallyCompound { get; internal set; }
         public double GetWidth() { return Layers.Sum(l => l.Width); }
-        public int LayerCount { get { return Layers.Count; } }
         public CompoundStructure GetSimpleCompoundStructure(double wallHeight, double distAboveBase) { return this; }
         public void Dispose() { }
     }
@@ -83,7 +82,6 @@ namespace Autodesk.Revit.DB
         public override Location Location { get { return _location; } }
         public WallType WallType { get { return Document.GetElement(TypeIdValue) as WallType; } }
         public double Width { get { ResolveWidth(); return _width; } }
-        public bool Flipped { get { return _flipped; } }
         public Curve LocationLine { get { return _location.Curve; } }
         public XYZ Orientation
         {
@@ -202,7 +200,6 @@ namespace Autodesk.Revit.DB
             _shape = shape.ToList();
         }
 
-        public void AppendShape(IList<GeometryObject> shape) { SetShape(_shape.Concat(shape).ToList()); }
 
         internal override IEnumerable<Solid> Solids() { return _shape.OfType<Solid>(); }
         internal override IEnumerable<Solid> SavedSolids() { return Solids(); }
@@ -227,6 +224,5 @@ namespace Autodesk.Revit.DB
         private readonly GeometryElement _geometry;
         internal GeometryInstance(GeometryElement geometry) { _geometry = geometry; }
         public GeometryElement GetInstanceGeometry() { return _geometry; }
-        public GeometryElement GetSymbolGeometry() { return _geometry; }
     }
 }

@@ -64,9 +64,8 @@ namespace BrimeVo.Tests
             Assert.False(a.IsBubbleVisibleInView(DatumEnds.End0, plan));
             Assert.True(a.IsBubbleVisibleInView(DatumEnds.End1, other));
 
-            session.Document.ActiveView = (View)session.Document.GetElement(new ElementId(11));
-            Dialogs.Call(session.Host.UIApplication.ActiveUIDocument.Selection, "SetElementIds", new System.Collections.Generic.List<ElementId>());
-            Assert.Equal(Result.Cancelled, session.Click("Grid/Level Bubbles", Dialogs.Press(DialogResult.OK)));
+            // Nothing selected: a message, no change.
+            Assert.Equal(Result.Cancelled, new Session("terrain.xml").Click("Grid/Level Bubbles", Dialogs.Press(DialogResult.OK)));
         }
     }
 }

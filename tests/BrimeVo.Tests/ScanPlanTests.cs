@@ -11,6 +11,8 @@ namespace BrimeVo.Tests
 {
     public class ScanPlanTests
     {
+        private static double[] XYZText(string text) { return text.Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray(); }
+
         [Fact]
         public void PlansTwoStationsInTheRoomAndSavesTheState()
         {
@@ -23,10 +25,10 @@ namespace BrimeVo.Tests
             View plan = session.Document.AllElements.OfType<View>().Single(v => v.Name == "BrimeVo Scan Plan - Level 1");
             Assert.Same(plan, session.Document.ActiveView);
             Assert.DoesNotContain(session.Document.AllElements, e => e is View3D);
-            var regions = session.Document.AllElements.OfType<FilledRegion>().Where(r => r.OwnerViewId == plan.Id).ToList();
+            var regions = session.Saved().Elements("FilledRegion").Where(r => (string)r.Attribute("ownerView") == plan.Id.ToString()).ToList();
             Assert.NotEmpty(regions);
-            Assert.All(regions.SelectMany(r => r.GetBoundaries()).SelectMany(l => l).Select(c => c.GetEndPoint(0)),
-                p => { Assert.InRange(p.X, 0, 40); Assert.InRange(p.Y, 0, 30); });
+            Assert.All(regions.Elements("Loop").SelectMany(l => ((string)l.Attribute("points")).Split(' ')).Select(XYZText),
+                p => { Assert.InRange(p[0], 0, 40); Assert.InRange(p[1], 0, 30); });
             Assert.Equal(new[] { "S01", "S02" }, session.Document.AllElements.OfType<TextNote>().Select(t => t.Text).Where(t => t.StartsWith("S0")).OrderBy(t => t));
             Assert.Contains(session.Saved().Elements("ViewPlan").Elements("Entity"), e => e.Value.Contains("10|15") && e.Value.Contains("30|15"));
 

@@ -9,6 +9,13 @@ namespace BrimeVo.Tests
 {
     public class TerrainTests
     {
+        // The terrain's points, as the host saved them.
+        private static System.Collections.Generic.List<XYZ> Points(Session session)
+        {
+            return session.Saved().Elements("Toposolid").Single().Elements("Point").Select(p => ((string)p.Attribute("at")).Split(','))
+                .Select(v => new XYZ(double.Parse(v[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(v[1], System.Globalization.CultureInfo.InvariantCulture), double.Parse(v[2], System.Globalization.CultureInfo.InvariantCulture))).ToList();
+        }
+
         [Fact]
         public void CsvPointsBecomeAToposolidRelativeToThePickedAnchor()
         {
@@ -21,7 +28,7 @@ namespace BrimeVo.Tests
                 Dialogs.Field<TextBox>(f, "_anchorZ").Text = "100";
             }), Dialogs.Press(DialogResult.OK), Session.Report((s, b) => { })));
             Toposolid terrain = session.Document.AllElements.OfType<Toposolid>().Single();
-            Assert.Equal(new[] { "10,10,0", "60,10,1", "10,60,2", "60,60,3" }, terrain.GetPoints().Select(p => p.X + "," + p.Y + "," + p.Z));
+            Assert.Equal(new[] { "10,10,0", "60,10,1", "10,60,2", "60,60,3" }, Points(session).Select(p => p.X + "," + p.Y + "," + p.Z));
             Assert.StartsWith("BrimeVo existing terrain", terrain.LookupParameter("Comments").AsString());
         }
 
@@ -63,7 +70,7 @@ namespace BrimeVo.Tests
                     Dialogs.Field<TextBox>(f, "_spacing").Text = "30";
                     Dialogs.Field<TextBox>(f, "_rotation").Text = "0";
                 }), Dialogs.Press(DialogResult.OK), Session.Report((s, b) => { })));
-                var points = session.Document.AllElements.OfType<Toposolid>().Single().GetPoints();
+                var points = Points(session);
                 Assert.Equal(16, points.Count);
                 // The grid rises to the north and east, and the anchor (10,10) sits at the source elevation of (39, -98).
                 XYZ south = points.OrderBy(p => p.Y).ThenBy(p => p.X).First(), north = points.OrderByDescending(p => p.Y).ThenBy(p => p.X).First();

@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         public byte Red { get; private set; }
         public byte Green { get; private set; }
         public byte Blue { get; private set; }
-        public bool IsValid { get { return true; } }
         public override string ToString() { return Red + "," + Green + "," + Blue; }
     }
 
@@ -189,8 +188,6 @@ namespace Autodesk.Revit.DB
         {
             foreach (Solid solid in solids)
             {
-                BoundingBoxXYZ box = solid.GetBoundingBox();
-                if (box == null) continue;
                 foreach (PlanarFace face in solid.FaceList)
                 {
                     XYZ n = face.FaceNormal;

@@ -74,7 +74,6 @@ namespace Autodesk.Revit.DB
             MechanicalFitting fitting = _mepModel as MechanicalFitting;
             if (parameter.Definition.Name != "OffsetHeight" || fitting == null || fitting.PartType != PartType.Transition || Connectors.Count != 2) return;
             Connector large = Connectors[0].Height >= Connectors[1].Height ? Connectors[0] : Connectors[1], small = large == Connectors[0] ? Connectors[1] : Connectors[0];
-            XYZ along = small.Origin - large.Origin;
             small.SetOrigin(new XYZ(small.Origin.X, small.Origin.Y, large.Origin.Z + parameter.AsDouble()));
             Document.Dirty.Add(this);
         }

@@ -74,7 +74,7 @@ namespace BrimeVo.Core
                 }
             }
 
-            var prior = FindPrior(host);
+            var prior = CmuRebarService.FindPrior(host, ApplicationId);
             foreach (Facade facade in facades)
             {
                 // With AlignAcrossWalls, every wall facing the same way shares one run, so parallel
@@ -231,19 +231,6 @@ namespace BrimeVo.Core
             loop.Append(Line.CreateBound(d, a));
             return GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, high - low,
                 new SolidOptions(options.MaterialId, ElementId.InvalidElementId));
-        }
-
-        private static Dictionary<string, List<ElementId>> FindPrior(Document host)
-        {
-            var result = new Dictionary<string, List<ElementId>>();
-            foreach (DirectShape shape in new FilteredElementCollector(host).OfClass(typeof(DirectShape)).WhereElementIsNotElementType())
-            {
-                if (shape.ApplicationId != ApplicationId || string.IsNullOrEmpty(shape.ApplicationDataId)) continue;
-                List<ElementId> ids;
-                if (!result.TryGetValue(shape.ApplicationDataId, out ids)) result[shape.ApplicationDataId] = ids = new List<ElementId>();
-                ids.Add(shape.Id);
-            }
-            return result;
         }
     }
 }

@@ -554,14 +554,14 @@ namespace BrimeVo.Core
             return Merge(result);
         }
 
-        private static Dictionary<string, List<ElementId>> FindPrior(Document host)
+        internal static Dictionary<string, List<ElementId>> FindPrior(Document host, string applicationId = ApplicationId)
         {
             var result = new Dictionary<string, List<ElementId>>();
             foreach (DirectShape shape in new FilteredElementCollector(host).OfClass(typeof(DirectShape)).WhereElementIsNotElementType())
             {
                 // Only shapes tagged with this application id and a non-empty data key are treated
                 // as earlier output; several shapes may share one key.
-                if (shape.ApplicationId != ApplicationId) continue;
+                if (shape.ApplicationId != applicationId) continue;
                 string key = shape.ApplicationDataId;
                 if (string.IsNullOrEmpty(key)) continue;
                 List<ElementId> ids;

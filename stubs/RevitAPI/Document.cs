@@ -423,7 +423,7 @@ namespace Autodesk.Revit.DB
             View view = document.GetElement(viewId) as View;
             RevitLinkInstance link = document.GetElement(linkId) as RevitLinkInstance;
             if (view == null || link == null || link.GetLinkDocument() == null) throw new Autodesk.Revit.Exceptions.ArgumentException("viewId or linkId is invalid.");
-            _items = link.GetLinkDocument().AllElements.Where(view.Shows);
+            _items = link.GetLinkDocument().AllElements.Where(e => view.Shows(e, link.GetTotalTransform()));
         }
         public FilteredElementCollector(Document document, ICollection<ElementId> ids) { _items = ids.Select(document.GetElement).Where(e => e != null).ToList(); }
         public FilteredElementCollector OfClass(Type type) { _items = _items.Where(e => type.IsInstanceOfType(e)); return this; }

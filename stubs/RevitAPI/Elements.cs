@@ -79,7 +79,10 @@ namespace Autodesk.Revit.DB
         public virtual Level GenLevel { get { return Document.GetElement(LevelIdValue) as Level; } }
 
         /// <summary>What a view-scoped collector keeps.</summary>
-        internal virtual bool Shows(Element element)
+        internal bool Shows(Element element) { return Shows(element, null); }
+
+        /// <summary>What a view-scoped collector keeps; toHost places a linked model's element.</summary>
+        internal virtual bool Shows(Element element, Transform toHost)
         {
             if (element is ViewSpecificElement) return element.OwnerViewId == Id;
             return !(element is ElementType) && !(element is View) && !Hidden.Contains(element.Id) && element.Category != null;
@@ -116,6 +119,21 @@ namespace Autodesk.Revit.DB
     public class ViewPlan : View
     {
         internal override ViewType DefaultType { get { return ViewType.FloorPlan; } }
+
+        /// <summary>An element with extents shows only when they meet the crop box in plan and the
+        /// height band from the view's level up to the next level above.</summary>
+        internal override bool Shows(Element element, Transform toHost)
+        {
+            BoundingBoxXYZ box = base.Shows(element, toHost) && !(element is ViewSpecificElement) ? element.get_BoundingBox(null) : null;
+            if (box == null) return base.Shows(element, toHost);
+            if (toHost != null) box = box.Transformed(toHost);
+            BoundingBoxXYZ crop = CropBoxActive && CropBox != null ? BoundingBoxXYZ.Of(CropBox.Corners()) : null;
+            if (crop != null && (box.Max.X < crop.Min.X || box.Min.X > crop.Max.X || box.Max.Y < crop.Min.Y || box.Min.Y > crop.Max.Y)) return false;
+            Level level = GenLevel;
+            if (level == null) return true;
+            double? top = Document.AllElements.OfType<Level>().Where(l => l.Elevation > level.Elevation).Select(l => (double?)l.Elevation).Min();
+            return box.Max.Z >= level.Elevation && (top == null || box.Min.Z < top);
+        }
     }
 
     public class View3D : View
@@ -183,7 +201,7 @@ namespace Autodesk.Revit.DB
         {
             return new HashSet<ElementId>(new FilteredElementCollector(Document).OfClass(typeof(Viewport)).Cast<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id));
         }
-        internal override bool Shows(Element element) { Viewport v = element as Viewport; return v != null && v.SheetId == Id; }
+        internal override bool Shows(Element element, Transform toHost) { Viewport v = element as Viewport; return v != null && v.SheetId == Id; }
         internal override void Read(XElement node, ModelReader reader)
         {
             base.Read(node, reader);
@@ -283,8 +301,6 @@ namespace Autodesk.Revit.DB
             return box == null ? null : box.Transformed(Placement);
         }
     }
-
-    public class CADLinkType : ElementType { }
 
     /// <summary>Linked or imported CAD: a transform and its extents in its own coordinates.</summary>
     public class ImportInstance : Instance

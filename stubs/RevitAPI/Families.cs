@@ -313,6 +313,7 @@ namespace Autodesk.Revit.DB
         internal override void Write(XElement node)
         {
             node.SetAttributeValue("target", _pattern.Target);
+            if (_pattern.IsSolidFill) node.SetAttributeValue("solid", true);
             foreach (FillGrid g in _pattern.Grids)
                 node.Add(new XElement("FillGrid", new XAttribute("angle", XYZ.R(g.Angle * 180 / Math.PI)), new XAttribute("origin", XYZ.R(g.Origin.U) + "," + XYZ.R(g.Origin.V)), new XAttribute("offset", XYZ.R(g.Offset))));
         }

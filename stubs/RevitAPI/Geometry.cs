@@ -102,31 +102,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Plane
-    {
-        private Plane(XYZ normal, XYZ origin, XYZ x)
-        {
-            Normal = normal.Normalize(); Origin = origin;
-            XVec = (x ?? Perpendicular(Normal)).Normalize();
-            YVec = Normal.CrossProduct(XVec).Normalize();
-        }
-        public XYZ Normal { get; private set; }
-        public XYZ Origin { get; private set; }
-        public XYZ XVec { get; private set; }
-        public XYZ YVec { get; private set; }
-        public void Project(XYZ point, out UV uv, out double distance)
-        {
-            XYZ d = point - Origin;
-            uv = new UV(d.DotProduct(XVec), d.DotProduct(YVec));
-            distance = Math.Abs(d.DotProduct(Normal));
-        }
-        internal static XYZ Perpendicular(XYZ n)
-        {
-            XYZ a = Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX;
-            return a.CrossProduct(n).Normalize();
-        }
-    }
-
     public class BoundingBoxXYZ
     {
         public BoundingBoxXYZ() { Transform = Transform.Identity; Enabled = true; }
@@ -260,7 +235,6 @@ namespace Autodesk.Revit.DB
             _center = center; _radius = radius; _start = start; _end = end; _x = x.Normalize(); _y = y.Normalize();
         }
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) { return new Arc(center, radius, startAngle, endAngle, xAxis, yAxis); }
-        public static Arc Create(Plane plane, double radius, double startAngle, double endAngle) { return new Arc(plane.Origin, radius, startAngle, endAngle, plane.XVec, plane.YVec); }
         public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
         {
             // Circumcentre of the three points in their plane.

@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
         internal bool Contains(XYZ point)
         {
             XYZ n = FaceNormal;
-            XYZ u = Plane.Perpendicular(n), v = n.CrossProduct(u);
+            XYZ u = (Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX).CrossProduct(n).Normalize(), v = n.CrossProduct(u);
             Func<List<XYZ>, bool> inside = loop =>
             {
                 bool c = false;
@@ -56,6 +56,44 @@ namespace Autodesk.Revit.DB
                 return c;
             };
             return inside(Loops[0]) && !Loops.Skip(1).Any(inside);
+        }
+
+        private IEnumerable<KeyValuePair<XYZ, XYZ>> Segments()
+        {
+            return Loops.SelectMany(l => l.Select((p, i) => new KeyValuePair<XYZ, XYZ>(p, l[(i + 1) % l.Count])));
+        }
+
+        /// <summary>Whether a point on the face's plane lies inside it or on its edges.</summary>
+        internal bool Touches(XYZ point)
+        {
+            return Contains(point) || Segments().Any(s =>
+            {
+                XYZ e = s.Value - s.Key;
+                double k = Math.Max(0, Math.Min(1, (point - s.Key).DotProduct(e) / e.DotProduct(e)));
+                return point.DistanceTo(s.Key + e * k) < 1e-9;
+            });
+        }
+
+        /// <summary>The parameters along a + d t of a line in the face's plane where it meets the
+        /// face's edges (both ends of an edge it runs along).</summary>
+        internal IEnumerable<double> EdgeCrossings(XYZ a, XYZ d)
+        {
+            foreach (KeyValuePair<XYZ, XYZ> s in Segments())
+            {
+                XYZ e = s.Value - s.Key, w = s.Key - a, de = d.CrossProduct(e);
+                double dd = de.DotProduct(de);
+                if (dd < 1e-18 * d.DotProduct(d) * e.DotProduct(e))
+                {
+                    if (w.CrossProduct(d).GetLength() < 1e-9 * d.GetLength())
+                    {
+                        yield return w.DotProduct(d) / d.DotProduct(d);
+                        yield return (s.Value - a).DotProduct(d) / d.DotProduct(d);
+                    }
+                    continue;
+                }
+                double u = w.CrossProduct(d).DotProduct(de) / dd;
+                if (u > -1e-9 && u < 1 + 1e-9) yield return w.CrossProduct(e).DotProduct(de) / dd;
+            }
         }
     }
 
@@ -147,15 +185,21 @@ namespace Autodesk.Revit.DB
             {
                 XYZ n = f.FaceNormal;
                 double den = n.DotProduct(d);
-                if (Math.Abs(den) < 1e-12) continue;
+                if (Math.Abs(den) < 1e-12)
+                {
+                    // A line in the face's plane is cut where it meets the face's edges.
+                    if (Math.Abs(n.DotProduct(a - f.Loops[0][0])) < 1e-9) hits.AddRange(f.EdgeCrossings(a, d));
+                    continue;
+                }
                 double t = n.DotProduct(f.Loops[0][0] - a) / den;
                 if (t < -1e-9 || t > 1 + 1e-9) continue;
-                if (f.Contains(a + d * t)) hits.Add(t);
+                if (f.Touches(a + d * t)) hits.Add(t);
             }
             hits = hits.OrderBy(t => t).ToList();
             List<double> unique = new List<double>();
             foreach (double t in hits) if (unique.Count == 0 || Math.Abs(t - unique[unique.Count - 1]) > 1e-7) unique.Add(t);
-            // Walk the crossings; a segment is inside when its midpoint is inside.
+            // Walk the crossings; a segment is inside when its midpoint lies on a face (the boundary
+            // belongs to the solid) or inside it.
             List<double> cuts = new List<double> { 0 };
             cuts.AddRange(unique.Where(t => t > 1e-9 && t < 1 - 1e-9));
             cuts.Add(1);
@@ -163,7 +207,8 @@ namespace Autodesk.Revit.DB
             for (int i = 0; i + 1 < cuts.Count; i++)
             {
                 if ((cuts[i + 1] - cuts[i]) * d.GetLength() < 1e-6) continue;
-                if (IsInside(a + d * ((cuts[i] + cuts[i + 1]) / 2)))
+                XYZ mid = a + d * ((cuts[i] + cuts[i + 1]) / 2);
+                if (FaceList.Any(f => Math.Abs(f.FaceNormal.DotProduct(mid - f.Loops[0][0])) < 1e-9 && f.Touches(mid)) || IsInside(mid))
                 {
                     if (inside.Count > 0 && inside[inside.Count - 1].GetEndPoint(1).IsAlmostEqualTo(a + d * cuts[i], 1e-9))
                     {

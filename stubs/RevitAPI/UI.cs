@@ -28,12 +28,9 @@ namespace Autodesk.Revit.Exceptions
     }
     public class ArgumentException : ApplicationException { public ArgumentException(string message) : base(message) { } }
     public class ArgumentNullException : ArgumentException { public ArgumentNullException(string message) : base(message) { } }
-    public class ArgumentOutOfRangeException : ArgumentException { public ArgumentOutOfRangeException(string message) : base(message) { } }
     public class ArgumentsInconsistentException : ArgumentException { public ArgumentsInconsistentException(string message) : base(message) { } }
     public class InvalidOperationException : ApplicationException { public InvalidOperationException(string message) : base(message) { } }
     public class ModificationOutsideTransactionException : InvalidOperationException { public ModificationOutsideTransactionException() : base("Attempt to modify the model outside of transaction.") { } }
-    public class ModificationForbiddenException : InvalidOperationException { public ModificationForbiddenException(string message) : base(message) { } }
-    public class InvalidObjectException : InvalidOperationException { public InvalidObjectException(string message) : base(message) { } }
     public class OperationCanceledException : ApplicationException { public OperationCanceledException() : base("The user aborted the pick operation.") { } }
 }
 
@@ -92,7 +89,6 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         public readonly List<KeyValuePair<string, List<RibbonPanel>>> Tabs = new List<KeyValuePair<string, List<RibbonPanel>>>();
-        public Autodesk.Revit.ApplicationServices.Application ControlledApplication = new Autodesk.Revit.ApplicationServices.Application();
 
         public void CreateRibbonTab(string tabName)
         {

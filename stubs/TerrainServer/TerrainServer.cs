@@ -88,7 +88,7 @@ namespace TerrainServer
         {
             double? value = Elevation(lat, lon);
             return "{\"location\":{\"x\":" + lon.ToString("R", Inv) + ",\"y\":" + lat.ToString("R", Inv) + ",\"spatialReference\":{\"wkid\":4326}},\"locationId\":" + index
-                + ",\"value\":\"" + (value.HasValue ? value.Value.ToString("0.###", Inv) : "NoData") + "\",\"resolution\":1}";
+                + ",\"value\":\"" + (value.HasValue ? value.Value.ToString("0.###", Inv) : "NoData") + "\",\"resolution\":" + (_step * 111320).ToString("0.###", Inv) + "}";
         }
 
         private byte[] BlankTile()

@@ -37,6 +37,28 @@ namespace BrimeVo.Tests
         }
 
         [Fact]
+        public void ActiveViewScopeTakesOnlyTheCeilingsThePlanShows()
+        {
+            Session session = new Session("sample.xml");
+            string summary = null;
+            session.Document.ActiveView = (Autodesk.Revit.DB.View)session.Document.GetElement(new ElementId(12));
+            Assert.Equal(Result.Succeeded, session.Click("Ceiling Grid", Dialogs.Accept<CeilingGridForm>(f => Dialogs.Field<CheckBox>(f, "_activeViewOnly").Checked = true),
+                Session.Report((s, b) => summary = s)));
+            Assert.Contains("0 placed on 0 of 0 ceilings", summary);
+            Assert.Empty(Placed(session));
+        }
+
+        [Fact]
+        public void PatternLinesOnTheEdgesStopAtTheCeiling()
+        {
+            Session session = new Session("ceilingedge.xml");
+            Assert.Equal(Result.Succeeded, session.Click("Ceiling Grid", Dialogs.Accept<CeilingGridForm>(), Session.Report((s, b) => { })));
+            var lines = Placed(session).Select(i => ((LocationCurve)i.Location).Curve).ToList();
+            Assert.Contains(lines, c => System.Math.Abs(c.GetEndPoint(0).Y + 8) < 1e-6 && System.Math.Abs(c.Length - 10) < 1e-6);
+            Assert.All(lines.SelectMany(c => c.Tessellate()), p => { Assert.InRange(p.X, -1e-6, 10 + 1e-6); Assert.InRange(p.Y, -8 - 1e-6, 1e-6); });
+        }
+
+        [Fact]
         public void FindsTheCeilingOfATranslatedLink()
         {
             Session session = new Session("ceilinglink.xml");

@@ -73,19 +73,20 @@ namespace BrimeVo.Tests
                     {
                         CheckedListBox list = Dialogs.Field<CheckedListBox>(form, "_list");
                         TextBox log = Dialogs.Field<TextBox>(form, "_log");
+                        form.Show();
                         Assert.Equal("Revit 2024  not on this PC    exact build, .NET Framework", list.Items[0].ToString());
                         for (int i = 0; i < list.Items.Count; i++) list.SetItemChecked(i, false);
-                        Dialogs.Call(form, "OnInstall", form, EventArgs.Empty); // nothing ticked: a message, no install
+                        Dialogs.Field<Button>(form, "_install").PerformClick(); // nothing ticked: a message, no install
                         Assert.False(File.Exists(Path.Combine(addins, "BrimeVo.addin")));
 
                         list.SetItemChecked(0, true);
-                        Dialogs.Call(form, "OnInstall", form, EventArgs.Empty);
+                        Dialogs.Field<Button>(form, "_install").PerformClick();
                         Assert.Contains("1 of 1 installed.", log.Text);
                         Assert.True(File.Exists(Path.Combine(addins, "BrimeVo.addin")));
                         Assert.True(File.Exists(Path.Combine(Path.Combine(addins, "BrimeVo"), "BrimeVo.dll")));
                         Assert.Equal(Result.Succeeded, RevitHost.Host.Start(Path.Combine(addins, "BrimeVo.addin")).StartupResult);
 
-                        Dialogs.Call(form, "OnRemove", form, EventArgs.Empty);
+                        Dialogs.Field<Button>(form, "_remove").PerformClick();
                         Assert.Contains("Revit 2024  removed.", log.Text);
                         Assert.False(File.Exists(Path.Combine(addins, "BrimeVo.addin")));
                         Assert.False(Directory.Exists(Path.Combine(addins, "BrimeVo")));

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using System.Windows.Forms;
@@ -17,6 +19,9 @@ namespace BrimeVo.Tests
         public void PlansTwoStationsInTheRoomAndSavesTheState()
         {
             Session session = new Session("scanroom.xml");
+            // The model saved after another command, opened again with the same picks, keeps its solid fill pattern.
+            Assert.Equal(Result.Succeeded, session.Click("About BrimeVo", Dialogs.Accept<Form>()));
+            session = new Session(session.ModelPath, string.Concat(XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "models", "scanroom.xml")).Root.Element("Picks").Nodes()));
             string summary = null, body = null;
             Assert.Equal(Result.Succeeded, session.Click("Scan Plan", Dialogs.Accept<ScanPlanForm>(f => Dialogs.Field<CheckBox>(f, "_pdf").Checked = false),
                 Session.Report((s, b) => { summary = s; body = b; })));

@@ -32,7 +32,7 @@ namespace BrimeVo.Commands
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
 
             TerrainImportData data;
-            try { data = TerrainImportService.Load(options, (done, total) => { }); }
+            try { data = TerrainImportService.Load(options, null); }
             catch (Exception ex)
             {
                 TaskDialog.Show(Title, ex.Message);

@@ -35,7 +35,7 @@ namespace BrimeVo.Core
     }
     public sealed class FabricationPipeResult
     {
-        public int Parts, Straights, Pipes, Fittings, Gaps;
+        public int Straights, Pipes, Fittings, Gaps;
         public bool Changed { get { return Pipes > 0 || Fittings > 0; } }
         public readonly List<string> Report = new List<string>();
     }
@@ -69,7 +69,6 @@ namespace BrimeVo.Core
         {
             var result = new FabricationPipeResult();
             List<FabricationPart> parts = options.TraceConnectedRun ? TraceRun(picked) : picked.OfType<FabricationPart>().ToList();
-            result.Parts = parts.Count;
             result.Report.Add("Source: " + options.Source.DisplayName + "; " + parts.Count + " part(s)" + (options.TraceConnectedRun ? " in the connected run" : ""));
 
             // Each round straight becomes a Pipe between its end connectors, mapped into the host.

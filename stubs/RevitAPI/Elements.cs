@@ -124,8 +124,9 @@ namespace Autodesk.Revit.DB
         /// height band from the view's level up to the next level above.</summary>
         internal override bool Shows(Element element, Transform toHost)
         {
-            BoundingBoxXYZ box = base.Shows(element, toHost) && !(element is ViewSpecificElement) ? element.get_BoundingBox(null) : null;
-            if (box == null) return base.Shows(element, toHost);
+            if (!base.Shows(element, toHost)) return false;
+            BoundingBoxXYZ box = element is ViewSpecificElement ? null : element.get_BoundingBox(null);
+            if (box == null) return true;
             if (toHost != null) box = box.Transformed(toHost);
             BoundingBoxXYZ crop = CropBoxActive && CropBox != null ? BoundingBoxXYZ.Of(CropBox.Corners()) : null;
             if (crop != null && (box.Max.X < crop.Min.X || box.Min.X > crop.Max.X || box.Max.Y < crop.Min.Y || box.Min.Y > crop.Max.Y)) return false;

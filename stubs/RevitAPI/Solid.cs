@@ -58,14 +58,15 @@ namespace Autodesk.Revit.DB
             return inside(Loops[0]) && !Loops.Skip(1).Any(inside);
         }
 
-        private IEnumerable<KeyValuePair<XYZ, XYZ>> Segments()
+        internal IEnumerable<KeyValuePair<XYZ, XYZ>> Segments()
         {
             return Loops.SelectMany(l => l.Select((p, i) => new KeyValuePair<XYZ, XYZ>(p, l[(i + 1) % l.Count])));
         }
 
-        /// <summary>Whether a point on the face's plane lies inside it or on its edges.</summary>
+        /// <summary>Whether a point lies on the face's plane, inside the face or on its edges.</summary>
         internal bool Touches(XYZ point)
         {
+            if (Math.Abs(FaceNormal.DotProduct(point - Loops[0][0])) >= 1e-9) return false;
             return Contains(point) || Segments().Any(s =>
             {
                 XYZ e = s.Value - s.Key;
@@ -144,7 +145,7 @@ namespace Autodesk.Revit.DB
         internal readonly List<PlanarFace> FaceList;
         internal Solid(List<PlanarFace> faces) { FaceList = faces; }
         public FaceArray Faces { get { return new FaceArray(FaceList.Cast<Face>().ToList()); } }
-        public EdgeArray Edges { get { return new EdgeArray(FaceList.SelectMany(f => f.Loops.SelectMany(l => Enumerable.Range(0, l.Count).Select(i => new Edge(l[i], l[(i + 1) % l.Count])))).ToList()); } }
+        public EdgeArray Edges { get { return new EdgeArray(FaceList.SelectMany(f => f.Segments()).Select(s => new Edge(s.Key, s.Value)).ToList()); } }
         public double SurfaceArea { get { return FaceList.Sum(f => f.Area); } }
 
         /// <summary>Volume by the divergence theorem over the planar faces.</summary>
@@ -208,7 +209,7 @@ namespace Autodesk.Revit.DB
             {
                 if ((cuts[i + 1] - cuts[i]) * d.GetLength() < 1e-6) continue;
                 XYZ mid = a + d * ((cuts[i] + cuts[i + 1]) / 2);
-                if (FaceList.Any(f => Math.Abs(f.FaceNormal.DotProduct(mid - f.Loops[0][0])) < 1e-9 && f.Touches(mid)) || IsInside(mid))
+                if (FaceList.Any(f => f.Touches(mid)) || IsInside(mid))
                 {
                     if (inside.Count > 0 && inside[inside.Count - 1].GetEndPoint(1).IsAlmostEqualTo(a + d * cuts[i], 1e-9))
                     {

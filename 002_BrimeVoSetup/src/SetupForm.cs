@@ -604,6 +604,9 @@ namespace BrimeVoSetup
                     TryDelete(Path.Combine(pkgDir, "BrimeVo.dll.bak"));
                     TryDeleteDirectory(pkgDir);
                     TryDeleteDirectory(Path.Combine(addinDir, LegacyFolderName));
+                    // A file in use is left behind by the deletes above; that is not a removal.
+                    if (File.Exists(Path.Combine(addinDir, "BrimeVo.addin")) || Directory.Exists(pkgDir))
+                        throw new IOException("files are still in use. Is Revit open?");
                     Say("Revit " + row.Year + "  removed.");
                 }
                 catch (Exception ex)

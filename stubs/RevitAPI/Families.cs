@@ -131,7 +131,7 @@ namespace Autodesk.Revit.DB
             double[] o = wall == null ? null : OpeningIn(wall);
             if (o == null) return Enumerable.Empty<Solid>();
             Line line = (Line)wall.LocationLine;
-            XYZ dir = line.Direction, n = wall.Orientation, start = new XYZ(line.GetEndPoint(0).X, line.GetEndPoint(0).Y, wall.BaseZ);
+            XYZ dir = line.Direction, n = wall.Orientation, start = new XYZ(line.GetEndPoint(0).X, line.GetEndPoint(0).Y, wall.BaseZ) + n * wall.CenterShift;
             List<XYZ> loop = new List<XYZ> { start + dir * o[0] - n * (wall.Width / 2), start + dir * o[1] - n * (wall.Width / 2), start + dir * o[1] + n * (wall.Width / 2), start + dir * o[0] + n * (wall.Width / 2) }
                 .Select(p => p + XYZ.BasisZ * o[2]).ToList();
             return new[] { GeometryCreationUtilities.Prism(loop, new List<List<XYZ>>(), XYZ.BasisZ, o[3] - o[2]) };

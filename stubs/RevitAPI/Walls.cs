@@ -64,6 +64,7 @@ namespace Autodesk.Revit.DB
         {
             node.SetAttributeValue("kind", Kind);
             if (Structure == null) return;
+            if (Structure.IsVerticallyCompound) node.SetAttributeValue("verticallyCompound", true);
             for (int i = 0; i < Structure.Layers.Count; i++)
                 node.Add(new XElement("Layer", new XAttribute("width", XYZ.R(Structure.Layers[i].Width)), new XAttribute("material", Structure.Layers[i].MaterialId.ToString()),
                     new XAttribute("core", i >= Structure.First && i <= Structure.Last)));
@@ -79,6 +80,7 @@ namespace Autodesk.Revit.DB
         private LocationCurve _location;
         private double _width, _height, _baseOffset;
         private bool _flipped;
+        private string _locationLine;
         public override Location Location { get { return _location; } }
         public WallType WallType { get { return Document.GetElement(TypeIdValue) as WallType; } }
         public double Width { get { ResolveWidth(); return _width; } }
@@ -94,6 +96,8 @@ namespace Autodesk.Revit.DB
         }
         internal double BaseZ { get { Level l = Document.GetElement(LevelIdValue) as Level; return (l == null ? 0 : l.Elevation) + _baseOffset; } }
         internal double Height { get { return _height; } }
+        /// <summary>From the location line to the middle of the thickness, along Orientation: the location line is the centre or a finish face.</summary>
+        internal double CenterShift { get { return _locationLine == "FinishFaceExterior" ? -Width / 2 : _locationLine == "FinishFaceInterior" ? Width / 2 : 0; } }
 
         internal override Parameter BuiltInParameterValue(BuiltInParameter parameter)
         {
@@ -111,6 +115,7 @@ namespace Autodesk.Revit.DB
             _baseOffset = (double?)node.Attribute("baseOffset") ?? 0;
             _flipped = (bool?)node.Attribute("flipped") ?? false;
             _width = (double?)node.Attribute("width") ?? 0;
+            _locationLine = (string)node.Attribute("locationLine");
         }
 
         internal override void Write(XElement node)
@@ -122,6 +127,7 @@ namespace Autodesk.Revit.DB
             node.SetAttributeValue("height", XYZ.R(_height));
             if (_baseOffset != 0) node.SetAttributeValue("baseOffset", XYZ.R(_baseOffset));
             if (_flipped) node.SetAttributeValue("flipped", true);
+            node.SetAttributeValue("locationLine", _locationLine);
         }
 
         internal void ResolveWidth() { if (_width <= 0 && WallType != null) _width = WallType.Width; }
@@ -152,7 +158,7 @@ namespace Autodesk.Revit.DB
                 return new[] { GeometryCreationUtilities.Prism(loop, new List<List<XYZ>>(), XYZ.BasisZ, _height) };
             }
             XYZ dir = line.Direction, n = Orientation;
-            XYZ origin = new XYZ(line.GetEndPoint(0).X, line.GetEndPoint(0).Y, BaseZ) - n * (_width / 2);
+            XYZ origin = new XYZ(line.GetEndPoint(0).X, line.GetEndPoint(0).Y, BaseZ) + n * (CenterShift - _width / 2);
             double length = line.Length;
             Func<double, double, XYZ> at = (u, v) => origin + dir * u + XYZ.BasisZ * v;
             List<double[]> openings = Openings().Select(o => new[] { Math.Max(0, o[0]), Math.Min(length, o[1]), Math.Max(0, o[2]), Math.Min(_height, o[3]) })

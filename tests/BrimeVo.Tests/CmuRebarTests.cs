@@ -31,5 +31,23 @@ namespace BrimeVo.Tests
                 Dialogs.Accept<CmuRebarForm>(f => Dialogs.Field<ComboBox>(f, "_scope").SelectedIndex = 1), Session.Report((s, b) => summary = s)));
             Assert.Contains("1 replaced", summary);
         }
+
+        [Fact]
+        public void VerticallyCompoundWallsOnTheirFaceGetBarsInTheMasonryOrAtTheirCentre()
+        {
+            Session session = new Session("cmuface.xml");
+            string body = null;
+            Assert.Equal(Result.Succeeded, session.Click("CMU Rebar", Dialogs.Accept<CmuRebarForm>(f =>
+            {
+                Dialogs.Field<ComboBox>(f, "_scope").SelectedIndex = 2;
+                Dialogs.Field<Button>(f, "_checkShown").PerformClick();
+            }), Session.Report((s, b) => body = b)));
+            Assert.Contains("reviewed wall-center override", body);
+            var bars = session.Document.AllElements.OfType<DirectShape>().SelectMany(d => d.get_Geometry(new Options()).OfType<Solid>())
+                .Select(s => s.GetBoundingBox()).Select(b => (b.Min.Y + b.Max.Y) / 2).ToList();
+            // The CMU layer's centre lies 0.0729 + 0.3333 behind the exterior face; the other wall's centre 0.3 behind it.
+            Assert.Equal(2, bars.Count(y => System.Math.Abs(y + 0.40625) < 1e-4));
+            Assert.Equal(2, bars.Count(y => System.Math.Abs(y - 19.7) < 1e-4));
+        }
     }
 }

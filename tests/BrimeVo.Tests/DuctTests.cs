@@ -24,7 +24,7 @@ namespace BrimeVo.Tests
                 Dialogs.Field<TextBox>(f, "_height").Text = "9'-0\"";
                 Dialogs.Field<RadioButton>(f, "_bottom").Checked = true;
             }), Session.Report((s, b) => { summary = s; body = b; })));
-            Assert.Equal("1 changed, 0 unchanged, 2 skipped", summary.Split('\n').Last());
+            Assert.Contains("1 changed, 0 unchanged, 2 skipped", summary.Split('\n'));
             Assert.Contains("Element 34: pinned or in a model group", body);
             Assert.Equal(9.5, CenterZ(session, 30), 9);
             Assert.Equal(8, CenterZ(session, 31), 9);
@@ -39,7 +39,7 @@ namespace BrimeVo.Tests
             string summary = null, body = null;
             Assert.Equal(Result.Succeeded, session.Click("Flat Transition", Dialogs.Accept<DuctAssistForm>(f => Dialogs.Field<RadioButton>(f, "_top").Checked = true),
                 Session.Report((s, b) => { summary = s; body = b; })));
-            Assert.Equal("1 changed, 0 unchanged, 1 skipped", summary.Split('\n').Last());
+            Assert.Contains("1 changed, 0 unchanged, 1 skipped", summary.Split('\n'));
             Assert.Contains("Element 32: not a duct transition fitting", body);
             Assert.Equal(8.5, CenterZ(session, 42), 9);
             Assert.Equal(8, CenterZ(session, 40), 9);

@@ -408,14 +408,16 @@ namespace BrimeVo.Core
             if (failure == null && found)
             {
                 placement = method + " (checked through vertically compound height)";
-                return offset;
+                // The section offset is measured from the wall centre, which lies this far from
+                // the location line.
+                return ExteriorFaceDistance(wall) - wall.Width / 2 + offset;
             }
             if (!detectedOnly)
             {
                 placement = "reviewed wall-center override for vertically compound wall"
                             + (failure == null ? "" : " (" + failure + ")");
-                // The override returns zero offset, which keeps the bars on the location line.
-                return 0.0;
+                // The override puts the bars on the wall centre, wherever the location line is.
+                return ExteriorFaceDistance(wall) - wall.Width / 2;
             }
             throw new InvalidOperationException((failure ?? "no stable CMU center found")
                                                 + "; use the reviewed wall-center override only if appropriate");

@@ -647,11 +647,20 @@ namespace BrimeVo.Core
                     // An absolute dot above 0.98 means the cylinder axis lies within about 11.5
                     // degrees of the member axis. Either direction counts.
                     if (Math.Abs(cylinderAxis.DotProduct(axis)) <= 0.98) continue;
-                    // The cylinder must make up more than half the member's surface. Small fillets
-                    // or holes do not turn a shape into a pipe.
-                    if (face.Area <= 0.5 * member.SurfaceArea) continue;
-                    double oldRadius = 0;
+                    // The cylinder, with the other faces on the same axis line (a round section
+                    // is often stored as two half faces), must make up more than half the
+                    // member's surface. Small fillets or holes do not turn a shape into a pipe.
                     XYZ center = cylinder.Origin;
+                    double roundArea = 0;
+                    foreach (Face other in member.Faces)
+                    {
+                        var part = other as CylindricalFace;
+                        if (part == null || Math.Abs(part.Axis.Normalize().DotProduct(cylinderAxis)) <= 0.98) continue;
+                        XYZ apart = part.Origin.Subtract(center);
+                        if (apart.Subtract(cylinderAxis.Multiply(apart.DotProduct(cylinderAxis))).GetLength() <= 1e-6) roundArea += other.Area;
+                    }
+                    if (roundArea <= 0.5 * member.SurfaceArea) continue;
+                    double oldRadius = 0;
                     // The radius is the largest perpendicular distance of the tessellated points
                     // from the axis, so the jacket encloses every edge point.
                     foreach (XYZ point in points)

@@ -363,6 +363,7 @@ namespace BrimeVo.Core
                     ++result.Failed;
                     result.Report.Add("FAILED | " + door.Description + " | " + ex.Message);
                 }
+                finally { trans.Dispose(); }
             }
 
             result.Report.Add(string.Empty);

@@ -3,6 +3,8 @@ using System.Drawing;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using BrimeVo.Core;
+using Form = System.Windows.Forms.Form;
+using Point = System.Drawing.Point;
 
 namespace BrimeVo.UI
 {
@@ -119,7 +121,7 @@ namespace BrimeVo.UI
 
             // Lengthen/Shorten sit in their own panel so they form a radio group apart from
             // Pick/Offset.
-            Panel pnlDirection = new Panel();
+            System.Windows.Forms.Panel pnlDirection = new System.Windows.Forms.Panel();
             pnlDirection.Location = new Point(182, 72);
             pnlDirection.Size = new Size(166, 20);
             grpMode.Controls.Add(pnlDirection);

@@ -71,7 +71,7 @@ namespace BrimeVo.UI
             _reference.Items.Clear(); foreach (LinkPlacementItem item in _references) if (selectedMoving == null || item.Element == null || selectedMoving.Element == null || !item.Element.Id.Equals(selectedMoving.Element.Id)) _reference.Items.Add(item);
             // Falls back to the first remaining reference, or -1 when the list is empty, which
             // leaves the preview to report the calculation error.
-            int index = -1; if (selectedReference != null) for (int i = 0; i < _reference.Items.Count; i++) { LinkPlacementItem item = _reference.Items[i] as LinkPlacementItem; if (item != null && item.Element.Id.Equals(selectedReference.Element.Id)) { index = i; break; } } if (index < 0 && _reference.Items.Count > 0) index = 0; _reference.SelectedIndex = index;
+            int index = -1; if (selectedReference != null) for (int i = 0; i < _reference.Items.Count; i++) { LinkPlacementItem item = _reference.Items[i] as LinkPlacementItem; if (item == selectedReference) { index = i; break; } } if (index < 0 && _reference.Items.Count > 0) index = 0; _reference.SelectedIndex = index;
         }
         private void OnMethodChanged(object sender, EventArgs e) { AlignmentChoice choice = _method.SelectedItem as AlignmentChoice; _methodDescription.Text = choice == null ? string.Empty : choice.Description; RefreshPreview(sender, e); }
         private LinkPlacementOptions CurrentOptions()

@@ -88,9 +88,9 @@ namespace BrimeVo.UI
 
             Panel header = BuildHeader(form, iconFileName);
             form.Controls.Add(header);
-            // Bringing the header to the front puts it last in docking order, so it claims the top
+            // Sending the header to the back puts it first in docking order, so it claims the top
             // band before other docked controls lay out.
-            header.BringToFront();
+            header.SendToBack();
             // Window corners can only be set on a real window handle, so the call waits until the
             // form is first shown.
             form.Shown += delegate { RoundWindow(form); };

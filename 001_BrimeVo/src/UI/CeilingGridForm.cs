@@ -4,6 +4,8 @@ using System.Drawing;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using BrimeVo.Core;
+using Form = System.Windows.Forms.Form;
+using Point = System.Drawing.Point;
 
 namespace BrimeVo.UI
 {

@@ -5,6 +5,8 @@ namespace BrimeVo.UI
     using System.Windows.Forms;
 
     using Autodesk.Revit.DB;
+    using Form = System.Windows.Forms.Form;
+    using Point = System.Drawing.Point;
 
     using BrimeVo.Core;
 

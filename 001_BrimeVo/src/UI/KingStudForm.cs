@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using BrimeVo.Core;
+using Form = System.Windows.Forms.Form;
 using Point = System.Drawing.Point;
 
 namespace BrimeVo.UI
@@ -489,9 +490,13 @@ namespace BrimeVo.UI
 
             double studWidth, customDepth, clearance, bottom, top;
             // Each check returns early on failure and focuses the bad box. No options or
-            // remembered settings change until every value parses.
+            // remembered settings change until every value parses. Outside Custom depth mode the
+            // custom depth box is disabled and only a fallback, so text there that does not parse
+            // leaves the default depth instead of stopping Create.
             if (!PositiveLength(_studWidth, "Enter a stud width greater than zero.", out studWidth)) return;
-            if (!PositiveLength(_customDepth, "Enter a custom stud depth greater than zero.", out customDepth)) return;
+            if (_depthMode.SelectedIndex != 2 && !(TryParseLength(_customDepth.Text, out customDepth) && customDepth > 0))
+                customDepth = new KingStudOptions().CustomDepthFeet;
+            else if (!PositiveLength(_customDepth, "Enter a custom stud depth greater than zero.", out customDepth)) return;
             if (!NonNegativeLength(_clearance, "Enter a non-negative jamb clearance.", out clearance)) return;
             if (!NonNegativeLength(_bottomInset, "Enter a non-negative bottom inset.", out bottom)) return;
             if (!NonNegativeLength(_topInset, "Enter a non-negative top inset.", out top)) return;

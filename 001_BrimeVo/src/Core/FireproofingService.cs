@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using DRA = Autodesk.Revit.DB.Architecture;
 
 namespace BrimeVo.Core
 {

@@ -7,7 +7,7 @@ using RevitDocument = Autodesk.Revit.DB.Document;
 using RevitFilteredElementCollector = Autodesk.Revit.DB.FilteredElementCollector;
 using RevitImportInstance = Autodesk.Revit.DB.ImportInstance;
 using RevitInstance = Autodesk.Revit.DB.Instance;
-using RevitRevitLinkInstance = Autodesk.Revit.DB.RevitLinkInstance;
+using RevitLinkInstance = Autodesk.Revit.DB.RevitLinkInstance;
 using RevitLine = Autodesk.Revit.DB.Line;
 using RevitXYZ = Autodesk.Revit.DB.XYZ;
 using RevitTransform = Autodesk.Revit.DB.Transform;
@@ -87,7 +87,7 @@ namespace BrimeVo.Core
             List<LinkPlacementItem> items = new List<LinkPlacementItem>();
             if (document == null) return items;
 
-            RevitFilteredElementCollector links = new RevitFilteredElementCollector(document).OfClass(typeof(RevitRevitLinkInstance));
+            RevitFilteredElementCollector links = new RevitFilteredElementCollector(document).OfClass(typeof(RevitLinkInstance));
             foreach (RevitElement element in links)
             {
                 if (element != null) items.Add(BuildItem(document, element, "RVT / IFC"));

@@ -1,14 +1,5 @@
 using System.Collections.Generic;
-using RevitFamilyInstance = Autodesk.Revit.DB.FamilyInstance;
-using RevitElement = Autodesk.Revit.DB.Element;
-using RevitDocument = Autodesk.Revit.DB.Document;
-using RevitFilteredElementCollector = Autodesk.Revit.DB.FilteredElementCollector;
-using RevitImportInstance = Autodesk.Revit.DB.ImportInstance;
-using RevitLevel = Autodesk.Revit.DB.Level;
-using RevitLine = Autodesk.Revit.DB.Line;
-using RevitLinkInstance = Autodesk.Revit.DB.RevitLinkInstance;
 using RevitViewPlan = Autodesk.Revit.DB.ViewPlan;
-using RevitTransform = Autodesk.Revit.DB.Transform;
 using RevitXYZ = Autodesk.Revit.DB.XYZ;
 
 namespace BrimeVo.Core

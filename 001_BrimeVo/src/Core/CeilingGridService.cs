@@ -292,7 +292,7 @@ namespace BrimeVo.Core
                 catch { return false; }
             }
 
-            // ---------------------------------------------------------- one
+            // -------------------------------------------------- one ceiling
 
             private void ProcessCeiling(CeilingJob job)
             {
@@ -340,8 +340,8 @@ namespace BrimeVo.Core
                 // else the lowest one.
                 Level level = HostLevelForZ(hostZ);
 
-                int stamp = 0;
-                int firstMade, firstFailed;
+                int removed = 0;
+                int made, failed;
                 ElementId firstId;
                 SubTransaction write = new SubTransaction(_doc);
                 try
@@ -349,30 +349,30 @@ namespace BrimeVo.Core
                     write.Start();
                     // Deletion happens inside the same SubTransaction as placement, so the
                     // rollback below can undo both together.
-                    if (_options.ReplacePrevious) stamp = DeletePrevious(key);
-                    PlaceOnLines(lines, key, level, out firstMade, out firstFailed, out firstId);
+                    if (_options.ReplacePrevious) removed = DeletePrevious(key);
+                    PlaceOnLines(lines, key, level, out made, out failed, out firstId);
                     // Deleting the previous grid and placing the new one
                     // share this SubTransaction: an incomplete replacement
                     // rolls both back, so the previous grid stays.
-                    if (_options.ReplacePrevious && (firstMade == 0 || firstFailed > 0))
+                    if (_options.ReplacePrevious && (made == 0 || failed > 0))
                     {
                         // The rollback restores any instances DeletePrevious removed. Clearing the
                         // cached stamp index forces a rebuild from the model the next time it is
                         // needed.
                         write.RollBack(); _stamped = null;
-                        _result.Failed += firstFailed;
-                        Say("  replacement incomplete (" + firstMade + " placed, " + firstFailed + " failed) - rolled back; previous grid kept");
+                        _result.Failed += failed;
+                        Say("  replacement incomplete (" + made + " placed, " + failed + " failed) - rolled back; previous grid kept");
                         return;
                     }
                     write.Commit();
                 }
                 catch { try { write.RollBack(); } catch { } _stamped = null; throw; }
-                _result.Placed += firstMade;
-                _result.Failed += firstFailed;
-                _result.RemovedPrevious += stamp;
-                if (firstMade > 0) _result.CeilingsWithGrid++;
-                if (stamp > 0) Say("  removed " + stamp + " previous instance(s)");
-                Say("  placed " + firstMade + " instance(s) on host level '" + SafeName(level) + "' at Z=" + Math.Round(hostZ, 2) + " ft" + (firstFailed > 0 ? ", " + firstFailed + " failed" : string.Empty) + (firstId != null ? " | sample id: " + firstId : string.Empty));
+                _result.Placed += made;
+                _result.Failed += failed;
+                _result.RemovedPrevious += removed;
+                if (made > 0) _result.CeilingsWithGrid++;
+                if (removed > 0) Say("  removed " + removed + " previous instance(s)");
+                Say("  placed " + made + " instance(s) on host level '" + SafeName(level) + "' at Z=" + Math.Round(hostZ, 2) + " ft" + (failed > 0 ? ", " + failed + " failed" : string.Empty) + (firstId != null ? " | sample id: " + firstId : string.Empty));
             }
 
             private static bool TryGetBottomFace(Ceiling ceiling, out Reference bottomRef, out PlanarFace face)
@@ -618,15 +618,15 @@ namespace BrimeVo.Core
                 // Example: spacing 2, gridOffset0 1, centerOffset 10.4 gives (10.4 - 1) / 2 = 4.7,
                 // rounded to 5, so startOffset is 11 and the probes are centered on the line
                 // closest to the ceiling's middle.
-                int base0 = (int)Math.Round((centerOffset - gridOffset0) / spacing);
-                double startOffset = gridOffset0 + base0 * spacing;
+                int nearestIndex = (int)Math.Round((centerOffset - gridOffset0) / spacing);
+                double startOffset = gridOffset0 + nearestIndex * spacing;
 
                 // Enough lines on each side to cover the whole diagonal from the center, plus two
                 // extra. Example: diagonal 30 ft and spacing 2 ft gives 15 + 2 = 17 probes each
                 // way, which spans 34 ft on each side.
                 int halfSpan = (int)(diagonal / spacing) + 2;
                 double length = diagonal;
-                SolidCurveIntersectionOptions sco = new SolidCurveIntersectionOptions();
+                SolidCurveIntersectionOptions intersectionOptions = new SolidCurveIntersectionOptions();
 
                 for (int k = -halfSpan; k <= halfSpan; k++)
                 {
@@ -642,7 +642,7 @@ namespace BrimeVo.Core
                         // always crosses the whole ceiling. Only the parts inside the solid are
                         // kept.
                         Line probe = Line.CreateBound(onLine.Subtract(perpendicular.Multiply(length)), onLine.Add(perpendicular.Multiply(length)));
-                        SolidCurveIntersection intersection = solid.IntersectWithCurve(probe, sco);
+                        SolidCurveIntersection intersection = solid.IntersectWithCurve(probe, intersectionOptions);
                         // Probes that miss the solid or throw are skipped, so a ceiling may get
                         // fewer lines than probes.
                         if (intersection == null) continue;

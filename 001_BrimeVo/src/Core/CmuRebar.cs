@@ -205,7 +205,7 @@ namespace BrimeVo.Core
             List<Solid> walls = WallSolids(wall);
             if (walls.Count == 0) throw new InvalidOperationException("wall has no cuttable solid geometry");
             var result = new List<Solid>();
-            var options3 = new SolidCurveIntersectionOptions();
+            var intersectionOptions = new SolidCurveIntersectionOptions();
             double half = options.Diameter / 2;
             List<double> positions = StationPositions(length, options);
             if (positions.Count == 0) throw new InvalidOperationException("no stations fit the wall at these offsets and spacing");
@@ -221,7 +221,7 @@ namespace BrimeVo.Core
                 // probe ends the station.
                 foreach (double off in new[] { -half, 0.0, half })
                 {
-                    List<Span> probe = Probe(walls, station + direction.Multiply(off), low, high, options3);
+                    List<Span> probe = Probe(walls, station + direction.Multiply(off), low, high, intersectionOptions);
                     spans = spans == null ? probe : Intersect(spans, probe);
                     if (spans.Count == 0) break;
                 }

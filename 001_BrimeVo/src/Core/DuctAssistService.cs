@@ -134,11 +134,11 @@ namespace BrimeVo.Core
                     // The next guesses use the difference in half-heights and its double, in
                     // either sign. These suit families whose offset is measured from a centre or
                     // from the opposite face.
-                    var widthDelta = info.Large.HalfHeight - info.Small.HalfHeight;
-                    AddCandidate(candidates, widthDelta, original, maxInputChange);
-                    AddCandidate(candidates, -widthDelta, original, maxInputChange);
-                    AddCandidate(candidates, 2.0 * widthDelta, original, maxInputChange);
-                    AddCandidate(candidates, -2.0 * widthDelta, original, maxInputChange);
+                    var halfHeightDelta = info.Large.HalfHeight - info.Small.HalfHeight;
+                    AddCandidate(candidates, halfHeightDelta, original, maxInputChange);
+                    AddCandidate(candidates, -halfHeightDelta, original, maxInputChange);
+                    AddCandidate(candidates, 2.0 * halfHeightDelta, original, maxInputChange);
+                    AddCandidate(candidates, -2.0 * halfHeightDelta, original, maxInputChange);
 
                         // Connection and position snapshots of both neighbours and their further
                         // connections are taken before any edit. Every candidate is then judged
@@ -147,11 +147,11 @@ namespace BrimeVo.Core
                         var smallNeighbor = document.GetElement(info.Small.NeighborId);
                         var largeConnections = PhysicalConnections(largeNeighbor);
                         var smallConnections = PhysicalConnections(smallNeighbor);
-                        var largeEndtoEnd = ConnectedEndPositions(largeNeighbor, id);
-                        var smallEndtoEnd = ConnectedEndPositions(smallNeighbor, id);
+                        var largeEndPositions = ConnectedEndPositions(largeNeighbor, id);
+                        var smallEndPositions = ConnectedEndPositions(smallNeighbor, id);
                         var largeDownstream = DownstreamConnections(document, largeNeighbor, id);
                         var smallDownstream = DownstreamConnections(document, smallNeighbor, id);
-                        var width = false;
+                        var verified = false;
                         using (var transaction = new Transaction(document, "BrimeVo MEP - flatten duct transition"))
                         {
                             transaction.Start();
@@ -199,13 +199,13 @@ namespace BrimeVo.Core
                                                 || !SameNeighborConnections(document, info, largeConnections, smallConnections)
                                                 || !SameDownstreamConnections(document, largeDownstream)
                                                 || !SameDownstreamConnections(document, smallDownstream)
-                                                || !ConnectedEndsStationary(document, info.Large.NeighborId, id, largeEndtoEnd)
-                                                || (!allowConnectedBranch && !ConnectedEndsStationary(document, info.Small.NeighborId, id, smallEndtoEnd)))
+                                                || !ConnectedEndsStationary(document, info.Large.NeighborId, id, largeEndPositions)
+                                                || (!allowConnectedBranch && !ConnectedEndsStationary(document, info.Small.NeighborId, id, smallEndPositions)))
                                             {
                                                 throw new InvalidOperationException("Connected ductwork would move or disconnect.");
                                             }
                                             subTransaction.Commit();
-                                            width = true;
+                                            verified = true;
                                             break;
                                         }
                                         catch
@@ -217,9 +217,7 @@ namespace BrimeVo.Core
                                         }
                                     }
                                 }
-                                // The name "width" stands for whether a verified candidate was
-                                // found.
-                                if (!width) throw new InvalidOperationException("no verified flat face could be made with this family's OffsetHeight. The fitting and connected run were left unchanged" + (allowConnectedBranch ? ". The family may not support this offset in the current route" : "; try allowing downstream-run movement if a bend follows it"));
+                                if (!verified) throw new InvalidOperationException("no verified flat face could be made with this family's OffsetHeight. The fitting and connected run were left unchanged" + (allowConnectedBranch ? ". The family may not support this offset in the current route" : "; try allowing downstream-run movement if a bend follows it"));
                                 if (transaction.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit did not commit the transition change.");
                                 report.Changed++;
                             }

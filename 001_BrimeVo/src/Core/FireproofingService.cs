@@ -659,22 +659,22 @@ namespace BrimeVo.Core
                         if (apart.Subtract(cylinderAxis.Multiply(apart.DotProduct(cylinderAxis))).GetLength() <= 1e-6) roundArea += other.Area;
                     }
                     if (roundArea <= 0.5 * member.SurfaceArea) continue;
-                    double oldRadius = 0;
+                    double memberRadius = 0;
                     // The radius is the largest perpendicular distance of the tessellated points
                     // from the axis, so the jacket encloses every edge point.
                     foreach (XYZ point in points)
                     {
                         XYZ radial = point.Subtract(center);
                         radial = radial.Subtract(axis.Multiply(radial.DotProduct(axis)));
-                        oldRadius = Math.Max(oldRadius, radial.GetLength());
+                        memberRadius = Math.Max(memberRadius, radial.GetLength());
                     }
-                    if (oldRadius <= Epsilon) continue;
+                    if (memberRadius <= Epsilon) continue;
                     // The centre is projected onto the plane through the origin that is normal to
                     // the axis, then moved to w0 - endExtension. The jacket starts one extension
                     // before the member.
-                    XYZ suppliedCenter = center.Subtract(axis.Multiply(center.DotProduct(axis)))
+                    XYZ jacketStart = center.Subtract(axis.Multiply(center.DotProduct(axis)))
                         .Add(axis.Multiply(w0 - endExtension));
-                    CurveLoop circle = CircleLoop(suppliedCenter, oldRadius + thickness, u, v);
+                    CurveLoop circle = CircleLoop(jacketStart, memberRadius + thickness, u, v);
                     // Example: with w0 = 0, w1 = 10 and an extension of 0.25 ft, the jacket runs
                     // 10.5 ft.
                     Solid shell = Extrude(new List<CurveLoop>{circle}, axis,
@@ -874,8 +874,8 @@ namespace BrimeVo.Core
             }
             // On side faces u is the member axis, so the rectangle lengthens by the end extension.
             // On caps u is an in-plane direction and grows by thickness.
-            double outerwardGrowth = endCap ? thickness : endExtension;
-            u0 -= outerwardGrowth; u1 += outerwardGrowth;
+            double outwardGrowth = endCap ? thickness : endExtension;
+            u0 -= outwardGrowth; u1 += outwardGrowth;
             v0 -= thickness; v1 += thickness;
             // The origin is the projection of the face plane onto its normal. RectangleLoop adds
             // the in-plane offsets to it, which places the loop on the face.
@@ -907,10 +907,10 @@ namespace BrimeVo.Core
                 MemberFrame(solid, axis, out u, out v);
                 double u0, u1, v0, v1, w0, w1;
                 Extents(points, axis, u, v, out u0, out u1, out v0, out v1, out w0, out w1);
-                double bb = (u1 - u0) * (v1 - v0) * (w1 - w0);
+                double boxVolume = (u1 - u0) * (v1 - v0) * (w1 - w0);
                 // The solid must fill more than a quarter of its own member-aligned box. Example:
                 // a 1 x 1 x 10 box holding 3 cubic feet gives 0.3 and passes.
-                return bb > Epsilon && (solid.Volume / bb) > 0.25;
+                return boxVolume > Epsilon && (solid.Volume / boxVolume) > 0.25;
             }
             catch { return false; }
         }

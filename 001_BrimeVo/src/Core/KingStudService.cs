@@ -693,11 +693,11 @@ namespace BrimeVo.Core
             bool found = false;
             foreach (double heightRatio in new double[] { 0.45, 0.70 })
             {
-                double samplePositive = nominalDoorHeight > Epsilon
+                double sampleHeight = nominalDoorHeight > Epsilon
                     ? Math.Max(1.0, Math.Min(4.0, nominalDoorHeight * heightRatio))
                     : 3.0;
                 XYZ sampleBase = projected.Add(exterior.Multiply(depthCenterOffset));
-                XYZ sample = new XYZ(sampleBase.X, sampleBase.Y, projected.Z + samplePositive);
+                XYZ sample = new XYZ(sampleBase.X, sampleBase.Y, projected.Z + sampleHeight);
                 double radius = Math.Max(8.0, nominalWidth * 2.5);
                 Line line;
                 try

@@ -97,14 +97,14 @@ namespace BrimeVo.Core
                 throw new ArgumentException("Area width/height must be at least 10 ft and point interval must be 2-500 ft.");
             // The grid always spans the full width, so spacing acts as an upper bound. For
             // example, 100 ft at 30 ft gives ceil(3.33) + 1 = 5 columns spaced 25 ft apart. Since
-            // width ≥ 10 and spacing ≤ 500, there are at least 2 columns, so width − 1 is never
+            // width ≥ 10 and spacing ≤ 500, there are at least 2 columns, so columns − 1 is never
             // zero.
-            int width = (int)Math.Ceiling(options.WidthFeet / options.SpacingFeet) + 1;
-            int depth = (int)Math.Ceiling(options.DepthFeet / options.SpacingFeet) + 1;
+            int columns = (int)Math.Ceiling(options.WidthFeet / options.SpacingFeet) + 1;
+            int rows = (int)Math.Ceiling(options.DepthFeet / options.SpacingFeet) + 1;
             // Grid size is checked before any request is sent. For example, 30 × 30 = 900 is the
             // most allowed.
-            if ((long)width * depth > OnlinePointLimit)
-                throw new ArgumentException("This grid needs " + ((long)width * depth) + " samples; the online limit is " + OnlinePointLimit + ". Increase spacing or reduce the area.");
+            if ((long)columns * rows > OnlinePointLimit)
+                throw new ArgumentException("This grid needs " + ((long)columns * rows) + " samples; the online limit is " + OnlinePointLimit + ". Increase spacing or reduce the area.");
             if (options.WidthFeet > 10000 || options.DepthFeet > 10000)
                 throw new ArgumentException("Limit a run to 10,000 ft per side.");
 
@@ -115,12 +115,12 @@ namespace BrimeVo.Core
             // 111319.34 m per degree of longitude.
             double metersPerLatitudeDegree = 111132.92 - 559.82 * Math.Cos(2d * latRad) + 1.175 * Math.Cos(4d * latRad);
             double metersPerLongitudeDegree = 111412.84 * Math.Cos(latRad) - 93.5 * Math.Cos(3d * latRad);
-            for (int row = 0; row < depth; row++)
+            for (int row = 0; row < rows; row++)
             {
-                for (int column = 0; column < width; column++)
+                for (int column = 0; column < columns; column++)
                 {
-                    double east = -options.WidthFeet / 2d + column * options.WidthFeet / (width - 1);
-                    double north = -options.DepthFeet / 2d + row * options.DepthFeet / (depth - 1);
+                    double east = -options.WidthFeet / 2d + column * options.WidthFeet / (columns - 1);
+                    double north = -options.DepthFeet / 2d + row * options.DepthFeet / (rows - 1);
                     points.Add(new QueryPoint
                     {
                         EastFeet = east,
@@ -166,7 +166,7 @@ namespace BrimeVo.Core
                     options.DepthFeet.ToString("0.#", CultureInfo.InvariantCulture) + " ft; spacing " +
                     options.SpacingFeet.ToString("0.#", CultureInfo.InvariantCulture) + " ft; rotation " +
                     options.RotationDegrees.ToString("0.#", CultureInfo.InvariantCulture) + " degrees; grid " +
-                    width + " x " + depth + "; source elevation values in meters. XY is a local east/north approximation, not survey control." +
+                    columns + " x " + rows + "; source elevation values in meters. XY is a local east/north approximation, not survey control." +
                     (usedFallback ? " Batch service was unavailable; EPQS was used." : "")
             };
             double angle = options.RotationDegrees * Math.PI / 180d;
@@ -386,9 +386,9 @@ namespace BrimeVo.Core
             Element terrain;
             // Toposolid is looked up by reflection so the same assembly runs on Revit builds
             // without it. Those builds fall back to TopographySurface.
-            var toposolidType = typeof(Element).Assembly.GetType("Autodesk.Revit.DB.Toposolid");
+            var toposolidClass = typeof(Element).Assembly.GetType("Autodesk.Revit.DB.Toposolid");
             var toposolidTypeClass = typeof(Element).Assembly.GetType("Autodesk.Revit.DB.ToposolidType");
-            if (toposolidType != null && toposolidTypeClass != null)
+            if (toposolidClass != null && toposolidTypeClass != null)
             {
                 Element typeElement = null;
                 // The first Toposolid type found is used.
@@ -401,7 +401,7 @@ namespace BrimeVo.Core
                 // Toposolid needs a level, and the one closest to the anchor's Z is picked.
                 Level level = NearestLevel(document, anchor.Z);
                 if (level == null) throw new InvalidOperationException("A project level is required to create a Toposolid.");
-                var method = toposolidType.GetMethod("Create", new Type[] { typeof(Document), typeof(IList<XYZ>), typeof(ElementId), typeof(ElementId) });
+                var method = toposolidClass.GetMethod("Create", new Type[] { typeof(Document), typeof(IList<XYZ>), typeof(ElementId), typeof(ElementId) });
                 if (method == null) throw new InvalidOperationException("This Revit version does not expose the expected Toposolid point-creation API.");
                 try { terrain = (Element)method.Invoke(null, new object[] { document, absolutePoints, typeElement.Id, level.Id }); }
                 catch (System.Reflection.TargetInvocationException ex) { throw ex.InnerException ?? ex; }
@@ -449,17 +449,17 @@ namespace BrimeVo.Core
                 if (!set.Add(key)) throw new FormatException("Terrain contains duplicate XY points. Keep only one elevation at each XY location.");
             }
             XYZ a = points[0];
-            bool collinear = false;
-            for (int i = 1; i < points.Count && !collinear; i++)
+            bool nonCollinear = false;
+            for (int i = 1; i < points.Count && !nonCollinear; i++)
                 for (int j = i + 1; j < points.Count; j++)
                 {
                     // The cross product of (i − a) and (j − a) is twice the XY area of the
                     // triangle a, i, j in square feet. The loop stops at the first pair above
-                    // 0.01, which sets the flag that the check after the loop tests.
+                    // 0.01.
                     double cross = (points[i].X - a.X) * (points[j].Y - a.Y) - (points[j].X - a.X) * (points[i].Y - a.Y);
-                    if (Math.Abs(cross) > 0.01) { collinear = true; break; }
+                    if (Math.Abs(cross) > 0.01) { nonCollinear = true; break; }
                 }
-            if (!collinear) throw new FormatException("Terrain points must include at least three non-collinear XY locations.");
+            if (!nonCollinear) throw new FormatException("Terrain points must include at least three non-collinear XY locations.");
         }
 
         private static bool TryNumber(string text, out double value)

@@ -82,9 +82,9 @@ namespace BrimeVo.UI
         /// </summary>
         private static string[] ToArray(IList<string> lines)
         {
-            var out_ = new string[lines.Count];
-            lines.CopyTo(out_, 0);
-            return out_;
+            var array = new string[lines.Count];
+            lines.CopyTo(array, 0);
+            return array;
         }
 
         private void OnCopy(object sender, EventArgs e)

@@ -22,7 +22,7 @@ namespace BrimeVo.Core
         private const double FeetPerMeter = 3.280839895013123;
         private const int BatchSize = 35;
         private const int PointLimit = 2500;
-        private const int OnlinePointLimit = 900;
+        internal const int OnlinePointLimit = 900;
 
         internal static TerrainImportData Load(TerrainImportOptions options, Action<int, int> progress)
         {

@@ -213,7 +213,7 @@ namespace BrimeVo.UI
                     // width and depth at most 10,000 and spacing at least 2, an axis can reach
                     // 5,001 samples, so the grid can hold up to about 25 million points and be
                     // rejected here.
-                    if ((long)nx * ny > 900)
+                    if ((long)nx * ny > TerrainImportService.OnlinePointLimit)
                     {
                         throw new FormatException("This grid needs " + ((long)nx * ny) + " points. Increase sample spacing or reduce the site area (limit 900).");
                     }

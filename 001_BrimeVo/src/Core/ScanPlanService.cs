@@ -745,7 +745,7 @@ namespace BrimeVo.Core
             // skipped.
             if (a.DistanceTo(b) < document.Application.ShortCurveTolerance) return;
             DetailCurve curve = document.Create.NewDetailCurve(view, Line.CreateBound(a, b)); if (curve == null) return;
-            OverrideGraphicSettings settings = new OverrideGraphicSettings(); settings.SetProjectionLineColor(new Autodesk.Revit.DB.Color(color.R, color.G, color.B));
+            OverrideGraphicSettings settings = new OverrideGraphicSettings(); settings.SetProjectionLineColor(RevitColor(color));
             view.SetElementOverrides(curve.Id, settings);
             markup.Add(curve.Id);
         }

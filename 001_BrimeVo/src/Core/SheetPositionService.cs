@@ -22,8 +22,8 @@ namespace BrimeVo.Core
 
         public static ViewportFrame Describe(Document doc, Viewport viewport)
         {
-            // Each failure returns early with Problem set, so callers check Valid, which is
-            // presumably set from Problem, before they use the later fields.
+            // Each failure returns early with Problem set, so callers check Valid, which holds
+            // while Problem is empty, before they use the later fields.
             ViewportFrame f = new ViewportFrame();
             f.Viewport = viewport;
             if (viewport == null) { f.Problem = "No viewport."; return f; }

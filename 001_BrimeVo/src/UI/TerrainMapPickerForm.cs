@@ -282,7 +282,7 @@ namespace BrimeVo.UI
 
             if (!_hasPin) return;
             double pinWorldX = WorldX(_pinLongitude, _zoom) - worldX;
-            double worldSize = 256.0 * Math.Pow(2, _zoom);
+            double worldSize = TilePixels * Math.Pow(2, _zoom);
             // The pin's horizontal offset is folded into half a world width so a pin near the
             // antimeridian is drawn on the side nearest the view centre rather than a full world
             // away.

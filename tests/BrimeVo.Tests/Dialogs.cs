@@ -100,7 +100,7 @@ namespace BrimeVo.Tests
     /// <summary>The add-in loaded by the host example from its manifest, on a copy of a test model.</summary>
     public sealed class Session
     {
-        public static readonly string Manifest = Path.Combine(Root(), "001_BrimeVo", "bin", "addin", "BrimeVo.addin");
+        public static readonly string Manifest = Path.Combine(Root(), "BrimeVo", "bin", "addin", "BrimeVo.addin");
         public readonly RevitHost.Host Host;
         public readonly string ModelPath;
 
@@ -150,7 +150,7 @@ namespace BrimeVo.Tests
         public static string Root()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "001_BrimeVo"))) dir = Path.GetDirectoryName(dir);
+            while (!File.Exists(Path.Combine(dir, "BrimeVo", "BrimeVo.csproj"))) dir = Path.GetDirectoryName(dir);
             return dir;
         }
     }

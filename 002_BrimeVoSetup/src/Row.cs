@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace BrimeVoSetup
 {
@@ -26,32 +25,32 @@ namespace BrimeVoSetup
         {
             get
             {
-                string Marker = "Revit " + Year;
-                Marker = Marker.PadRight(12);
-                Marker += (RevitInstalled ? "installed" : "not on this PC");
+                string text = "Revit " + Year;
+                text = text.PadRight(12);
+                text += (RevitInstalled ? "installed" : "not on this PC");
                 // Padding to column 30 after the first pad to 12 keeps the outcome text aligned
                 // across rows, e.g. "Revit 2023  installed" is filled out to 30 characters.
-                Marker = Marker.PadRight(30);
+                text = text.PadRight(30);
 
                 if (PayloadYear == 0)
-                    Marker += "no compatible build in this installer";
+                    text += "no compatible build in this installer";
                 else if (PayloadYear == Year)
                 {
-                    Marker += "exact build, " + RuntimeLabel;
-                    if (AlreadyInstalled) Marker += "   (already installed - will update)";
+                    text += "exact build, " + RuntimeLabel;
+                    if (AlreadyInstalled) text += "   (already installed - will update)";
                 }
                 else
                 {
                     // There is no build for this exact Revit year, so say which
                     // one is used rather than implying the Revit-year-specific
                     // build was installed.
-                    Marker += "using the " + PayloadYear + " build, " + RuntimeLabel;
+                    text += "using the " + PayloadYear + " build, " + RuntimeLabel;
                     // An update note is added here as well, since a build borrowed from another
                     // year can already be installed too.
-                    if (AlreadyInstalled) Marker += "   (already installed - will update)";
+                    if (AlreadyInstalled) text += "   (already installed - will update)";
                 }
 
-                return Marker;
+                return text;
             }
         }
 

@@ -551,8 +551,8 @@ namespace BrimeVoSetup
 
                 // When a build from another year is used, the log names it, as in "Revit 2025
                 // (2026 build)".
-                string ifSame = row.PayloadYear == row.Year ? "" : "  (" + row.PayloadYear + " build)";
-                Say("Revit " + row.Year + ifSame + "  ->  " + addinDir);
+                string buildNote = row.PayloadYear == row.Year ? "" : "  (" + row.PayloadYear + " build)";
+                Say("Revit " + row.Year + buildNote + "  ->  " + addinDir);
                 return true;
             }
             catch (IOException ioe)

@@ -26,10 +26,10 @@ namespace BrimeVo.Core
         {
             get
             {
-                string num = SheetPositionService.SheetLabel(Sheet);
+                string label = SheetPositionService.SheetLabel(Sheet);
                 // PadRight(1) only pads an empty label to one space, so the separator never starts
                 // the string.
-                return num.PadRight(1) + "   |   " + Note;
+                return label.PadRight(1) + "   |   " + Note;
             }
         }
     }

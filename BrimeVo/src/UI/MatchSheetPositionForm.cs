@@ -188,9 +188,9 @@ namespace BrimeVo.UI
         /// </summary>
         private static string Row(SheetTarget t)
         {
-            string number = SheetPositionService.SheetLabel(t.Sheet);
-            if (number.Length > 44) number = number.Substring(0, 44);
-            return number.PadRight(46) + t.Note;
+            string label = SheetPositionService.SheetLabel(t.Sheet);
+            if (label.Length > 44) label = label.Substring(0, 44);
+            return label.PadRight(46) + t.Note;
         }
 
         private void OnItemCheck(object sender, ItemCheckEventArgs e)
